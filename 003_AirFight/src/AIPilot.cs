@@ -112,7 +112,7 @@ namespace AirFight
                     if (m == null || m.detonated || m.target != self) continue;
                     if (m.owner != null && m.owner.team == self.team) continue;
                     if (Vector3.Distance(m.transform.position, self.transform.position) > 900f) continue;
-                    if (m.spec.seeker == SeekerType.Heat && _cm.FlaresLeft > 0) _cm.ReleaseFlare();
+                    if (m.spec.seeker == SeekerType.Infrared && _cm.FlaresLeft > 0) _cm.ReleaseFlare();
                     if (m.spec.seeker == SeekerType.SARH && _cm.ChaffLeft > 0) _cm.ReleaseChaff();
                 }
             }
@@ -670,8 +670,8 @@ namespace AirFight
 
             Vector3 rel = _avoidBogey.transform.position - pos;
             Vector3 rv = _avoidBogey.Velocity - vel;
-            float tca = Vector3.Dot(rel, rv) / Mathf.Max(rv.sqrMagnitude, 1f);
-            Vector3 miss = rel - rv * tca;
+            float tcaNow = Vector3.Dot(rel, rv) / Mathf.Max(rv.sqrMagnitude, 1f);
+            Vector3 miss = rel - rv * tcaNow;
             if (miss.sqrMagnitude < 4f)
                 miss = Vector3.Cross(vdir, Vector3.Dot(vdir, Vector3.up) > 0.95f ? vdir + Vector3.right * 0.01f : Vector3.up);
             // Clamping y only after the fallback keeps the escape from ever pointing down.

@@ -116,7 +116,7 @@ namespace AirFight
             MeasureDims();
             ApplyShadowBudget();
             damageSystem.Init(this, PartCatalog.ForAirframe(core.isJet, engineCount),
-                              GameManager.I != null ? GameManager.I.damageMode : DamageMode.Simple);
+                              GameManager.I != null ? GameManager.I.damageMode : DamageMode.Arcade);
             // Mirrors the mode the damage system actually took.
             damageMode = damageSystem.mode;
             grounded = false;

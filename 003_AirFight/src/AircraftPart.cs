@@ -68,15 +68,15 @@ namespace AirFight
             if (separated) { state = PartState.Separated; return; }
             float r = Ratio;
             state = r >= 1f ? PartState.Destroyed
-                  : r >= 0.85f ? PartState.Heavy
-                  : r >= 0.5f ? PartState.Moderate
-                  : r >= 0.2f ? PartState.Light
+                  : r >= 0.85f ? PartState.CriticalDamage
+                  : r >= 0.5f ? PartState.HeavyDamage
+                  : r >= 0.2f ? PartState.LightDamage
                                : PartState.Intact;
             // leaking and onFire are only ever set here, never cleared. An extinguished tank does
             // not reignite.
             if (def.isFuel)
             {
-                if (state >= PartState.Light) leaking = true;
+                if (state >= PartState.LightDamage) leaking = true;
                 if (state == PartState.Destroyed && !extinguished) onFire = true; // tank hit = immediate combustion
             }
         }

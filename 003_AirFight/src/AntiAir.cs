@@ -396,7 +396,7 @@ namespace AirFight
 
             _rounds++;
             Bullets.I.Spawn(muzzle, jitter * bulletSpeed, flak ? 6f : 1.5f, team, Tracer,
-                            Shell(flak), null, honorKeepAlive: true);
+                            Shell(flak), null);
             Bullets.I.SpawnFlash(muzzle, jitter, flak ? 2.4f : 0.9f,
                                  new Color(1f, 0.84f, 0.48f, 1f), 0.06f);
         }

@@ -128,7 +128,7 @@ namespace AirFight
                             ok ? "grounded at " + gm.player.transform.position : "no aircraft on the ground");
                         RsAssert("deploy uses the chosen slot", ok && dist < 40f,
                             ok ? dist.ToString("0") + " m from " + GameManager.SpawnPoints[2].name : "-");
-                        Airfield home = Airfield.ForTeam(0);
+                        home = Airfield.ForTeam(0);
                         RsAssert("deploy is on the player's own field", ok && gm.player.field == home,
                             ok && gm.player.field != null ? gm.player.field.name : "-");
                         // A dot product above 0.99 means the nose is within about 8.1 degrees of

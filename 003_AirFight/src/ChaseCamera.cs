@@ -18,6 +18,7 @@ namespace AirFight
         public float maxFov = 82f;
         // 0 chase, 1 far chase, 2 close chase, 3 cockpit
         public int mode;
+        public static class Mode { public const int Wide = 1, Closeup = 2; }
 
         // Cockpit view: the eye is an offset in the aircraft's own frame and the mouse looks
         // around that fixed point.
@@ -81,7 +82,7 @@ namespace AirFight
             var gm = GameManager.I;
             // While the damage mode requires the cockpit, cycling pins the cockpit view and snaps
             // to it instead of moving on.
-            if (BattleRules.CockpitRequired(gm != null ? gm.damageMode : DamageMode.Normal))
+            if (BattleRules.CockpitRequired(gm != null ? gm.damageMode : DamageMode.Arcade))
             {
                 mode = CockpitMode;
                 Snap();
@@ -97,7 +98,7 @@ namespace AirFight
         public void ApplyBattleMode()
         {
             var gm = GameManager.I;
-            var damageMode = gm != null ? gm.damageMode : DamageMode.Normal;
+            var damageMode = gm != null ? gm.damageMode : DamageMode.Arcade;
             // If the cockpit is required, the mode becomes 3. If not, a stale 3 drops to chase 0,
             // and any other mode is kept.
             mode = BattleRules.CockpitRequired(damageMode) ? CockpitMode

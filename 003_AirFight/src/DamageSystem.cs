@@ -346,7 +346,7 @@ namespace AirFight
             {
                 var p = parts[i];
                 // Counting states at or above Light depends on the PartState enum order.
-                if (!p.def.isFlap && p.state >= PartState.Light) n++;
+                if (!p.def.isFlap && p.state >= PartState.LightDamage) n++;
             }
             return n;
         }

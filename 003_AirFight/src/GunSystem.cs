@@ -61,7 +61,7 @@ namespace AirFight
         // friendly field
         public static bool CanAutoReload(DamageMode mode, bool grounded, bool friendlyField)
         {
-            return mode == DamageMode.Normal || (grounded && friendlyField);
+            return mode == DamageMode.Arcade || (grounded && friendlyField);
         }
 
 
@@ -170,7 +170,7 @@ namespace AirFight
         {
             // without a game manager the normal damage mode applies
             var gm = GameManager.I;
-            int damageMode = gm != null ? (int)gm.damageMode : (int)DamageMode.Normal;
+            int damageMode = gm != null ? (int)gm.damageMode : (int)DamageMode.Arcade;
             bool landed = _ac != null && _ac.grounded;
             bool friendly = _ac != null && _ac.field != null && _ac.field.team == _ac.team;
             if (CanAutoReload((DamageMode)damageMode, landed, friendly)) StartReload();

@@ -225,7 +225,7 @@ namespace AirFight
                 // With the owner gone the hit carries team -1.
                 target.OnBulletHit(impact, -n, _dir, a, owner != null ? owner.team : -1, owner);
                 if (GameManager.I != null && owner != null && owner.isPlayer)
-                    GameManager.I.ReportHit(target.alive ? GameManager.HitKind.Damage : GameManager.HitKind.Kill);
+                    GameManager.I.ReportHit(target.alive ? GameManager.HitKind.Hit : GameManager.HitKind.Kill);
             }
             Destroy(gameObject, 0.05f);
         }
