@@ -40,7 +40,7 @@ namespace AirFight
         public static float StepChance = 0.5f;
         /// <summary>
         /// Floors as fractions of integrity. Under the thresholds in RefreshState, steps 1..4 land
-        /// on Light (0.34), Moderate (0.67), Heavy (0.9) and Destroyed (1.0).
+        /// on LightDamage (0.34), HeavyDamage (0.67), CriticalDamage (0.9) and Destroyed (1.0).
         /// </summary>
         static readonly float[] LadderFloor = { 0f, 0.34f, 0.67f, 0.9f, 1.0f };
 

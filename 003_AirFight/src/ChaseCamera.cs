@@ -141,6 +141,7 @@ namespace AirFight
             if (target == null) return;
             var battleCam = GameManager.I;
             bool cockpit = WantsCockpit();
+            if (!cockpit && freeLook != (Input.GetKey(KeyCode.C) && battleCam != null && battleCam.state == MatchState.Playing && battleCam.cursorCaptured)) ToggleFreeLook();
             if (!freeLook && !cockpit) return;
             // Mouse look is read only while focused, playing, with the cursor captured and input
             // not locked.

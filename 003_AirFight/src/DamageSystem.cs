@@ -345,7 +345,7 @@ namespace AirFight
             for (int i = 0; i < parts.Count; i++)
             {
                 var p = parts[i];
-                // Counting states at or above Light depends on the PartState enum order.
+                // Counting states at or above LightDamage depends on the PartState enum order.
                 if (!p.def.isFlap && p.state >= PartState.LightDamage) n++;
             }
             return n;
@@ -506,7 +506,7 @@ namespace AirFight
         /// Local-space mesh box of a module that has a visible panel (wings, flaps, tips,
         /// tail assemblies, engine, cockpit).
         /// </summary>
-        private static bool ModuleBox(PartType t, out Bounds b)
+        internal static bool ModuleBox(PartType t, out Bounds b)
         {
             // These boxes are fixed local coordinates that do not follow _dims. PartWorld also
             // uses them, so fire spread and effects start from these centres.

@@ -200,6 +200,7 @@ namespace AirFight
                     GameSettings.ApplyScreenMode();
             }
 
+            if ((state == MatchState.Menu || state == MatchState.Paused) && Input.GetKeyDown(KeyCode.L)) L.Toggle();
             if (state == MatchState.Menu)
             {
                 ReleaseCursor();
@@ -718,6 +719,16 @@ namespace AirFight
             ac.team = team;
             ac.isPlayer = isPlayer;
             ac.modelName = ModelNameFor(prefab);
+            if (ac.core.isJet)
+            {
+                // A jet carries its ModernSpecs loadout; the rack counts its stations on its first Start.
+                var kit = ModernSpecs.For(ac.modelName).loadout;
+                go.AddComponent<MissileSystem>().Configure(ac, MissileCatalog.For(ac.modelName));
+                go.AddComponent<MissileRack>();
+                var cm = go.AddComponent<Countermeasures>();
+                cm.flares = kit.flares; cm.chaff = kit.chaff;
+                if (kit.gunPod) go.AddComponent<GunPod>();
+            }
 
             IPilot pilot;
             if (isPlayer)

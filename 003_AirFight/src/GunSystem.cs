@@ -57,7 +57,7 @@ namespace AirFight
         public float ReloadProgress => _reloading ? Mathf.Clamp01(1f - _reloadTimer / ReloadTime) : 1f;
         public float ReloadRemaining => Mathf.Max(0f, _reloadTimer);
 
-        // the normal damage mode always reloads; any other mode only when grounded at a
+        // the arcade damage mode always reloads; any other mode only when grounded at a
         // friendly field
         public static bool CanAutoReload(DamageMode mode, bool grounded, bool friendlyField)
         {
@@ -168,7 +168,7 @@ namespace AirFight
 
         void TryReload()
         {
-            // without a game manager the normal damage mode applies
+            // without a game manager the arcade damage mode applies
             var gm = GameManager.I;
             int damageMode = gm != null ? (int)gm.damageMode : (int)DamageMode.Arcade;
             bool landed = _ac != null && _ac.grounded;

@@ -125,10 +125,12 @@ namespace AirFight
             if (gm != null && (gm.InputLocked || gm.state != MatchState.Playing)) return;
             if (Input.GetKeyDown(KeyCode.G)) ToggleGear();
             if (Input.GetKeyDown(KeyCode.F)) ToggleFlaps();
+            if (Input.GetKeyDown(KeyCode.V) && gm != null && !gm.modernMode && ChaseCamera.I != null) ChaseCamera.I.CycleMode();
             if (gm != null && gm.modernMode && gm.player != null)
             {
                 var ms = gm.player.GetComponent<MissileSystem>();
                 var cm = gm.player.GetComponent<Countermeasures>();
+                if (Input.GetMouseButtonDown(2) && ms != null) ms.lockedTarget = ms.FindLockCandidate();
                 if (Input.GetKeyDown(KeyCode.V) && ms != null) ms.Cycle();
                 if (Input.GetKeyDown(KeyCode.R) && ms != null) ms.Launch(out _);
                 if (Input.GetKeyDown(KeyCode.Z) && cm != null) cm.ReleaseFlare();

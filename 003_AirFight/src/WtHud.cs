@@ -390,9 +390,9 @@ namespace AirFight
             Text(string.Format("{0} m", Mathf.RoundToInt(dist)), x + 8f * k, y + 46f * k, w - 16f * k, 14f * k, White);
             // The sign is always printed: +12 m/s when pulling away, -12 m/s when closing.
             Text(string.Format("{0:+0;-0;0} m/s", closure), x + 8f * k, y + 66f * k, w - 16f * k, 12f * k, Dim);
-            Text(string.Format("HP {0}%", Mathf.RoundToInt(t.HealthPercent)),
+            Text(string.Format("HP {0}%", Mathf.RoundToInt(t.HealthPercent * 100f)),
                  x + 8f * k, y + 86f * k, w - 16f * k, 12f * k,
-                 t.HealthPercent < 40 ? Amber : Dim);
+                 t.HealthPercent < 0.4f ? Amber : Dim);
         }
 
         // ----------------------------------------------------------------- speed, altitude, ammo

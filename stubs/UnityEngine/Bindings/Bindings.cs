@@ -1,0 +1,71 @@
+// Engine stand-in (stubs/): plain markers for the engine's native-binding attributes; not the engine's code.
+using System;
+
+namespace UnityEngine.Bindings
+{
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Method | AttributeTargets.Property, AllowMultiple = true)]
+    public class NativeHeaderAttribute : Attribute
+    {
+        public string Header { get; set; }
+
+        public NativeHeaderAttribute(string header)
+        {
+            Header = header;
+        }
+    }
+
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Method | AttributeTargets.Property)]
+    public class NativeConditionalAttribute : Attribute
+    {
+        public string Condition { get; set; }
+
+        public NativeConditionalAttribute(string condition)
+        {
+            Condition = condition;
+        }
+    }
+
+    [AttributeUsage(AttributeTargets.Method | AttributeTargets.Property)]
+    public class NativeMethodAttribute : Attribute
+    {
+        public string Name { get; set; }
+        public bool IsThreadSafe { get; set; }
+
+        public NativeMethodAttribute(string name)
+        {
+            Name = name;
+        }
+    }
+
+    [AttributeUsage(AttributeTargets.Method | AttributeTargets.Property)]
+    public class ThreadSafeAttribute : NativeMethodAttribute
+    {
+        public ThreadSafeAttribute() : base(null)
+        {
+            IsThreadSafe = true;
+        }
+    }
+}
+
+namespace UnityEngine.Scripting
+{
+    [AttributeUsage(AttributeTargets.All, Inherited = false)]
+    public class RequiredByNativeCodeAttribute : Attribute
+    {
+    }
+}
+
+namespace UnityEngine.Internal
+{
+    [AttributeUsage(AttributeTargets.All)]
+    public class ExcludeFromDocsAttribute : Attribute
+    {
+    }
+}
+
+namespace Unity.Jobs.LowLevel.Unsafe
+{
+    public static class JobsUtility
+    {
+    }
+}

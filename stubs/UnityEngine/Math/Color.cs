@@ -1,0 +1,44 @@
+// Engine stand-in (stubs/): plain headless replacement for the engine's Color and Color32; not the engine's code.
+using System;
+
+namespace UnityEngine
+{
+    [Serializable]
+    public struct Color
+    {
+        public float r, g, b, a;
+
+        public Color(float r, float g, float b, float a)
+        {
+            this.r = r; this.g = g; this.b = b; this.a = a;
+        }
+
+        public Color(float r, float g, float b) : this(r, g, b, 1f)
+        {
+        }
+
+        public static Color white => new Color(1f, 1f, 1f, 1f);
+        public static Color clear => new Color(0f, 0f, 0f, 0f);
+        public static Color black => new Color(0f, 0f, 0f, 1f);
+
+        public static Color Lerp(Color x, Color y, float t)
+        {
+            t = Mathf.Clamp01(t);
+            return new Color(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
+        }
+
+        public static Color operator *(Color c, float d) => new Color(c.r * d, c.g * d, c.b * d, c.a * d);
+        public static Color operator *(float d, Color c) => c * d;
+    }
+
+    [Serializable]
+    public struct Color32
+    {
+        public byte r, g, b, a;
+
+        public Color32(byte r, byte g, byte b, byte a)
+        {
+            this.r = r; this.g = g; this.b = b; this.a = a;
+        }
+    }
+}
