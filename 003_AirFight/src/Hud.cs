@@ -237,30 +237,6 @@ namespace AirFight
             if (f != null) { _t.font = f; _tb.font = f; }
         }
 
-        private static void Box(Rect r, Color c)
-        {
-            Color o = GUI.color;
-            GUI.color = c;
-            GUI.DrawTexture(r, Texture2D.whiteTexture);
-            GUI.color = o;
-        }
-
-        private static void Stroke(Rect r, Color c, float w)
-        {
-            Box(new Rect(r.x, r.y, r.width, w), c);
-            Box(new Rect(r.x, r.yMax - w, r.width, w), c);
-            Box(new Rect(r.x, r.y, w, r.height), c);
-            Box(new Rect(r.xMax - w, r.y, w, r.height), c);
-        }
-
-        private static void Line(Vector2 a, Vector2 b, Color c, float w)
-        {
-            Matrix4x4 m = GUI.matrix;
-            GUIUtility.RotateAroundPivot(Mathf.Atan2(b.y - a.y, b.x - a.x) * Mathf.Rad2Deg, a);
-            Box(new Rect(a.x, a.y - w * 0.5f, Vector2.Distance(a, b), w), c);
-            GUI.matrix = m;
-        }
-
         private static void Ring(Vector2 p, float d, Color c)
         {
             Color o = GUI.color;
@@ -293,8 +269,8 @@ namespace AirFight
         private bool Button(Rect r, string label, string key)
         {
             float k = S;
-            Box(r, new Color(0.16f, 0.3f, 0.5f, 0.9f));
-            Stroke(r, Blue, 1.5f * k);
+            WtHud.Rect(r, new Color(0.16f, 0.3f, 0.5f, 0.9f));
+            WtHud.Stroke(r, Blue, 1.5f * k);
             Text(label, r, 16f * k, White, TextAnchor.MiddleCenter, true);
             if (key != null) Text(key, new Rect(r.x, r.y, r.width - 8f * k, r.height), 9f * k, Dim, TextAnchor.MiddleRight);
             return Clicked(r);
@@ -311,8 +287,8 @@ namespace AirFight
             {
                 Rect r = new Rect(x + i * (w + gap), y, w, h);
                 bool on = i == sel;
-                Box(r, on ? new Color(0.16f, 0.3f, 0.5f, 0.9f) : new Color(0f, 0f, 0f, 0.45f));
-                Stroke(r, on ? Blue : new Color(1f, 1f, 1f, 0.3f), 1.2f * k);
+                WtHud.Rect(r, on ? new Color(0.16f, 0.3f, 0.5f, 0.9f) : new Color(0f, 0f, 0f, 0.45f));
+                WtHud.Stroke(r, on ? Blue : new Color(1f, 1f, 1f, 0.3f), 1.2f * k);
                 string s = !decorate ? names[i] : on ? "[ " + names[i] + " ]" : "  " + names[i] + "  ";
                 Text(s, r, 13f * k, on ? White : Dim, TextAnchor.MiddleCenter, on);
                 if (Clicked(r)) hit = i;
@@ -367,7 +343,7 @@ namespace AirFight
         private void DrawMenu(GameManager gm)
         {
             float k = S, cx = W * 0.5f;
-            Box(new Rect(0f, 0f, W, H), Sheet);
+            WtHud.Rect(new Rect(0f, 0f, W, H), Sheet);
             Text("AIR FIGHT", new Rect(0f, 30f * k, W, 52f * k), 40f * k, White, TextAnchor.MiddleCenter, true);
             Text(gm.modernMode ? "MODERN JET DOGFIGHT  -  2nd GENERATION" : "WWII ARCADE DOGFIGHT",
                  new Rect(0f, 84f * k, W, 20f * k), 14f * k, Blue);
@@ -452,9 +428,9 @@ namespace AirFight
                 {
                     nose = bore;
                     // Reticle at the boresight, the aim ring where the mouse points; green once they meet.
-                    Box(new Rect(nose.x - 9f * k, nose.y - 1f * k, 6f * k, 2f * k), White);
-                    Box(new Rect(nose.x + 3f * k, nose.y - 1f * k, 6f * k, 2f * k), White);
-                    Box(new Rect(nose.x - 1f * k, nose.y + 3f * k, 2f * k, 6f * k), White);
+                    WtHud.Rect(new Rect(nose.x - 9f * k, nose.y - 1f * k, 6f * k, 2f * k), White);
+                    WtHud.Rect(new Rect(nose.x + 3f * k, nose.y - 1f * k, 6f * k, 2f * k), White);
+                    WtHud.Rect(new Rect(nose.x - 1f * k, nose.y + 3f * k, 2f * k, 6f * k), White);
                     if (pp != null && Project(cam, pp.AimDir, out Vector2 aim))
                         Ring(aim, 30f * k, pp.AimErrorDeg < 3f ? Green : White);
                 }
@@ -476,7 +452,7 @@ namespace AirFight
                 for (int i = 0; i < 4; i++)
                 {
                     Vector2 dv = new Vector2(i < 2 ? -1f : 1f, i % 2 == 0 ? -1f : 1f);
-                    Line(nose + dv * 7f * k, nose + dv * 15f * k, White, 2f * k);
+                    WtHud.Line(nose + dv * 7f * k, nose + dv * 15f * k, White, 2f * k);
                 }
             if (gm.hitTextTime > 0f && gm.hitKind != GameManager.HitKind.None)
             {
@@ -556,7 +532,7 @@ namespace AirFight
                 if (foe && gm.damageMode == DamageMode.Realistic && Vector3.Angle(cam.transform.forward, d) > 30f) continue;
                 if (!Project(cam, d, out Vector2 sp)) continue;
                 Color c = foe ? Red : Blue;
-                Stroke(new Rect(sp.x - 5f * k, sp.y - 5f * k, 10f * k, 10f * k), c, 1.5f * k);
+                WtHud.Stroke(new Rect(sp.x - 5f * k, sp.y - 5f * k, 10f * k, 10f * k), c, 1.5f * k);
                 Text(a.callsign + "  " + (d.magnitude / 1000f).ToString("0.0", Inv) + " km",
                      new Rect(sp.x - 80f * k, sp.y - 22f * k, 160f * k, 14f * k), 10f * k, c, TextAnchor.MiddleCenter, false, false);
             }
@@ -566,8 +542,8 @@ namespace AirFight
         {
             float k = S, lh = 14f * k, sz = 10f * k;
             Rect r = SchemaRect(W, H, k);
-            Box(r, Navy);
-            Stroke(r, new Color(1f, 1f, 1f, 0.3f), 1.2f * k);
+            WtHud.Rect(r, Navy);
+            WtHud.Stroke(r, new Color(1f, 1f, 1f, 0.3f), 1.2f * k);
             float lx = r.x + 8f * k, rx = r.xMax - 128f * k, y0 = r.yMax - 4f * lh - 6f * k;
             Text("DAMAGE", new Rect(lx, y0, 120f * k, lh), sz, Dim, TextAnchor.MiddleLeft, true);
             DamageSystem ds = p.damageSystem;
@@ -605,7 +581,7 @@ namespace AirFight
         private static void DrawDeath(Aircraft p)
         {
             float k = S, y = H * 0.36f;
-            Box(new Rect(0f, y, W, 110f * k), new Color(0f, 0f, 0f, 0.45f));
+            WtHud.Rect(new Rect(0f, y, W, 110f * k), new Color(0f, 0f, 0f, 0.45f));
             Text(p != null && p.FreshAttacker ? "SHOT DOWN" : "AIRFRAME LOST", new Rect(0f, y + 8f * k, W, 44f * k), 32f * k, Red, TextAnchor.MiddleCenter, true);
             if (p != null && !string.IsNullOrEmpty(p.killCause)) Text(p.killCause, new Rect(0f, y + 54f * k, W, 22f * k), 15f * k, White);
             Text("PREPARING RESPAWN", new Rect(0f, y + 80f * k, W, 20f * k), 12f * k, Dim);
@@ -618,8 +594,8 @@ namespace AirFight
             float k = S, cx = W * 0.5f;
             Rect q = PauseQuitRect();
             Rect panel = new Rect(cx - 280f * k, 70f * k, 560f * k, q.yMax + 16f * k - 70f * k);
-            Box(panel, Sheet);
-            Stroke(panel, new Color(1f, 1f, 1f, 0.3f), 1.2f * k);
+            WtHud.Rect(panel, Sheet);
+            WtHud.Stroke(panel, new Color(1f, 1f, 1f, 0.3f), 1.2f * k);
             Text("PAUSED", new Rect(panel.x, 82f * k, panel.width, 40f * k), 28f * k, White, TextAnchor.MiddleCenter, true);
 
             string mode = GameSettings.screenMode == ScreenMode.Windowed ? "WINDOWED"
@@ -638,7 +614,7 @@ namespace AirFight
                     y += 24f * k;
                 }
                 Rect row = new Rect(cx - 250f * k, y, 500f * k, 24f * k);
-                if (i == _row) Box(row, new Color(0.16f, 0.3f, 0.5f, 0.6f));
+                if (i == _row) WtHud.Rect(row, new Color(0.16f, 0.3f, 0.5f, 0.6f));
                 Text((i == _row ? "> " : "") + PauseRows[i], new Rect(row.x + 8f * k, y, 300f * k, row.height), 13f * k, White, TextAnchor.MiddleLeft);
                 Text(vals[i], new Rect(row.xMax - 208f * k, y, 200f * k, row.height), 13f * k, Amber, TextAnchor.MiddleRight, true, i == 0 || i == 2);
                 y += 28f * k;
@@ -656,17 +632,17 @@ namespace AirFight
         private void DrawRespawn(GameManager gm)
         {
             float k = S;
-            Box(new Rect(0f, 0f, W, H), Sheet);
+            WtHud.Rect(new Rect(0f, 0f, W, H), Sheet);
             Airfield f = Airfield.ForTeam(gm.playerTeam);
             bool air = BattleRules.EffectiveSpawnMode(gm.damageMode) == SpawnMode.Air;
             float side = Mathf.Min(500f * k, W * 0.45f);
             Rect sheet = new Rect(W * 0.5f - side - 20f * k, 60f * k, side, side);
-            Box(sheet, Navy);
-            Stroke(sheet, new Color(1f, 1f, 1f, 0.35f), 1.2f * k);
+            WtHud.Rect(sheet, Navy);
+            WtHud.Stroke(sheet, new Color(1f, 1f, 1f, 0.35f), 1.2f * k);
             Vector3 c = f != null ? f.centre : Vector3.zero;
             float ppm = side / 2600f;   // the sheet spans 2.6 km of the home field
             System.Func<Vector3, Vector2> map = w => new Vector2(sheet.x + side * 0.5f + (w.x - c.x) * ppm, sheet.y + side * 0.5f - (w.z - c.z) * ppm);
-            if (f != null) Line(map(f.Threshold(-1)), map(f.Threshold(1)), new Color(0.6f, 0.64f, 0.7f, 0.8f), f.width * ppm);
+            if (f != null) WtHud.Line(map(f.Threshold(-1)), map(f.Threshold(1)), new Color(0.6f, 0.64f, 0.7f, 0.8f), f.width * ppm);
             Text("N", new Rect(sheet.x + side * 0.5f - 10f * k, sheet.y + 4f * k, 20f * k, 16f * k), 12f * k, White, TextAnchor.MiddleCenter, true);
 
             foreach (Aircraft a in gm.All)
@@ -674,7 +650,7 @@ namespace AirFight
                 if (a == null || !a.alive) continue;
                 bool on = PinToMap(map(a.transform.position), sheet, 8f * k, out Vector2 pin);
                 float d = (on ? 8f : 5f) * k;
-                Box(new Rect(pin.x - d * 0.5f, pin.y - d * 0.5f, d, d), a.team == gm.playerTeam ? Blue : Red);
+                WtHud.Rect(new Rect(pin.x - d * 0.5f, pin.y - d * 0.5f, d, d), a.team == gm.playerTeam ? Blue : Red);
             }
 
             int sel = Mathf.Clamp(gm.selectedSpawn, 0, GameManager.SpawnPoints.Length - 1);
@@ -682,7 +658,7 @@ namespace AirFight
             {
                 Vector2 sp = map(GameManager.SpawnPoints[i].pos);
                 Rect m = new Rect(sp.x - 11f * k, sp.y - 11f * k, 22f * k, 22f * k);
-                Box(m, i == sel ? Amber : new Color(0.16f, 0.3f, 0.5f, 0.95f));
+                WtHud.Rect(m, i == sel ? Amber : new Color(0.16f, 0.3f, 0.5f, 0.95f));
                 Text((i + 1).ToString(Inv), m, 11f * k, White, TextAnchor.MiddleCenter, true, false);
                 if (Clicked(m)) { gm.selectedSpawn = i; gm.ConfirmRespawn(); return; }
             }
@@ -719,7 +695,7 @@ namespace AirFight
         private static void DrawEnded(GameManager gm)
         {
             float k = S, y = H * 0.34f;
-            Box(new Rect(0f, 0f, W, H), new Color(0f, 0f, 0f, 0.55f));
+            WtHud.Rect(new Rect(0f, 0f, W, H), new Color(0f, 0f, 0f, 0.55f));
             Text(gm.endMessage, new Rect(0f, y, W, 60f * k), 44f * k, gm.endMessage == "VICTORY" ? Blue : Red, TextAnchor.MiddleCenter, true);
             Text(L.EndStats(gm.playerScore, gm.playerKills, gm.playerDeaths), new Rect(0f, y + 66f * k, W, 24f * k), 16f * k, White);
             Text("PRESS R TO FLY AGAIN", new Rect(0f, y + 100f * k, W, 20f * k), 13f * k, Dim);
