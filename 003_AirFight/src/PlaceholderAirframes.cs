@@ -15,8 +15,8 @@ namespace AirFight
         struct Row
         {
             public string name;                 // also picks the AirframeSpecs / ModernSpecs entry
-            public float thrust;                // newtons, tuned to the level top speed
-            public float mass, wingArea;        // jets only: props take theirs from AirframeSpecs
+            public float thrust;                // N: props tuned to the book top speed; jets' real
+            public float cd0, mass, wingArea;   // jets only (cd0 fits vmaxSeaKmh); props read AirframeSpecs
             public int engines;
             public float nose, tail, halfSpan, halfWidth, belly, top;
             public float wingY, wingAft, wingFore, tailSpan, fin, cockpit;
@@ -24,26 +24,28 @@ namespace AirFight
         }
 
         // In GameManager's prefab order: P-40, Bf 109, MiG-21, Mirage III, F-4. The P-40 matches
-        // AirframeDims.P40 and the module boxes; jet masses and wing areas are the real airframes'.
+        // AirframeDims.P40 and the module boxes; jet masses, wing areas and thrusts are the real
+        // airframes'.
         static readonly Row[] Rows =
         {
             new Row { name = "P-40E Warhawk", thrust = 14300f, engines = 1,
                 nose = 4.72f, tail = -4.06f, halfSpan = 5.66f, halfWidth = 0.5f, belly = -0.75f, top = 0.6f,
                 wingY = -0.38f, wingAft = 0.35f, wingFore = 2.85f, tailSpan = 1.95f, fin = 0.55f, cockpit = 0.59f,
-                guns = new[] { new Vector3(2.6f, -0.38f, 2.9f), new Vector3(2.85f, -0.38f, 2.9f), new Vector3(3.1f, -0.38f, 2.9f) } },
+                guns = new[] { new Vector3(2.6f, -0.38f, 2.9f), new Vector3(2.85f, -0.38f, 2.9f),
+                               new Vector3(3.1f, -0.38f, 2.9f) } },
             new Row { name = "Bf 109E-4", thrust = 9620f, engines = 1,
                 nose = 4.6f, tail = -4.04f, halfSpan = 4.93f, halfWidth = 0.45f, belly = -0.7f, top = 0.55f,
                 wingY = -0.45f, wingAft = 0.5f, wingFore = 2.7f, tailSpan = 1.65f, fin = 0.6f, cockpit = 0.56f,
                 guns = new[] { new Vector3(0.2f, 0.45f, 3.6f), new Vector3(2.5f, -0.45f, 2.75f) } },
-            new Row { name = "MiG-21PF", thrust = 37000f, mass = 7820f, wingArea = 23f, engines = 1,
+            new Row { name = "MiG-21PF", thrust = 60000f, cd0 = 0.0135f, mass = 7820f, wingArea = 23f, engines = 1,
                 nose = 7.6f, tail = -6.9f, halfSpan = 3.58f, halfWidth = 0.6f, belly = -0.7f, top = 0.6f,
                 wingY = -0.2f, wingAft = -5.4f, wingFore = 0f, tailSpan = 1.3f, fin = 1.9f, cockpit = 0.76f,
                 guns = new[] { new Vector3(0f, -0.75f, 2.5f) } },
-            new Row { name = "Mirage IIIE", thrust = 84500f, mass = 9600f, wingArea = 35f, engines = 1,
+            new Row { name = "Mirage IIIE", thrust = 58800f, cd0 = 0.0058f, mass = 9600f, wingArea = 35f, engines = 1,
                 nose = 7.5f, tail = -7.5f, halfSpan = 4.11f, halfWidth = 0.7f, belly = -0.8f, top = 0.65f,
                 wingY = -0.45f, wingAft = -7f, wingFore = -0.6f, tailSpan = 0f, fin = 2f, cockpit = 0.77f,
                 guns = new[] { new Vector3(0.35f, -0.85f, 2f) } },
-            new Row { name = "F-4M Phantom", thrust = 110300f, mass = 18800f, wingArea = 49.2f, engines = 2,
+            new Row { name = "F-4M Phantom", thrust = 182000f, cd0 = 0.0137f, mass = 18800f, wingArea = 49.2f, engines = 2,
                 nose = 9.6f, tail = -8f, halfSpan = 5.85f, halfWidth = 1.1f, belly = -0.9f, top = 0.8f,
                 wingY = -0.4f, wingAft = -3.6f, wingFore = 1.6f, tailSpan = 2.6f, fin = 2.3f, cockpit = 0.72f,
                 guns = new[] { new Vector3(0f, -1.4f, 2f) } },
@@ -70,12 +72,12 @@ namespace AirFight
             if (jet)
             {
                 ModernSpecs.Spec s = ModernSpecs.For(r.name);
-                c.mass = r.mass; c.wingArea = r.wingArea;
+                c.mass = r.mass; c.wingArea = r.wingArea; c.cd0 = r.cd0;
                 c.vneKmh = s.realMaxKmh; c.serviceCeiling = s.realCeilingM; c.maxG = s.maxG;
-                // Sea-level air and thrust that holds with height: full throttle gives vmaxSeaKmh
-                // on the deck, and a steep transonic wall keeps high-altitude flight near
-                // vmaxHighKmh and under Vne.
-                c.isJet = true; c.propEfficiency = false; c.bookAltitudeM = 0f; c.jetThrustFloor = 1f;
+                // Book air at 11 km, where the high top speeds are quoted, and thrust that holds
+                // with height: full throttle gives vmaxSeaKmh on the deck, and a steep transonic
+                // wall keeps flight up high near vmaxHighKmh and under Vne.
+                c.isJet = true; c.propEfficiency = false; c.bookAltitudeM = 11000f; c.jetThrustFloor = 1f;
                 c.machDragStart = s.vmaxHighKmh / 3.6f / 340f - 0.1f; c.machDragGain = 10f;
             }
             else
@@ -91,16 +93,17 @@ namespace AirFight
             var muzzles = new List<Transform>();
             foreach (Vector3 g in r.guns)
                 for (int side = 1; side >= (g.x != 0f ? -1 : 1); side -= 2)
-                    muzzles.Add(Child(go.transform, "Muzzle" + muzzles.Count, new Vector3(g.x * side, g.y, g.z)));
+                    muzzles.Add(Child(go.transform, "Muzzle" + muzzles.Count, new Vector3(side * g.x, g.y, g.z)));
             gun.muzzles = muzzles.ToArray();
             if (jet) gun.magazineSize = ModernSpecs.For(r.name).gunRounds;
             ac.guns = gun;
             if (!jet) ac.prop = Child(go.transform, "Prop", new Vector3(0f, mid, r.nose));
 
             // Colliders: fuselage and the full wing, thick enough for a glancing touch to register.
-            AddBox(go, new Vector3(0f, mid, r.tail + len * 0.5f), new Vector3(2f * r.halfWidth, r.top - r.belly, len));
+            AddBox(go, new Vector3(0f, mid, r.tail + len * 0.5f),
+                   new Vector3(2f * r.halfWidth, r.top - r.belly, len));
             AddBox(go, new Vector3(0f, r.wingY, (r.wingAft + r.wingFore) * 0.5f),
-                     new Vector3(2f * r.halfSpan, 0.5f, r.wingFore - r.wingAft));
+                   new Vector3(2f * r.halfSpan, 0.5f, r.wingFore - r.wingAft));
 
             // The fuselage comes in sections short enough (box diagonal under 3 m on the props)
             // that a hit punches a hole; wings and tailplane are whole skin panels.
@@ -109,13 +112,14 @@ namespace AirFight
             for (int k = 0; k < n; k++)
                 Panel(vis, "Fuselage" + k, mat, new Vector3(-r.halfWidth, r.belly, r.tail + len * k / n),
                       new Vector3(r.halfWidth, r.top, r.tail + len * (k + 1) / n));
-            float cz = r.tail + r.cockpit * len;
+            float cz = r.tail + r.cockpit * len, w0 = r.wingY - 0.1f, w1 = r.wingY + 0.1f;
             Panel(vis, "Canopy", mat, new Vector3(-0.6f * r.halfWidth, r.top, cz - 0.09f * len),
                   new Vector3(0.6f * r.halfWidth, r.top + 0.3f, cz + 0.09f * len));
-            Panel(vis, "WingL", mat, new Vector3(-r.halfSpan, r.wingY - 0.1f, r.wingAft), new Vector3(-r.halfWidth, r.wingY + 0.1f, r.wingFore));
-            Panel(vis, "WingR", mat, new Vector3(r.halfWidth, r.wingY - 0.1f, r.wingAft), new Vector3(r.halfSpan, r.wingY + 0.1f, r.wingFore));
+            Panel(vis, "WingL", mat, new Vector3(-r.halfSpan, w0, r.wingAft), new Vector3(-r.halfWidth, w1, r.wingFore));
+            Panel(vis, "WingR", mat, new Vector3(r.halfWidth, w0, r.wingAft), new Vector3(r.halfSpan, w1, r.wingFore));
             if (r.tailSpan > 0f)
-                Panel(vis, "Tailplane", mat, new Vector3(-r.tailSpan, mid - 0.06f, r.tail), new Vector3(r.tailSpan, mid + 0.06f, r.tail + 0.11f * len));
+                Panel(vis, "Tailplane", mat, new Vector3(-r.tailSpan, mid - 0.06f, r.tail),
+                      new Vector3(r.tailSpan, mid + 0.06f, r.tail + 0.11f * len));
             Panel(vis, "Fin", mat, new Vector3(-0.08f, r.top, r.tail), new Vector3(0.08f, r.top + r.fin, r.tail + 0.12f * len));
             return go;
         }
@@ -165,7 +169,8 @@ namespace AirFight
                         tri.Add(a2); tri.Add(a2 + 1); tri.Add(a + 1);
                     }
             }
-            Vector3 s = hi - lo, x = new Vector3(s.x, 0f, 0f), y = new Vector3(0f, s.y, 0f), z = new Vector3(0f, 0f, s.z);
+            Vector3 s = hi - lo;
+            Vector3 x = new Vector3(s.x, 0f, 0f), y = new Vector3(0f, s.y, 0f), z = new Vector3(0f, 0f, s.z);
             Face(lo + x, y, z); Face(lo, z, y);
             Face(lo + y, z, x); Face(lo, x, z);
             Face(lo + z, x, y); Face(lo, y, x);
