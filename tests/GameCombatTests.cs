@@ -2,14 +2,10 @@ using System.Linq;
 using AirFight;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 // Jobs 4 and 5: guns, damage, AI, anti-aircraft fire and the score; the jets' weapons.
 public class GameCombatTests
 {
-    readonly ITestOutputHelper _o;
-    public GameCombatTests(ITestOutputHelper o) { _o = o; }
-
     [Fact]
     public void GunsDamageAndKillsFeedScoreFeedAndTicketsWhileBotsAndFlakFight()
     {
@@ -20,27 +16,68 @@ public class GameCombatTests
         Aircraft foe = gm.SpawnForProbe(1, p.transform.position + p.core.Forward * 180f, p.core.rotation, p.core.Speed * 0.9f);
         g.Do("hold Space", "wait 2", "release Space");
         var ds = foe.damageSystem;
-        _o.WriteLine($"hits {ds.parts.Sum(q => q.hits)} dmg {ds.TotalDamage01:0.00} burn {ds.burningCount} leak {ds.FuelLeaking} alive {foe.alive} score {gm.playerScore} hit {gm.hitKind}");
         Assert.True(ds.parts.Sum(q => q.hits) > 0 && ds.TotalDamage01 > 0f);
         Assert.Contains(ds.parts, q => q.state != PartState.Intact);
+        Assert.True(ds.FuelLeaking);
         Assert.Same(p, foe.lastAttacker);
         // Finished off: the kill is the player's.
         foe.KillStructural("Airframe destroyed");
         g.Do("wait 0.5");
-        _o.WriteLine($"kills {gm.playerKills} score {gm.playerScore} tickets {gm.tickets[0]} {gm.tickets[1]} feed {string.Join("|", gm.killFeed.Select(f => f.text))} debris {foe.DebrisCount}");
         Assert.Equal(1, gm.playerKills);
+        Assert.Equal(130, gm.playerScore);     // 100 for the kill on top of the hits
         Assert.Equal(380, gm.tickets[1]);
         Assert.Equal(L.FeedLine(L.Me, foe.callsign), gm.killFeed[0].text);
         Assert.True(foe.DebrisCount > 0);
         // An intruder over the enemy field draws its guns; the bots fight on their own.
         Airfield enemy = Airfield.ForTeam(1);
         Aircraft raider = gm.SpawnForProbe(0, enemy.FromLocal(0f, 400f, -1500f), Quaternion.LookRotation(enemy.Axis), 120f);
-        g.Do("wait 15");
-        _o.WriteLine($"aa {string.Join(",", AntiAir.All.Select(a => a.team + ":" + a.RoundsFired))} raider {raider.alive} {raider.damageSystem.TotalDamage01:0.00} ");
-        foreach (var a in gm.All) _o.WriteLine($"{a.callsign} t{a.team} alive {a.alive} dmg {a.damageSystem?.TotalDamage01:0.00} by {(a.lastAttacker ? a.lastAttacker.callsign : "-")} ammo {a.guns.TotalAmmo}/{a.guns.MaxAmmo}");
-        Assert.Contains(AntiAir.All, a => a.team == 1 && a.RoundsFired > 0);
-        g.Do("wait 25");
-        foreach (var a in gm.All) _o.WriteLine($"{a.callsign} t{a.team} alive {a.alive} dmg {a.damageSystem?.TotalDamage01:0.00} by {(a.lastAttacker ? a.lastAttacker.callsign : "-")} ammo {a.guns.TotalAmmo}/{a.guns.MaxAmmo}");
+        g.Do("wait 3");
+        Assert.Contains(AntiAir.All, a => a.team == 1 && a.CurrentTarget == raider && a.RoundsFired > 0);
+        g.Do("wait 37");
         Assert.Contains(gm.All, a => a != null && a.lastAttacker != null && a.lastAttacker != p && a.lastAttacker.team != a.team);
+    }
+
+    [Fact]
+    public void JetLocksLaunchesDecoysAndTogglesItsGunPod()
+    {
+        using var g = new GameDriver(true, null, "i\taf.spawn\t1");
+        var gm = GameDriver.Gm;
+        gm.SelectEra(true);
+        gm.SelectPlane(2);
+        g.Do("key Return", "wait 0.5");
+        Aircraft p = gm.player;
+        Assert.Equal("F-4M PHANTOM", p.modelName);
+        var ms = p.GetComponent<MissileSystem>();
+        var cm = p.GetComponent<Countermeasures>();
+        var pod = p.GetComponent<GunPod>();
+        Assert.Equal(6, ms.Remaining);
+        Assert.Equal((24, 18), (cm.flares, cm.chaff));
+        Assert.True(pod.fitted);
+        Aircraft mig = gm.All.First(a => a.team == 1);
+        Assert.Equal("MiG-21PF FISHBED", mig.modelName);
+        Assert.Null(mig.GetComponent<GunPod>());
+        Assert.Equal((12, 6), (mig.GetComponent<Countermeasures>().flares, mig.GetComponent<Countermeasures>().chaff));
+
+        Aircraft foe = gm.SpawnForProbe(1, p.transform.position + p.core.Forward * 2200f, p.core.rotation, p.core.Speed);
+        g.Do("click 2 800 450", "wait 0.1");
+        Assert.Same(foe, ms.lockedTarget);
+        Assert.True(g.Shows("LOCK"));
+        g.Do("key R", "wait 0.3");            // AIM-7E Sparrow, radar-guided
+        Assert.Equal(5, ms.Remaining);
+        Missile m = Missile.Active.Single(x => x != null && x.owner == p);
+        Assert.Equal(SeekerType.SARH, m.spec.seeker);
+        // The foe's countermeasures: the radar missile's check takes the chaff burst, not the flare.
+        var fcm = foe.GetComponent<Countermeasures>();
+        fcm.ReleaseChaff();
+        fcm.ReleaseFlare();
+        g.Do("wait 0.1");
+        Assert.False(Countermeasures.ConsumeChaffBurst(foe));
+        Assert.True(Countermeasures.ConsumeFlareBurst(foe));
+        Assert.False(Countermeasures.ConsumeFlareBurst(foe));
+        g.Do("key V", "key Z", "key X", "key B", "wait 0.1");
+        Assert.Equal(2, ms.current);
+        Assert.Equal((23, 17), (cm.flares, cm.chaff));
+        Assert.False(pod.fitted);
+        Assert.False(p.guns.enabled);
     }
 }

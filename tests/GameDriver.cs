@@ -27,7 +27,7 @@ sealed class GameDriver : IDisposable
         Console.SetOut(_log);
         UnityEngine.Random.InitState(7);
         HeadlessPlayer.Boot(new string[0], typeof(GameManager).Assembly);
-        Do("wait 0.5");
+        Do("mouse 800 450", "wait 0.5");
     }
 
     public static GameManager Gm => GameManager.I;
@@ -112,7 +112,7 @@ sealed class GameDriver : IDisposable
         var output = p.StandardOutput.ReadToEndAsync();
         p.StandardInput.Write(input);
         p.StandardInput.Close();
-        Assert.True(p.WaitForExit(60000), "the player did not end");
+        if (!p.WaitForExit(60000)) { p.Kill(); Assert.Fail("the player did not end:\n" + output.Result); }
         return (p.ExitCode, output.Result + err.Result);
     }
 }

@@ -23,6 +23,7 @@ public class GameMenuTests
             g.Click("F-4M PHANTOM");
             g.Click("HISTORICAL");
             g.Click("AIR START");
+            Assert.Equal("1", GameDriver.Saved(home, "af.spawn"));
             g.Click("STEALTH");
             g.Do("wait 0.1");
             var gm = GameDriver.Gm;
@@ -32,7 +33,6 @@ public class GameMenuTests
             Assert.Equal(SpawnMode.Air, GameSettings.spawnMode);
             Assert.Equal(BeltType.Stealth, GameSettings.belt);
             Assert.Contains("[ AIR START ]", g.Labels.Select(l => l.text));
-            Assert.Equal("1", GameDriver.Saved(home, "af.spawn"));
             Assert.Equal("2", GameDriver.Saved(home, "af.belt"));
             g.Click("FULL REAL");                // full real locks the runway start but keeps the saved pick
             g.Click("AIR START (FULL REAL DISABLED)");

@@ -85,6 +85,9 @@ namespace AirFight
                 AirframeSpecs.Spec s = AirframeSpecs.For(r.name);
                 c.mass = s.loadedKg; c.wingArea = s.wingAreaM2; c.vneKmh = s.vneKmh;
                 c.bookAltitudeM = s.vmaxAltM; c.serviceCeiling = s.ceilingM;
+                // Windmill drag with the throttle closed: enough that a power-off glide from cruise
+                // bleeds down to the stall (the stall probe's THR 0% stage), no drag at cruise power.
+                c.idleWindmillDrag = 0.06f;
             }
             ac.engineCount = r.engines;
 

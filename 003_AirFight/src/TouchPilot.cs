@@ -257,7 +257,7 @@ namespace AirFight
         static void Pause()
         {
             var gm = GameManager.I;
-            if (gm != null && gm.state == MatchState.Playing) gm.PauseMatch();
+            if (gm != null && gm.state == MatchState.Playing) { gm.PauseMatch(); PointerInput.Down = false; }
         }
 
         static void Pilot(System.Action<PlayerPilot> act)
