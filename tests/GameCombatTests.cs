@@ -79,5 +79,10 @@ public class GameCombatTests
         Assert.Equal((23, 17), (cm.flares, cm.chaff));
         Assert.False(pod.fitted);
         Assert.False(p.guns.enabled);
+        g.Do("key V", "key V", "wait 2.6", "key R", "wait 0.3");      // AIM-9D Sidewinder, heat-seeking
+        Assert.Contains(Missile.Active, x => x != null && x.owner == p && x.spec.seeker == SeekerType.Infrared);
+        fcm.ReleaseFlare();
+        g.Do("wait 0.3");
+        Assert.False(Countermeasures.ConsumeFlareBurst(foe));            // taken by the seeker's check
     }
 }

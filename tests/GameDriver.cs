@@ -13,6 +13,7 @@ sealed class GameDriver : IDisposable
 {
     readonly StringWriter _log = new StringWriter();
     readonly TextWriter _out = Console.Out;
+    readonly string _home = Environment.GetEnvironmentVariable("HOME");
     public readonly string Home;
 
     // prefs: lines for the settings file ("i<TAB>key<TAB>value"); English unless `english` is false.
@@ -70,7 +71,7 @@ sealed class GameDriver : IDisposable
     {
         Console.SetOut(_out);
         Time.timeScale = 1f;
-        Environment.SetEnvironmentVariable("HOME", null);
+        Environment.SetEnvironmentVariable("HOME", _home);
     }
 
     public static string NewHome()

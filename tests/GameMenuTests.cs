@@ -3,7 +3,7 @@ using AirFight;
 using UnityEngine;
 using Xunit;
 
-// Jobs 1 and 2: the menu's choices and where a match puts the aircraft.
+// Job 1: the menu's choices, kept in the saved settings.
 public class GameMenuTests
 {
     [Fact]
