@@ -100,8 +100,6 @@ sealed class GameDriver : IDisposable
         string cfg = Path.GetFileName(Path.GetDirectoryName(dir));
         string repo = Path.GetFullPath(Path.Combine(dir, "..", "..", "..", ".."));
         string dll = Path.Combine(repo, "stubs", "Player", "bin", cfg, "net10.0", "Player.dll");
-        if (!File.Exists(dll))
-            Process.Start("dotnet", $"build \"{Path.Combine(repo, "stubs", "Player")}\" -c {cfg} -v q").WaitForExit();
         var psi = new ProcessStartInfo("dotnet", $"\"{dll}\"")
         {
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
