@@ -45,7 +45,7 @@ namespace AirFight
             return true;
         }
 
-        /// <summary>Where the newest flare left the aircraft; the target itself when it has none.</summary>
+        /// <summary>Where the newest flare left the aircraft; the aircraft itself if it has no Countermeasures.</summary>
         public static Vector3 LastFlarePosition(Aircraft target)
         {
             var cm = Of(target);

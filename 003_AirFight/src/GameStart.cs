@@ -27,7 +27,7 @@ namespace AirFight
             GameObject[] planes = PlaceholderAirframes.Build(holder.transform);
 
             var cam = new GameObject("Main Camera") { tag = "MainCamera" };
-            // Enemies spawn 2.6-3.6 km out and the fog thins out over tens of kilometres.
+            // The two airfields are 10.6 km apart and the fog thins out over tens of kilometres.
             cam.AddComponent<Camera>().farClipPlane = 100000f;
             cam.AddComponent<AudioListener>();
             var chase = cam.AddComponent<ChaseCamera>();

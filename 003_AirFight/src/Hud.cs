@@ -1,12 +1,13 @@
 using System.Collections.Generic;
 using System.Globalization;
 using UnityEngine;
+using static AirFight.WtHud;
 
 namespace AirFight
 {
     // The game's screen: one scene behaviour whose OnGUI draws every match state (menu, flight,
     // pause, respawn map, result), plus the layout and schematic helpers other code calls.
-    // Clicks come through PointerInput and Rect.Contains, as in TouchPilot.
+    // Clicks are PointerInput presses hit-tested with Rect.Contains in GUI coordinates.
     public class Hud : MonoBehaviour
     {
         // ----------------------------------------------------------------- shared helpers
@@ -26,15 +27,10 @@ namespace AirFight
         private static readonly Color Sheet = new Color(0.02f, 0.05f, 0.08f, 0.9f);
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
-        private static float S { get { return Screen.height / 768f; } }
-        private static float W { get { return Screen.width; } }
-        private static float H { get { return Screen.height; } }
-
         // The pointer in GUI coordinates (y down).
         private static Vector2 GuiPointer { get { return new Vector2(PointerInput.Pos.x, Screen.height - PointerInput.Pos.y); } }
 
-        // Off this square (metres from the origin, either axis) the player is leaving the fight;
-        // TrySpawnPoint keeps every reinforcement inside it.
+        // Off this square (metres from the origin, either axis) the player is leaving the fight.
         private const float AreaHalf = 7000f;
         public const int SchemaW = 384, SchemaH = 300;
 
@@ -52,7 +48,6 @@ namespace AirFight
 
         /// <summary>Milliseconds spent in this OnGUI over all events of the latest frame.</summary>
         public static float GuiMs { get; private set; }
-        private static float _guiAcc;
         private static int _guiFrame = -1;
 
         private bool _click;          // this frame's pointer press, taken by the first control under it
@@ -320,7 +315,7 @@ namespace AirFight
         void OnGUI()
         {
             float t0 = Time.realtimeSinceStartup;
-            if (Time.frameCount != _guiFrame) { _guiFrame = Time.frameCount; _guiAcc = 0f; }
+            if (Time.frameCount != _guiFrame) { _guiFrame = Time.frameCount; GuiMs = 0f; }
             var gm = GameManager.I;
             if (gm != null)
             {
@@ -334,8 +329,7 @@ namespace AirFight
                     case MatchState.Ended: DrawEnded(gm); break;
                 }
             }
-            _guiAcc += (Time.realtimeSinceStartup - t0) * 1000f;
-            GuiMs = _guiAcc;
+            GuiMs += (Time.realtimeSinceStartup - t0) * 1000f;
         }
 
         // ----------------------------------------------------------------- menu
@@ -394,14 +388,6 @@ namespace AirFight
 
         // ----------------------------------------------------------------- flight
 
-        private Aircraft TargetFor(GameManager gm, Aircraft p)
-        {
-            MissileSystem ms = p.GetComponent<MissileSystem>();
-            if (ms != null && ms.lockedTarget != null && ms.lockedTarget.alive) return ms.lockedTarget;
-            if (_marked != null && _marked.alive) return _marked;
-            return gm.FindTarget(p);
-        }
-
         private void DrawPlaying(GameManager gm)
         {
             Aircraft p = gm.player;
@@ -414,7 +400,10 @@ namespace AirFight
         {
             Aircraft p = gm.player;
             if (p == null || !p.alive) return;
-            Aircraft tgt = TargetFor(gm, p);
+            // The missile lock first, then the marked bandit, then the nearest one.
+            MissileSystem ms = p.GetComponent<MissileSystem>();
+            bool locked = ms != null && ms.lockedTarget != null && ms.lockedTarget.alive;
+            Aircraft tgt = locked ? ms.lockedTarget : _marked != null && _marked.alive ? _marked : gm.FindTarget(p);
             WtHud.Draw(gm, p, tgt);
             if (!live) return;
             float k = S;
@@ -439,7 +428,7 @@ namespace AirFight
                 {
                     Vector3 own = p.transform.position;
                     float muzzle = p.guns != null ? p.guns.muzzleVelocity : 830f;
-                    Vector3 lead = SolveLead(own, p.Velocity, tgt.transform.position, tgt.Velocity, out float t, muzzle);
+                    Vector3 lead = SolveLead(own, p.Velocity, tgt.transform.position, tgt.Velocity, out _, muzzle);
                     if (Project(cam, lead - own, out Vector2 lp))
                     {
                         Ring(lp, 22f * k, Red);
@@ -465,8 +454,7 @@ namespace AirFight
             float y = nose.y + 34f * k;
             if (ChaseCamera.I != null && ChaseCamera.I.zoomLatched)
             { Text("ZOOM", new Rect(nose.x - 60f * k, y, 120f * k, 14f * k), 10f * k, Dim); y += 14f * k; }
-            MissileSystem ms = p.GetComponent<MissileSystem>();
-            if (ms != null && ms.lockedTarget != null && ms.lockedTarget.alive)
+            if (locked)
             { Text("LOCK", new Rect(nose.x - 60f * k, y, 120f * k, 14f * k), 10f * k, Red, TextAnchor.MiddleCenter, true); y += 14f * k; }
             if (ms != null && ms.Remaining > 0 && !string.IsNullOrEmpty(ms.Current.name))
                 Text(ms.Current.name, new Rect(nose.x - 60f * k, y, 120f * k, 14f * k), 10f * k, Dim, TextAnchor.MiddleCenter, false, false);

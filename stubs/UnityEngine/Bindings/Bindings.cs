@@ -6,44 +6,32 @@ namespace UnityEngine.Bindings
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Method | AttributeTargets.Property, AllowMultiple = true)]
     public class NativeHeaderAttribute : Attribute
     {
-        public string Header { get; set; }
-
         public NativeHeaderAttribute(string header)
         {
-            Header = header;
         }
     }
 
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Method | AttributeTargets.Property)]
     public class NativeConditionalAttribute : Attribute
     {
-        public string Condition { get; set; }
-
         public NativeConditionalAttribute(string condition)
         {
-            Condition = condition;
         }
     }
 
     [AttributeUsage(AttributeTargets.Method | AttributeTargets.Property)]
     public class NativeMethodAttribute : Attribute
     {
-        public string Name { get; set; }
         public bool IsThreadSafe { get; set; }
 
         public NativeMethodAttribute(string name)
         {
-            Name = name;
         }
     }
 
     [AttributeUsage(AttributeTargets.Method | AttributeTargets.Property)]
-    public class ThreadSafeAttribute : NativeMethodAttribute
+    public class ThreadSafeAttribute : Attribute
     {
-        public ThreadSafeAttribute() : base(null)
-        {
-            IsThreadSafe = true;
-        }
     }
 }
 

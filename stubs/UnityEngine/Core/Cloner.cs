@@ -8,20 +8,14 @@ using System.Runtime.Serialization;
 namespace UnityEngine
 {
     // Engine components: every instance field copied shallowly (arrays cloned), except [NonSerialized].
-    // Game scripts and assets: the serialization rules (public or [SerializeField] fields of serializable types,
+    // Game scripts: the serialization rules (public or [SerializeField] fields of serializable types,
     // deep-copied). References into the copied hierarchy are pointed at the copies; other references are kept.
     static class Cloner
     {
         static readonly Assembly s_Engine = typeof(Object).Assembly;
         const BindingFlags Fields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
 
-        internal static GameObject CloneHierarchy(GameObject src, Vector3 pos, Quaternion rot) =>
-            (GameObject)Clone(src, pos, rot)[src];
-
-        internal static Component CloneComponentOwner(Component c, Vector3 pos, Quaternion rot) =>
-            (Component)Clone(c.gameObject, pos, rot)[c];
-
-        static Dictionary<Object, Object> Clone(GameObject src, Vector3 pos, Quaternion rot)
+        internal static GameObject CloneHierarchy(GameObject src, Vector3 pos, Quaternion rot)
         {
             var map = new Dictionary<Object, Object>();
             var pairs = new List<KeyValuePair<Component, Component>>();
@@ -32,7 +26,7 @@ namespace UnityEngine
             foreach (KeyValuePair<Component, Component> p in pairs) CopyFields(p.Key, p.Value, map);
             Register(root.transform);
             Lifecycle.ActivityChanged(root, false);
-            return map;
+            return root;
         }
 
         static GameObject CloneObject(Transform st, Transform parent, Dictionary<Object, Object> map, List<KeyValuePair<Component, Component>> pairs)
@@ -64,19 +58,10 @@ namespace UnityEngine
             foreach (Transform ch in t.m_Children) Register(ch);
         }
 
-        internal static Object CloneAsset(Object src)
-        {
-            var dst = (Object)New(src.GetType());
-            CopyFields(src, dst, new Dictionary<Object, Object>());
-            dst.m_Name = src.m_Name + "(Clone)";
-            return dst;
-        }
-
         static void CopyFields(Object src, Object dst, Dictionary<Object, Object> map)
         {
             if (src is Behaviour b) ((Behaviour)dst).enabled = b.enabled;
-            for (Type t = src.GetType(); t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component)
-                 && t != typeof(ScriptableObject) && t != typeof(Object); t = t.BaseType)
+            for (Type t = src.GetType(); t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
             {
                 bool engine = t.Assembly == s_Engine;
                 foreach (FieldInfo f in t.GetFields(Fields))
@@ -116,7 +101,7 @@ namespace UnityEngine
                 && !typeof(Delegate).IsAssignableFrom(t) && t.Assembly != s_Engine;
         }
 
-        static IEnumerable<FieldInfo> SerializedFields(Type t)
+        internal static IEnumerable<FieldInfo> SerializedFields(Type t)
         {
             var chain = new List<Type>();
             for (; t != null && t != typeof(object) && t != typeof(ValueType); t = t.BaseType) chain.Insert(0, t);

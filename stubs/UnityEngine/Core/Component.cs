@@ -17,7 +17,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_GameObject?.transform;
-        public bool CompareTag(string tag) => m_GameObject.CompareTag(tag);
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
         public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>();
         public T[] GetComponentsInChildren<T>() => m_GameObject.GetComponentsInChildren<T>(false);
@@ -71,7 +70,6 @@ namespace UnityEngine
     {
         internal MonoBehaviour m_Owner;
         internal readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
-        internal Coroutine m_WaitFor;
         internal bool m_Done;
 
         internal Coroutine() { }

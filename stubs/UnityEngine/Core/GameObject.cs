@@ -61,8 +61,7 @@ namespace UnityEngine
         public Component AddComponent(Type type)
         {
             foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (Type req in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
-                    if (req != null && GetComponent(req) == null) AddComponent(req);
+                if (GetComponent(rc.m_Type0) == null) AddComponent(rc.m_Type0);
             var c = (Component)Activator.CreateInstance(type, true);
             Attach(c);
             if (c is MonoBehaviour mb && activeInHierarchy) Lifecycle.Wake(mb);
@@ -96,8 +95,6 @@ namespace UnityEngine
             Collect(m_Transform, false, list, true);
             return list.Count > 0 ? list[0] : default;
         }
-
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
@@ -159,15 +156,7 @@ namespace UnityEngine
             {
                 if (!(c is MonoBehaviour mb) || c.m_Destroyed) continue;
                 MethodInfo mi = Messages.FindMethod(c.GetType(), method, arg);
-                if (mi == null) continue;
-                try
-                {
-                    mi.Invoke(mb, mi.GetParameters().Length == 0 ? null : new[] { arg });
-                }
-                catch (TargetInvocationException e)
-                {
-                    Debug.LogExceptionInternal(e.InnerException ?? e);
-                }
+                if (mi != null) Lifecycle.Invoke(mi, mb, mi.GetParameters().Length == 0 ? null : new[] { arg });
             }
         }
 
@@ -176,9 +165,7 @@ namespace UnityEngine
             var go = new GameObject(type.ToString());
             go.AddComponent<MeshFilter>().sharedMesh = Primitives.Get(type);
             go.AddComponent<MeshRenderer>();
-            if (type == PrimitiveType.Cube) go.AddComponent<BoxCollider>();
-            else if (type == PrimitiveType.Sphere) go.AddComponent<SphereCollider>();
-            else go.AddComponent<CapsuleCollider>();
+            go.AddComponent<BoxCollider>();
             return go;
         }
     }

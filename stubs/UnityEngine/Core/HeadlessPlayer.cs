@@ -52,21 +52,9 @@ namespace UnityEngine
                         var at = (RuntimeInitializeOnLoadMethodAttribute)Attribute.GetCustomAttribute(m, typeof(RuntimeInitializeOnLoadMethodAttribute));
                         if (at != null) (at.loadType == RuntimeInitializeLoadType.BeforeSceneLoad ? before : s_AfterSceneLoad).Add(m);
                     }
-            foreach (MethodInfo m in before) Initialize(m);
+            foreach (MethodInfo m in before) Lifecycle.Invoke(m, null, null);
             SceneManager.RaiseLoaded(0);
-            foreach (MethodInfo m in s_AfterSceneLoad) Initialize(m);
-        }
-
-        static void Initialize(MethodInfo m)
-        {
-            try
-            {
-                m.Invoke(null, null);
-            }
-            catch (TargetInvocationException e)
-            {
-                Debug.LogExceptionInternal(e.InnerException ?? e);
-            }
+            foreach (MethodInfo m in s_AfterSceneLoad) Lifecycle.Invoke(m, null, null);
         }
 
         public static void Frame()
@@ -83,14 +71,7 @@ namespace UnityEngine
                 Time.s_Fixed += Time.fixedDeltaTime;
                 Time.s_InFixed = true;
                 Lifecycle.Pass(m => m.FixedUpdate);
-                try
-                {
-                    Physics.Simulate(Time.fixedDeltaTime);
-                }
-                catch (Exception e)
-                {
-                    Debug.LogExceptionInternal(e);
-                }
+                Guard(() => Physics.Simulate(Time.fixedDeltaTime));
                 Time.s_InFixed = false;
             }
             Lifecycle.StartPass();
@@ -100,16 +81,22 @@ namespace UnityEngine
             Lifecycle.Pass(m => m.LateUpdate);
             GUI.BeginFrame();
             Lifecycle.Pass(m => m.OnGUI);
+            Guard(() => Camera.onPostRender?.Invoke(Camera.main));
+            EndOfFrame();
+            Input.EndFrame();
+        }
+
+        // Runs one step of the loop; what it throws is logged.
+        static void Guard(Action step)
+        {
             try
             {
-                Camera.onPostRender?.Invoke(Camera.main);
+                step();
             }
             catch (Exception e)
             {
                 Debug.LogExceptionInternal(e);
             }
-            EndOfFrame();
-            Input.EndFrame();
         }
 
         // Deferred destroys, then a requested quit, then a requested scene load.

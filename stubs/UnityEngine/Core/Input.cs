@@ -30,7 +30,7 @@ namespace UnityEngine
     // State fed by the player's standard-input commands (HeadlessPlayer); edges last one frame.
     public static class Input
     {
-        internal static readonly HashSet<KeyCode> s_Held = new HashSet<KeyCode>(), s_Down = new HashSet<KeyCode>(), s_Up = new HashSet<KeyCode>();
+        internal static readonly HashSet<KeyCode> s_Held = new HashSet<KeyCode>(), s_Down = new HashSet<KeyCode>();
         internal static readonly bool[] s_Button = new bool[3], s_ButtonDown = new bool[3], s_ButtonUp = new bool[3];
         internal static readonly List<Touch> s_Touches = new List<Touch>();
         internal static Vector3 s_MousePosition;
@@ -55,7 +55,7 @@ namespace UnityEngine
         internal static void SetKey(KeyCode key, bool down)
         {
             if (down) { if (s_Held.Add(key)) s_Down.Add(key); }
-            else if (s_Held.Remove(key)) s_Up.Add(key);
+            else s_Held.Remove(key);
         }
 
         internal static void SetButton(int b, bool down)
@@ -82,7 +82,6 @@ namespace UnityEngine
         internal static void EndFrame()
         {
             s_Down.Clear();
-            s_Up.Clear();
             Array.Clear(s_ButtonDown, 0, 3);
             Array.Clear(s_ButtonUp, 0, 3);
             s_MouseDelta = s_Scroll = Vector2.zero;
@@ -109,7 +108,6 @@ namespace UnityEngine
     {
         ExclusiveFullScreen = 0,
         FullScreenWindow = 1,
-        MaximizedWindow = 2,
         Windowed = 3,
     }
 
@@ -161,7 +159,6 @@ namespace UnityEngine
     {
         None = 0,
         Locked = 1,
-        Confined = 2,
     }
 
     public static class Cursor

@@ -158,6 +158,19 @@ namespace UnityEngine
             }
         }
 
+        // Calls m by reflection; what it throws is logged.
+        internal static void Invoke(MethodInfo m, object target, object[] args)
+        {
+            try
+            {
+                m.Invoke(target, args);
+            }
+            catch (TargetInvocationException e)
+            {
+                Debug.LogExceptionInternal(e.InnerException ?? e);
+            }
+        }
+
         // Awake (once) and OnEnable for a behaviour whose object is active in the hierarchy.
         internal static void Wake(MonoBehaviour b)
         {
@@ -302,15 +315,7 @@ namespace UnityEngine
             s_Invokes.RemoveAll(p => p.due <= Time.s_Time);
             foreach (PendingInvoke p in due)
             {
-                if (p.owner.m_Destroyed) continue;
-                try
-                {
-                    p.method.Invoke(p.owner, null);
-                }
-                catch (TargetInvocationException e)
-                {
-                    Debug.LogExceptionInternal(e.InnerException ?? e);
-                }
+                if (!p.owner.m_Destroyed) Invoke(p.method, p.owner, null);
             }
         }
 
@@ -319,16 +324,14 @@ namespace UnityEngine
             foreach (Coroutine co in s_Coroutines.ToArray())
             {
                 if (co.m_Owner.m_Destroyed || !co.m_Owner.gameObject.activeInHierarchy) co.m_Done = true;
-                if (co.m_Done || (co.m_WaitFor != null && !co.m_WaitFor.m_Done)) continue;
-                Step(co);
+                if (!co.m_Done) Step(co);
             }
             s_Coroutines.RemoveAll(c => c.m_Done);
         }
 
-        // Runs a coroutine up to its next yield: null waits a frame, an IEnumerator runs nested, a Coroutine is awaited.
+        // Runs a coroutine up to its next yield: an IEnumerator runs nested, anything else waits a frame.
         internal static void Step(Coroutine co)
         {
-            co.m_WaitFor = null;
             while (co.m_Stack.Count > 0)
             {
                 IEnumerator e = co.m_Stack.Peek();
@@ -343,9 +346,7 @@ namespace UnityEngine
                     break;
                 }
                 if (!more) { co.m_Stack.Pop(); continue; }
-                object cur = e.Current;
-                if (cur is IEnumerator nested) { co.m_Stack.Push(nested); continue; }
-                if (cur is Coroutine other) co.m_WaitFor = other;
+                if (e.Current is IEnumerator nested) { co.m_Stack.Push(nested); continue; }
                 return;
             }
             co.m_Done = true;

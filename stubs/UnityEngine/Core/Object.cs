@@ -6,7 +6,6 @@ namespace UnityEngine
 {
     public enum HideFlags
     {
-        None = 0,
         DontSave = 52,
         HideAndDontSave = 61,
     }
@@ -72,12 +71,8 @@ namespace UnityEngine
             if (go != null) go.transform.Root.gameObject.m_DontDestroy = true;
         }
 
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            if (original is GameObject g) return (T)(Object)Cloner.CloneHierarchy(g, position, rotation);
-            if (original is Component c) return (T)(Object)Cloner.CloneComponentOwner(c, position, rotation);
-            return (T)Cloner.CloneAsset(original);
-        }
+        public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation) =>
+            Cloner.CloneHierarchy(original, position, rotation);
 
         public static T[] FindObjectsOfType<T>() where T : Object
         {

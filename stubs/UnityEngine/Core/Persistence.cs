@@ -70,16 +70,8 @@ namespace UnityEngine
     {
         sealed class FieldsOnly : DefaultContractResolver
         {
-            protected override List<MemberInfo> GetSerializableMembers(Type t)
-            {
-                var chain = new List<Type>();
-                for (; t != null && t != typeof(object) && t != typeof(ValueType); t = t.BaseType) chain.Insert(0, t);
-                var members = new List<MemberInfo>();
-                foreach (Type c in chain)
-                    foreach (FieldInfo f in c.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        if (Cloner.Serialized(f) && !typeof(Object).IsAssignableFrom(f.FieldType)) members.Add(f);
-                return members;
-            }
+            protected override List<MemberInfo> GetSerializableMembers(Type t) =>
+                Cloner.SerializedFields(t).Where(f => !typeof(Object).IsAssignableFrom(f.FieldType)).ToList<MemberInfo>();
 
             protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)
             {

@@ -42,8 +42,6 @@ namespace UnityEngine
             m_Min = s.min;
             m_Max = s.max;
         }
-
-        internal static float Scale(Matrix4x4 m, Vector3 axis) => m.MultiplyVector(axis).magnitude;
     }
 
     public class BoxCollider : Collider
@@ -55,45 +53,7 @@ namespace UnityEngine
 
         internal override void Build(Matrix4x4 m) => Set(Shape.Make(Shape.Box, m.MultiplyPoint3x4(m_Center),
             m.MultiplyVector(new Vector3(m_Size.x * 0.5f, 0f, 0f)), m.MultiplyVector(new Vector3(0f, m_Size.y * 0.5f, 0f)),
-            m.MultiplyVector(new Vector3(0f, 0f, m_Size.z * 0.5f)), 0f));
-    }
-
-    public class SphereCollider : Collider
-    {
-        Vector3 m_Center;
-        float m_Radius = 0.5f;
-
-        public Vector3 center { get => m_Center; set { m_Center = value; Physics.Touch(); } }
-        public float radius { get => m_Radius; set { m_Radius = value; Physics.Touch(); } }
-
-        internal override void Build(Matrix4x4 m)
-        {
-            float s = Math.Max(Scale(m, Vector3.right), Math.Max(Scale(m, Vector3.up), Scale(m, Vector3.forward)));
-            Set(Shape.Make(Shape.Sphere, m.MultiplyPoint3x4(m_Center), Vector3.zero, Vector3.zero, Vector3.zero, m_Radius * s));
-        }
-    }
-
-    public class CapsuleCollider : Collider
-    {
-        Vector3 m_Center;
-        float m_Radius = 0.5f, m_Height = 2f;
-        int m_Direction = 1;
-
-        public Vector3 center { get => m_Center; set { m_Center = value; Physics.Touch(); } }
-        public float radius { get => m_Radius; set { m_Radius = value; Physics.Touch(); } }
-        public float height { get => m_Height; set { m_Height = value; Physics.Touch(); } }
-        // The axis: 0 x, 1 y, 2 z.
-        public int direction { get => m_Direction; set { m_Direction = value; Physics.Touch(); } }
-
-        internal override void Build(Matrix4x4 m)
-        {
-            Vector3 u = m_Direction == 0 ? Vector3.right : m_Direction == 2 ? Vector3.forward : Vector3.up;
-            Vector3 v = m_Direction == 0 ? Vector3.up : Vector3.right, w = m_Direction == 2 ? Vector3.up : Vector3.forward;
-            Vector3 axis = m.MultiplyVector(u);
-            float r = m_Radius * Math.Max(Scale(m, v), Scale(m, w));
-            float half = Math.Max(0f, m_Height * 0.5f * axis.magnitude - r);
-            Set(Shape.Make(Shape.Capsule, m.MultiplyPoint3x4(m_Center), axis.normalized * half, Vector3.zero, Vector3.zero, r));
-        }
+            m.MultiplyVector(new Vector3(0f, 0f, m_Size.z * 0.5f))));
     }
 
     // A static, non-convex triangle mesh, taken in world space through the transform.

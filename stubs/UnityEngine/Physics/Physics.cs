@@ -63,22 +63,18 @@ namespace UnityEngine
             foreach (Collider c in Live())
             {
                 if ((mask & (1 << c.gameObject.layer)) == 0 || !Meets(lo, hi, c.m_Min, c.m_Max)) continue;
-                if (!(c is MeshCollider m)) Try(c.m_Shape, c);
-                else if (m.m_Grid != null)
-                {
-                    m.m_Grid.Query(lo, hi, s_Tris);
-                    foreach (int k in s_Tris) Try(m.m_Grid.Shape(k), c);
-                }
+                ShapesOf(c, lo, hi);
+                foreach (Shape s in s_Cand) Try(s, c);
             }
             if (bestC == null) return false;
             Vector3 p = o + d * best, q = bestS.Closest(p), n = p - q, face = bestS.Normal(q, d);
-            float rr = R + bestS.r, h = bestS.kind == Shape.Tri ? Vector3.Dot(p - bestS.c, face) : 0f;
+            float h = bestS.kind == Shape.Tri ? Vector3.Dot(p - bestS.c, face) : 0f;
             // On a triangle's face the plane gives point and normal, free of the rounding that a
             // far-off corner brings (the ocean's are 400 km away).
             if (R > 0f && h >= 0.999f * R) { n = face; q = p - n * h; }
-            else n = rr > 0f && n.magnitude > 0.5f * rr ? n / n.magnitude : face;
+            else n = R > 0f && n.magnitude > 0.5f * R ? n / n.magnitude : face;
             hit.m_Collider = bestC;
-            hit.m_Point = q + n * bestS.r;
+            hit.m_Point = q;
             hit.m_Normal = n;
             hit.m_Distance = best;
             return true;
@@ -87,6 +83,18 @@ namespace UnityEngine
             {
                 float t = s.Cast(o, d, R, best);
                 if (t >= 0f && t <= best) { best = t; bestC = c; bestS = s; }
+            }
+        }
+
+        // Into s_Cand: the collider's shape, or its mesh's triangles whose boxes meet [lo, hi].
+        static void ShapesOf(Collider c, Vector3 lo, Vector3 hi)
+        {
+            s_Cand.Clear();
+            if (!(c is MeshCollider m)) s_Cand.Add(c.m_Shape);
+            else if (m.m_Grid != null)
+            {
+                m.m_Grid.Query(lo, hi, s_Tris);
+                foreach (int k in s_Tris) s_Cand.Add(m.m_Grid.Shape(k));
             }
         }
 
@@ -118,13 +126,7 @@ namespace UnityEngine
                         foreach (Collider s in statics)
                         {
                             if (!Meets(lo, hi, s.m_Min, s.m_Max)) continue;
-                            s_Cand.Clear();
-                            if (!(s is MeshCollider m)) s_Cand.Add(s.m_Shape);
-                            else if (m.m_Grid != null)
-                            {
-                                m.m_Grid.Query(lo, hi, s_Tris);
-                                foreach (int k in s_Tris) s_Cand.Add(m.m_Grid.Shape(k));
-                            }
+                            ShapesOf(s, lo, hi);
                             if (s_Cand.Count > 0 && Sweep(a, end, null, out Vector3 p)) Contact(a, ca, null, s, p, now, events);
                         }
                     for (int j = i + 1; j < bodies.Length; j++)
@@ -187,11 +189,11 @@ namespace UnityEngine
             if (s_Touching.Contains(key)) return;
             Vector3 va = a.isKinematic ? Vector3.zero : a.velocity;
             Vector3 vb = b == null || b.isKinematic ? Vector3.zero : b.velocity;
-            events.Add(new KeyValuePair<Rigidbody, Collision>(a, new Collision
-                { m_Collider = cb, m_Contacts = new[] { new ContactPoint { m_Point = p } }, m_RelativeVelocity = va - vb }));
-            if (b != null)
-                events.Add(new KeyValuePair<Rigidbody, Collision>(b, new Collision
-                    { m_Collider = ca, m_Contacts = new[] { new ContactPoint { m_Point = p } }, m_RelativeVelocity = vb - va }));
+            events.Add(new KeyValuePair<Rigidbody, Collision>(a, Hit(cb, p, va - vb)));
+            if (b != null) events.Add(new KeyValuePair<Rigidbody, Collision>(b, Hit(ca, p, vb - va)));
         }
+
+        static Collision Hit(Collider other, Vector3 p, Vector3 relativeVelocity) =>
+            new Collision { m_Collider = other, m_Contacts = new[] { new ContactPoint { m_Point = p } }, m_RelativeVelocity = relativeVelocity };
     }
 }

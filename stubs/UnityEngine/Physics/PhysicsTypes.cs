@@ -3,7 +3,7 @@ using System;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+    public enum QueryTriggerInteraction { Ignore = 1 }
 
     public enum RigidbodyInterpolation { None = 0, Interpolate = 1 }
 
@@ -13,8 +13,6 @@ namespace UnityEngine
     public struct LayerMask
     {
         int m_Mask;
-
-        public int value { get => m_Mask; set => m_Mask = value; }
 
         public static implicit operator int(LayerMask mask) => mask.m_Mask;
         public static implicit operator LayerMask(int mask) => new LayerMask { m_Mask = mask };

@@ -70,7 +70,7 @@ namespace UnityEngine
         {
             if (f >= 1f) return Quaternion.identity;
             Quaternion a = m_R0, b = m_R1;
-            float s = a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w < 0f ? -1f : 1f;
+            float s = Quaternion.Dot(a, b) < 0f ? -1f : 1f;
             var q = Quaternion.Normalize(new Quaternion(a.x + (s * b.x - a.x) * f, a.y + (s * b.y - a.y) * f,
                 a.z + (s * b.z - a.z) * f, a.w + (s * b.w - a.w) * f));
             return q * Quaternion.Inverse(b);

@@ -4,18 +4,16 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    // A convex piece in world space: a core (point, segment, box or triangle) grown by radius r.
-    // Sphere: centre c. Capsule: c ± ax. Box: c with half-extent vectors ax, ay, az. Triangle: corners c, ax, ay.
+    // A convex piece in world space. Box: c with half-extent vectors ax, ay, az. Triangle: corners c, ax, ay.
     internal struct Shape
     {
-        internal const int Sphere = 0, Capsule = 1, Box = 2, Tri = 3;
+        internal const int Box = 2, Tri = 3;
         internal int kind;
         internal Vector3 c, ax, ay, az, min, max;
-        internal float r;
 
-        internal static Shape Make(int kind, Vector3 c, Vector3 ax, Vector3 ay, Vector3 az, float r)
+        internal static Shape Make(int kind, Vector3 c, Vector3 ax, Vector3 ay, Vector3 az)
         {
-            var s = new Shape { kind = kind, c = c, ax = ax, ay = ay, az = az, r = r };
+            var s = new Shape { kind = kind, c = c, ax = ax, ay = ay, az = az };
             s.Bound();
             return s;
         }
@@ -28,7 +26,7 @@ namespace UnityEngine
                 max = Vector3.Max(c, Vector3.Max(ax, ay));
                 return;
             }
-            Vector3 e = Abs(ax) + Abs(ay) + Abs(az) + new Vector3(r, r, r);
+            Vector3 e = Abs(ax) + Abs(ay) + Abs(az);
             min = c - e;
             max = c + e;
         }
@@ -38,16 +36,16 @@ namespace UnityEngine
         internal Vector3 Centre => kind == Tri ? (c + ax + ay) / 3f : c;
 
         internal float Thickness =>
-            kind == Tri ? 0f : kind == Box ? 2f * Math.Min(ax.magnitude, Math.Min(ay.magnitude, az.magnitude)) : 2f * r;
+            kind == Tri ? 0f : 2f * Math.Min(ax.magnitude, Math.Min(ay.magnitude, az.magnitude));
 
-        internal float Reach(Vector3 p) => (c - p).magnitude + ax.magnitude + ay.magnitude + az.magnitude + r;
+        internal float Reach(Vector3 p) => (c - p).magnitude + ax.magnitude + ay.magnitude + az.magnitude;
 
         // This shape (placed at the body's end pose) at fraction f of the body's step.
         internal Shape Moved(Rigidbody b, float f)
         {
             if (f >= 1f) return this;
             Quaternion dq = b.Turn(f);
-            return Make(kind, b.Apply(c, f, dq), dq * ax, dq * ay, dq * az, r);
+            return Make(kind, b.Apply(c, f, dq), dq * ax, dq * ay, dq * az);
         }
 
         internal Vector3 Support(Vector3 d)
@@ -58,26 +56,16 @@ namespace UnityEngine
                 return da >= db && da >= dc ? c : db >= dc ? ax : ay;
             }
             Vector3 p = c;
-            if (kind != Sphere) p += Vector3.Dot(ax, d) >= 0f ? ax : -ax;
-            if (kind == Box)
-            {
-                p += Vector3.Dot(ay, d) >= 0f ? ay : -ay;
-                p += Vector3.Dot(az, d) >= 0f ? az : -az;
-            }
-            float m = d.magnitude;
-            if (r > 0f && m > 0f) p += d * (r / m);
+            p += Vector3.Dot(ax, d) >= 0f ? ax : -ax;
+            p += Vector3.Dot(ay, d) >= 0f ? ay : -ay;
+            p += Vector3.Dot(az, d) >= 0f ? az : -az;
             return p;
         }
 
-        // Nearest point of the core to p.
+        // Nearest point of the shape to p.
         internal Vector3 Closest(Vector3 p)
         {
-            switch (kind)
-            {
-                case Sphere: return c;
-                case Capsule: return Seg(p, c - ax, c + ax);
-                case Tri: return OnTri(p, c, ax, ay);
-            }
+            if (kind == Tri) return OnTri(p, c, ax, ay);
             Vector3 q = c;
             q += Clamp(p, ax);
             q += Clamp(p, ay);
@@ -99,7 +87,6 @@ namespace UnityEngine
                 Vector3 n = Vector3.Cross(ax - c, ay - c).normalized;
                 return Vector3.Dot(n, d) > 0f ? -n : n;
             }
-            if (kind != Box) return -d;
             Vector3 best = ax;
             float most = float.MinValue;
             for (int i = 0; i < 3; i++)
@@ -117,7 +104,6 @@ namespace UnityEngine
         // -1 for a miss or when it already touches at o.
         internal float Cast(Vector3 o, Vector3 d, float R, float max)
         {
-            float rr = r + R, t;
             if (kind == Tri)
             {
                 // Quick out: the path stays on one side of the triangle's plane, farther than R.
@@ -125,14 +111,8 @@ namespace UnityEngine
                 float s0 = Vector3.Dot(n, o - c), s1 = s0 + Vector3.Dot(n, d) * max, lim = R * n.magnitude;
                 if ((s0 > lim && s1 > lim) || (s0 < -lim && s1 < -lim)) return -1f;
             }
-            if ((o - Closest(o)).sqrMagnitude <= rr * rr) return -1f;
-            switch (kind)
-            {
-                case Sphere: t = RaySphere(o, d, c, rr); break;
-                case Capsule: t = RayCapsule(o, d, c - ax, c + ax, rr); break;
-                case Box: t = CastBox(o, d, R); break;
-                default: t = CastTri(o, d, R); break;
-            }
+            if ((o - Closest(o)).sqrMagnitude <= R * R) return -1f;
+            float t = kind == Box ? CastBox(o, d, R) : CastTri(o, d, R);
             return t == float.MaxValue ? -1f : t;
         }
 
@@ -234,13 +214,6 @@ namespace UnityEngine
                 }
             }
             return Math.Min(t, Math.Min(RaySphere(o, d, a, R), RaySphere(o, d, b, R)));
-        }
-
-        static Vector3 Seg(Vector3 p, Vector3 a, Vector3 b)
-        {
-            Vector3 ab = b - a;
-            float l = ab.sqrMagnitude;
-            return l > 0f ? a + ab * Mathf.Clamp01(Vector3.Dot(p - a, ab) / l) : a;
         }
 
         // Nearest point of triangle abc to p, by the region p projects into.
@@ -362,7 +335,7 @@ namespace UnityEngine
 
         static int Count(float e, float cell) => cell > 0f ? Mathf.Clamp((int)Math.Ceiling(e / cell), 1, 16) : 1;
 
-        internal Shape Shape(int i) => UnityEngine.Shape.Make(UnityEngine.Shape.Tri, A[i], B[i], C[i], Vector3.zero, 0f);
+        internal Shape Shape(int i) => UnityEngine.Shape.Make(UnityEngine.Shape.Tri, A[i], B[i], C[i], Vector3.zero);
 
         void Range(Vector3 lo, Vector3 hi, out int x0, out int y0, out int z0, out int x1, out int y1, out int z1)
         {

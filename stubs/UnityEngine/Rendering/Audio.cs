@@ -1,27 +1,15 @@
-// Engine stand-in (stubs/): plain headless replacement for the engine's audio (clips keep their samples, nothing is played); not the engine's code.
+// Engine stand-in (stubs/): plain headless replacement for the engine's audio (nothing is played, so clips keep no samples); not the engine's code.
 using System;
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic, Linear }
+    public enum AudioRolloffMode { Logarithmic }
 
     public sealed class AudioClip : Object
     {
-        float[] _data = new float[0];
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => new AudioClip { name = name };
 
-        public int samples { get; private set; }
-        public int channels { get; private set; }
-        public int frequency { get; private set; }
-
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, _data = new float[lengthSamples * channels] };
-
-        public bool SetData(float[] data, int offsetSamples)
-        {
-            if (data == null || offsetSamples < 0) return false;
-            Array.Copy(data, 0, _data, offsetSamples * channels, Math.Min(data.Length, Math.Max(0, _data.Length - offsetSamples * channels)));
-            return true;
-        }
+        public bool SetData(float[] data, int offsetSamples) => data != null && offsetSamples >= 0;
     }
 
     public sealed class AudioSource : Behaviour

@@ -5,8 +5,8 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum LightType { Spot, Directional, Point }
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightType { Directional = 1, Point }
+    public enum LightShadows { None, Soft = 2 }
     public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
 
     public sealed class Camera : Behaviour
@@ -17,7 +17,6 @@ namespace UnityEngine
         public static CameraCallback onPostRender;
 
         float _fieldOfView = 60f, _near = 0.3f, _far = 1000f;
-        List<KeyValuePair<CameraEvent, CommandBuffer>> _buffers = new List<KeyValuePair<CameraEvent, CommandBuffer>>();
 
         public float fieldOfView { get => _fieldOfView; set => _fieldOfView = value; }
         public float nearClipPlane { get => _near; set => _near = value; }
@@ -34,8 +33,9 @@ namespace UnityEngine
             }
         }
 
-        public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer) => _buffers.Add(new KeyValuePair<CameraEvent, CommandBuffer>(evt, buffer));
-        public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer) => _buffers.RemoveAll(p => p.Key == evt && p.Value == buffer);
+        // Nothing draws headless, so command buffers are not kept.
+        public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer) { }
+        public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer) { }
     }
 
     public sealed class Light : Behaviour
@@ -61,7 +61,6 @@ namespace UnityEngine
     public sealed class Shader : Object
     {
         static readonly Dictionary<string, Shader> _byName = new Dictionary<string, Shader>();
-        static readonly Dictionary<string, object> _globals = new Dictionary<string, object>();
 
         public static Shader Find(string name)
         {
@@ -70,16 +69,15 @@ namespace UnityEngine
             return s;
         }
 
-        public static void SetGlobalFloat(string name, float value) => _globals[name] = value;
-        public static void SetGlobalTexture(string name, Texture value) => _globals[name] = value;
+        // Nothing reads shader globals headless, so they are not kept.
+        public static void SetGlobalFloat(string name, float value) { }
+        public static void SetGlobalTexture(string name, Texture value) { }
     }
 
-    // A property bag over a shader.
+    // A property bag over a shader; keywords and tags are not kept, as nothing reads them.
     public class Material : Object
     {
         Dictionary<string, object> _props = new Dictionary<string, object>();
-        HashSet<string> _keywords = new HashSet<string>();
-        Dictionary<string, string> _tags = new Dictionary<string, string>();
 
         public Shader shader { get; }
         public int renderQueue { get; set; } = -1;
@@ -96,8 +94,6 @@ namespace UnityEngine
             if (source == null) throw new ArgumentNullException(nameof(source), "Material needs a source material.");
             shader = source.shader; name = source.name; renderQueue = source.renderQueue;
             _props = new Dictionary<string, object>(source._props);
-            _keywords = new HashSet<string>(source._keywords);
-            _tags = new Dictionary<string, string>(source._tags);
         }
 
         public Color color { get => _props.TryGetValue("_Color", out object c) ? (Color)c : Color.white; set => _props["_Color"] = value; }
@@ -109,16 +105,15 @@ namespace UnityEngine
         public void SetInt(string name, int value) => _props[name] = (float)value;
         public void SetVector(string name, Vector4 value) => _props[name] = value;
         public void SetTexture(string name, Texture value) => _props[name] = value;
-        public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public void SetOverrideTag(string tag, string value) => _tags[tag] = value;
+        public void EnableKeyword(string keyword) { }
+        public void DisableKeyword(string keyword) { }
+        public void SetOverrideTag(string tag, string value) { }
     }
 
+    // Renderer.SetPropertyBlock does not keep the block, so neither does the block keep its values.
     public sealed class MaterialPropertyBlock
     {
-        readonly Dictionary<string, object> _props = new Dictionary<string, object>();
-
-        public void SetColor(string name, Color value) => _props[name] = value;
-        public void SetFloat(string name, float value) => _props[name] = value;
+        public void SetColor(string name, Color value) { }
+        public void SetFloat(string name, float value) { }
     }
 }

@@ -6,7 +6,7 @@ using SixLabors.Fonts.Unicode;
 
 namespace UnityEngine
 {
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum FontStyle { Normal, Bold }
 
     public sealed class Font : Object
     {

@@ -5,7 +5,7 @@ using System.Globalization;
 namespace UnityEngine
 {
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum TextClipping { Overflow, Clip }
+    public enum TextClipping { Overflow }
     public enum EventType { Repaint = 7 }
 
     public sealed class Event

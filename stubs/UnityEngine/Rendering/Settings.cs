@@ -3,12 +3,12 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
     public enum IndexFormat { UInt16, UInt32 }
     public enum LightProbeUsage { Off, BlendProbes }
     public enum BlendMode { SrcAlpha = 5, OneMinusSrcAlpha = 10 }
     public enum RenderQueue { Transparent = 3000 }
-    public enum AmbientMode { Skybox = 0, Flat = 3 }
+    public enum AmbientMode { Skybox = 0 }
     public enum CameraEvent { AfterSkybox = 6 }
     public enum BuiltinRenderTextureType { CameraTarget = 2 }
 
@@ -31,9 +31,9 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine
 {
-    public enum ShadowQuality { Disable, HardOnly, All }
-    public enum ShadowResolution { Low, Medium, High, VeryHigh }
-    public enum FogMode { Linear = 1, Exponential, ExponentialSquared }
+    public enum ShadowQuality { Disable, All = 2 }
+    public enum ShadowResolution { Medium = 1, High }
+    public enum FogMode { ExponentialSquared = 3 }
 
     public static class QualitySettings
     {

@@ -8,16 +8,15 @@ namespace UnityEngine
 {
     public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
     public enum TextureWrapMode { Repeat, Clamp }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FilterMode { Bilinear = 1 }
     public enum RenderTextureFormat { Default = 7, DefaultHDR = 9 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum RenderTextureReadWrite { Default }
 
     public class Texture : Object
     {
         internal int _width, _height;
         public virtual int width => _width;
         public virtual int height => _height;
-        public virtual bool isReadable => false;
         public TextureWrapMode wrapMode { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     }
@@ -30,7 +29,7 @@ namespace UnityEngine
         static Texture2D _white;
 
         public TextureFormat format { get; }
-        public override bool isReadable => _readable;
+        public bool isReadable => _readable;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 
@@ -55,7 +54,7 @@ namespace UnityEngine
             }
         }
 
-        void CheckReadable()
+        internal void CheckReadable()
         {
             if (!_readable) throw new InvalidOperationException("Texture '" + name + "' is not readable.");
         }
@@ -114,7 +113,7 @@ namespace UnityEngine
         // 8-bit RGBA PNG, top row first as PNG wants.
         public static byte[] EncodeToPNG(this Texture2D tex)
         {
-            if (!tex.isReadable) throw new InvalidOperationException("Texture '" + tex.name + "' is not readable.");
+            tex.CheckReadable();
             int w = tex.width, h = tex.height;
             using (var img = new Image<Rgba32>(w, h))
             {
