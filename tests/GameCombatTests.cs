@@ -85,4 +85,16 @@ public class GameCombatTests
         g.Do("wait 0.3");
         Assert.False(Countermeasures.ConsumeFlareBurst(foe));            // taken by the seeker's check
     }
+
+    [Fact]
+    public void ABotLowOverTheSeaAndSinkingPullsUpUnderFullPowerWithoutBoost()
+    {
+        using var g = new GameDriver(true, null, "i\taf.spawn\t1");
+        g.Do("key Return", "wait 0.5");
+        Airfield field = Airfield.ForTeam(1);
+        Aircraft bot = GameDriver.Gm.SpawnForProbe(1, field.FromLocal(0f, 150f, -3000f),
+            Quaternion.LookRotation(field.Axis) * Quaternion.Euler(10f, 0f, 0f), 100f);
+        PilotInput input = bot.GetComponent<AIPilot>().Poll(bot, 0.02f);
+        Assert.True(input.pitch > 0f && input.throttle == 1f && !input.boost, $"{input.pitch} {input.throttle} {input.boost}");
+    }
 }

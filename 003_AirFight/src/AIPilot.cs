@@ -77,7 +77,7 @@ namespace AirFight
         public PilotInput Poll(Aircraft self, float dt)
         {
             var input = PollCore(self, dt);
-            ProtectGround(self, input, dt);
+            ProtectGround(self, ref input, dt);
             ModernWeapons(self, dt);
             return input;
         }
@@ -691,7 +691,7 @@ namespace AirFight
 
         /// <summary>Low-altitude safety backup for AI pilots: pull up under full power
         /// when too low and not climbing fast enough.</summary>
-        void ProtectGround(Aircraft self, PilotInput input, float dt)
+        void ProtectGround(Aircraft self, ref PilotInput input, float dt)
         {
             if (self == null || !self.alive || self.grounded) return;
             if (self.ClimbOutLeft > 0f) return;
