@@ -84,6 +84,28 @@ public class GameCombatTests
         fcm.ReleaseFlare();
         g.Do("wait 0.3");
         Assert.False(Countermeasures.ConsumeFlareBurst(foe));            // taken by the seeker's check
+        // Once the whole rack is fired, cycling the weapon does not bring spent rounds back.
+        ms.current = ms.rack.Count;
+        g.Do("key V");
+        Assert.Equal(0, ms.Remaining);
+    }
+
+    [Fact]
+    public void TwoBotsOnACollisionCourseTurnAwayFromEachOther()
+    {
+        using var g = new GameDriver(true, null, "i\taf.spawn\t1");
+        g.Do("key Return", "wait 0.5");
+        var gm = GameDriver.Gm;
+        Vector3 at = new Vector3(0f, 2500f, 9000f);
+        Aircraft a = gm.SpawnForProbe(0, at, Quaternion.LookRotation(Vector3.forward), 140f);
+        Aircraft b = gm.SpawnForProbe(0, at + new Vector3(8f, 0f, 700f), Quaternion.LookRotation(Vector3.back), 140f);
+        float closest = 700f;
+        for (int i = 0; i < 200; i++)
+        {
+            g.Do("wait 0.02");
+            closest = Mathf.Min(closest, Vector3.Distance(a.transform.position, b.transform.position));
+        }
+        Assert.True(a.alive && b.alive && closest > 30f, $"closest {closest:0.0} m");
     }
 
     [Fact]

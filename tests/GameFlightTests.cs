@@ -29,6 +29,44 @@ public class GameFlightTests
     }
 
     [Fact]
+    public void TheAimCursorPitchesAboutTheAircraftOnAnyHeading()
+    {
+        using var g = new GameDriver(true, null, "i\taf.spawn\t1");
+        g.Do("key Return", "wait 0.5");
+        Aircraft p = GameDriver.Gm.player;
+        var pp = p.GetComponent<PlayerPilot>();
+        p.Launch(Quaternion.LookRotation(Vector3.right), 120f);      // heading east
+        pp.ParkAim(new Vector2(0f, 1f));                              // cursor straight up
+        Assert.Equal(pp.maxAimAngle, Vector3.Angle(p.core.Forward, pp.AimDir), 1);
+        Assert.True(pp.AimDir.y > 0.4f, pp.AimDir.ToString());
+    }
+
+    [Fact]
+    public void TheCameraHoldsAWreckUprightAndTheForcedCockpitOpensLookingAhead()
+    {
+        using var g = new GameDriver(true, null, "i\taf.spawn\t1");
+        g.Do("key Return", "wait 0.5");
+        var gm = GameDriver.Gm;
+        Aircraft p = gm.player;
+        Transform cam = Camera.main.transform;
+        // Free look in the chase view, then the damage mode calls for the cockpit.
+        g.Do("hold C", "mouse 900 450", "wait 0.2");
+        Assert.True(gm.chaseCam.freeLook);
+        gm.damageMode = DamageMode.Simulator;
+        g.Do("wait 0.1");
+        Assert.True(gm.chaseCam.CockpitActive);
+        Assert.True(Quaternion.Angle(p.transform.rotation, cam.rotation) < 1f, Quaternion.Angle(p.transform.rotation, cam.rotation).ToString());
+        g.Do("release C");
+        gm.damageMode = DamageMode.Arcade;
+        // A rolled wreck: the view stays level.
+        Aircraft foe = gm.SpawnForProbe(1, p.transform.position + new Vector3(0f, 300f, 1500f), Quaternion.Euler(0f, 0f, 70f), 120f);
+        gm.chaseCam.target = foe;
+        foe.KillStructural("Airframe destroyed");
+        g.Do("wait 0.5");
+        Assert.True(Vector3.Angle(cam.up, Vector3.up) < 1f, cam.up.ToString());
+    }
+
+    [Fact]
     public void LandingOnTheHomeFieldAndStandingStillRepairsTheAirframe()
     {
         using var g = new GameDriver();

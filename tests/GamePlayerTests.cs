@@ -54,4 +54,18 @@ public class GamePlayerTests
         Assert.Contains(L.GearFlapsLine(false, false), s[1]);
         Assert.Contains("PAUSED", s[2]);
     }
+
+    [Fact]
+    public void OnATouchScreenTheMouseTakesTheStickWithoutFiringOrMovingTheThrottle()
+    {
+        using var g = new GameDriver(true, null, "i\taf.spawn\t1");
+        g.Do("key Return", "wait 0.5");
+        new GameObject("TouchPilot").AddComponent<TouchPilot>();     // what the start adds on a touch screen
+        g.Do("wait 0.1", "click 0 300 300");
+        Assert.False(TouchPilot.Fire);
+        Assert.Equal(-1f, TouchPilot.ThrottleSet);
+        Assert.True(TouchPilot.Active);
+        g.Do("wait 0.1");                                             // the button is up again
+        Assert.False(TouchPilot.Active);
+    }
 }

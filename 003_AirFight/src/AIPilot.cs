@@ -671,7 +671,8 @@ namespace AirFight
             Vector3 rel = _avoidBogey.transform.position - pos;
             Vector3 rv = _avoidBogey.Velocity - vel;
             float tcaNow = Vector3.Dot(rel, rv) / Mathf.Max(rv.sqrMagnitude, 1f);
-            Vector3 miss = rel - rv * tcaNow;
+            // From the bogey's closest-approach point back to us: the side to escape to.
+            Vector3 miss = rv * tcaNow - rel;
             if (miss.sqrMagnitude < 4f)
                 miss = Vector3.Cross(vdir, Vector3.Dot(vdir, Vector3.up) > 0.95f ? vdir + Vector3.right * 0.01f : Vector3.up);
             // Clamping y only after the fallback keeps the escape from ever pointing down.

@@ -391,7 +391,7 @@ namespace AirFight
             float d = dispersionDeg;
             // Pitch and yaw are each jittered uniformly within ±dispersion, giving a square spread
             // around the aim.
-            Vector3 jitter = Quaternion.Euler(Random.Range(-d, d), Random.Range(-d, d), 0f) * dir;
+            Vector3 jitter = Quaternion.LookRotation(dir) * Quaternion.Euler(Random.Range(-d, d), Random.Range(-d, d), 0f) * Vector3.forward;
             jitter.Normalize();
 
             _rounds++;

@@ -66,7 +66,13 @@ namespace AirFight
                 // Filters that were never cut or split keep their current mesh. Renderers outside
                 // Visual are not re-enabled here.
                 if (_originalMesh.TryGetValue(mf.GetInstanceID(), out var orig) && orig != null)
+                {
+                    // A cut mesh that the original replaces goes, unless the part is hidden: a hidden
+                    // part's mesh may ride on a debris piece.
+                    var cut = mf.sharedMesh;
+                    if (cut != null && cut != orig && mf.GetComponent<MeshRenderer>()?.enabled == true) Object.Destroy(cut);
                     mf.sharedMesh = orig;
+                }
                 var mr = mf.GetComponent<MeshRenderer>();
                 if (mr != null) mr.enabled = true;
             }
@@ -232,7 +238,12 @@ namespace AirFight
 
                 // The original mesh is remembered before it is replaced. If fewer than three
                 // indices stay, the renderer is hidden instead.
-                if (shed.Count >= 3) { Remember(mf, m); mf.sharedMesh = Subset(m, sv, sn, su, shed, m.name + "_cut"); }
+                if (shed.Count >= 3)
+                {
+                    Remember(mf, m); mf.sharedMesh = Subset(m, sv, sn, su, shed, m.name + "_cut");
+                    // An earlier cut of this part is replaced: it goes, the remembered original stays.
+                    if (m != mf.sharedMesh && m != _originalMesh[mf.GetInstanceID()]) Object.Destroy(m);
+                }
                 else { Remember(mf, m); r.enabled = false; }   // fully consumed: nothing of this part stays on
 
                 // Each part has its own index space, so the map is per part. Vertices become
@@ -427,6 +438,7 @@ namespace AirFight
             var mesh = new Mesh
             {
                 name = name,
+                indexFormat = verts.Count > 65000 ? UnityEngine.Rendering.IndexFormat.UInt32 : UnityEngine.Rendering.IndexFormat.UInt16,
                 vertices = verts.ToArray(),
                 normals = normals.ToArray(),
                 uv = uvs.ToArray(),

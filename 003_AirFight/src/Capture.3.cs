@@ -108,6 +108,8 @@ namespace AirFight
                     else if (_bpT > 4f)
                     {
                         Debug.Log("[BreakupProbe] STEP 1 FAIL: no collision registered in 4 s");
+                        _bpFails++;
+                        Debug.Log($"[BreakupProbe] RESULT: {_bpFails} failed assertion(s)");
                         // This ends the whole probe, so the remaining steps never run.
                         _bpStep = 99; Invoke("FinishProbe", 0.5f);
                     }
@@ -247,6 +249,7 @@ namespace AirFight
                     {
                         Debug.Log("[BreakupProbe] STEP 2 FAIL: no fatal collision in 4 s");
                         _bpFails++;
+                        Debug.Log($"[BreakupProbe] RESULT: {_bpFails} failed assertion(s)");
                         _bpStep = 99; Invoke("FinishProbe", 0.5f);
                     }
                     break;
@@ -301,6 +304,7 @@ namespace AirFight
                     {
                         Debug.Log("[BreakupProbe] STEP 3 FAIL: still alive after hitting the sea");
                         _bpFails++;
+                        Debug.Log($"[BreakupProbe] RESULT: {_bpFails} failed assertion(s)");
                         _bpStep = 99; Invoke("FinishProbe", 0.5f);
                     }
                     break;

@@ -54,6 +54,7 @@ namespace AirFight
                     break;
                 case 2:
                     {
+                        if (pilot == null) { Application.Quit(); break; }
                         // Measure the turn: nose heading and flight path.
                         Vector3 fd = gm.player.transform.forward;
                         float az = Mathf.Atan2(fd.x, fd.z) * Mathf.Rad2Deg;
@@ -495,7 +496,13 @@ namespace AirFight
 
                     // Batched flight bullets: 4 rounds, a muzzle flash and a
                     // burst of sparks.
-                    if (Bullets.I == null) { FxAssert("bullets system present", false, "Bullets.I is null"); break; }
+                    if (Bullets.I == null)
+                    {
+                        FxAssert("bullets system present", false, "Bullets.I is null");
+                        Debug.Log("[FxProbe] RESULT: " + _fxFails + " failed assertion(s)");
+                        _fxStep = 99; Invoke("FinishProbe", 0.5f);
+                        break;
+                    }
                     Vector3 fxOrigin = new Vector3(0, 2000, 0);
                     // Four rounds 1 m apart along X, fired straight up at 800.
                     for (int i = 0; i < 4; i++)

@@ -68,7 +68,7 @@ namespace AirFight
                     }
                     RsAssert("every slot is on the player's own runway", onRunway, home != null ? home.name : "no home field");
                     RsAssert("every slot sits on the deck, not in the air", onDeck,
-                        "slot y " + sps[0].pos.y.ToString("0.0") + " vs deck " + (home.deckY + 2f).ToString("0.0"));
+                        "slot y " + sps[0].pos.y.ToString("0.0") + " vs deck " + (home != null ? (home.deckY + 2f).ToString("0.0") : "none"));
                     RsAssert("no two slots overlap", apart, "closest pair " + closest.ToString("0") + " m");
                     // The slots are parked on the runway's centreline, not beside it.
                     bool centred = true;
@@ -76,8 +76,7 @@ namespace AirFight
                     {
                         // The local x of a slot is taken as its sideways offset from the strip's
                         // axis, and at most 1 m either way passes.
-                        Vector3 l = home.ToLocal(sps[i].pos);
-                        if (Mathf.Abs(l.x) > 1f) centred = false;
+                        if (home == null || Mathf.Abs(home.ToLocal(sps[i].pos).x) > 1f) centred = false;
                     }
                     RsAssert("every slot is on the centreline", centred, "|x| <= 1 m");
                     _rsStep = 3;

@@ -291,7 +291,7 @@ namespace AirFight
                     AfAssert("it lands on the friendly field", p.field == field, p.field != null ? p.field.name : "no field");
                     // The aircraft's origin must ride 0.6 to 4 m above the deck. Less than that
                     // means it has sunk into the tarmac.
-                    AfAssert("it sits on the tarmac, not in it", Mathf.Abs(p.transform.position.y - deckY0) > 0.6f && Mathf.Abs(p.transform.position.y - deckY0) < 4f,
+                    AfAssert("it sits on the tarmac, not in it", p.transform.position.y - deckY0 > 0.6f && p.transform.position.y - deckY0 < 4f,
                              string.Format("{0:0.00} m above deck", p.transform.position.y - deckY0));
                     AfAssert("the aircraft is held by the ground model", p.groundSpeed >= 0f && p.grounded, string.Format("roll {0:0.0} m/s", p.groundSpeed));
 
@@ -1029,8 +1029,9 @@ namespace AirFight
                         _afStep = 11;
                         return;
                     }
-                    // Read the belly on the second grounded frame, not the first.
-                    if (!_afBellySeen) { _afBellySeen = true; return; }
+                    // Read the belly on the second grounded frame, not the first. From touchdown on,
+                    // _afT counts the time on the deck.
+                    if (!_afBellySeen) { _afBellySeen = true; _afT = 0f; return; }
                     if (!_afBellyLogged)
                     {
                         // The step waits up to 2 s for the thrust to reach zero before judging it.

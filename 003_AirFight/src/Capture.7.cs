@@ -237,16 +237,21 @@ namespace AirFight
                         if (_rbStopped) RbAssertOnce(_rbBot.transform.position, _rbStopPos);
                         return;
                     }
-                    RbAssert("the mended aircraft rolls again", !_rbBot.grounded,
-                        !_rbBot.grounded
-                            ? $"airborne {_rbT:0.0} s after the repair, "
-                              + $"{_rbBot.core.SpeedKmh:0} km/h"
-                            : $"still grounded after {_rbT:0} s at "
-                              + $"{_rbBot.groundSpeed * 3.6f:0} km/h");
+                    if (_rbLiftT < 0f)
+                    {
+                        RbAssert("the mended aircraft rolls again", !_rbBot.grounded,
+                            !_rbBot.grounded
+                                ? $"airborne {_rbT:0.0} s after the repair, "
+                                  + $"{_rbBot.core.SpeedKmh:0} km/h"
+                                : $"still grounded after {_rbT:0} s at "
+                                  + $"{_rbBot.groundSpeed * 3.6f:0} km/h");
+                        _rbLiftT = _rbT;
+                    }
 
                     // "Flying" judged at once would also pass a tumbling wreck for a second or
-                    // two, so let it settle in the air and check where it got to.
-                  if (_rbT < 6f) break;
+                    // two, so let it settle in the air for 6 s from the lift-off and check where
+                    // it got to.
+                  if (_rbT - _rbLiftT < 6f) break;
                     float over = _rbBot.transform.position.y - _rbHome.deckY;
                     RbAssert("and it is flying, not falling",
                         _rbBot.alive && over > 25f,

@@ -401,8 +401,8 @@ namespace AirFight
             var boost = RunHeat(1.00f, 0.35f, boost: true, leak: false, engDmg: 0f, seconds: 180f);
             InstAssert("full power at low speed runs hot", boost.oilC > 100f && boost.engC > 105f,
                 $"{boost.oilC:0.0} / {boost.engC:0.0} C at 42% ram air");
-            InstAssert("...and reaches the red band", boost.oilC >= 106f || boost.engC >= 113f,
-                $"red at {118f:0} / {125f:0} C");
+            InstAssert("...and reaches the red band", boost.oilC >= EngineHeat.OilHotC || boost.engC >= EngineHeat.EngHotC,
+                $"red at {EngineHeat.OilHotC:0} / {EngineHeat.EngHotC:0} C");
 
             // airspeed cools: same throttle, more flow
             var fast = RunHeat(1.00f, 1.00f, boost: false, leak: false, engDmg: 0f, seconds: 180f);

@@ -319,7 +319,7 @@ namespace AirFight
         private float _bpWaterSpeed = -1f, _bpMinAlt = 99999f;
 
         private int _gpLogStep = -1, _afDbg = -1;
-        private float _rbMinAgl = 9999f, _rbTraceT = -1f;
+        private float _rbMinAgl = 9999f, _rbTraceT = -1f, _rbLiftT = -1f;
 
         public static readonly int[] MissBins = new int[6];
         public static float MissMin = 999f;

@@ -231,6 +231,9 @@ namespace AirFight
 
             if (WantsCockpit())
             {
+                // Entering the cockpit view looks straight ahead: chase free-look angles are
+                // world headings, not head angles.
+                if (!CockpitActive) RecenterHead();
                 CockpitActive = true;
                 Vector3 eye = cockpitEye;
                 var rig = target.GetComponent<CockpitRig>();
@@ -266,10 +269,11 @@ namespace AirFight
             bool dead = !target.alive;
             if (dead)
             {
-                // Once dead, the heading is flattened to horizontal. A straight-down or
-                // straight-up heading falls back to world forward.
+                // Once dead, the heading is flattened to horizontal and the camera stays upright.
+                // A straight-down or straight-up heading falls back to world forward.
                 fwdW = Vector3.ProjectOnPlane(fwdW, Vector3.up);
                 fwdW = fwdW.sqrMagnitude > 1e-4f ? fwdW.normalized : Vector3.forward;
+                up = Vector3.up;
             }
 
             // A dead aircraft gets a higher floor of 7 instead of 2.5 world height.

@@ -700,6 +700,8 @@ namespace AirFight
                 else DestroyImmediate(_materials[i]);
             }
             _materials.Clear();
+            // Nor is the canopy mesh built in code.
+            if (GlassMesh != null) { if (Application.isPlaying) Destroy(GlassMesh); else DestroyImmediate(GlassMesh); }
         }
     }
 }

@@ -46,7 +46,8 @@ public class Debris : MonoBehaviour {
     void Update() {
         float dt = Time.deltaTime;
         _age += dt;
-        _v += Vector3.down * ((_calm ? 2f : 26f) * dt);
+        // A landed piece rests on its height: no more gravity.
+        if (!_landed) _v += Vector3.down * ((_calm ? 2f : 26f) * dt);
         _v *= 1f - (_calm ? 1.2f : 0.16f) * dt;
         // The calm piece's speed cap.
         if (_calm && _v.magnitude > 9f) _v = _v.normalized * 9f;

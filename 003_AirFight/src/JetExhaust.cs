@@ -86,13 +86,13 @@ namespace AirFight
             {
                 GameObject go = new GameObject("Nozzle" + i);
                 go.transform.SetParent(transform, false);
-                // Index 0 is offset left by spacing and every other index right by spacing. A
-                // single nozzle stays on the centre line.
-                float ox = n > 1 ? ((i == 0 ? -spacing : spacing)) : 0f;
+                // Neighbouring nozzles sit 2 * spacing apart around the centre line, so two sit at
+                // -spacing and +spacing. A single nozzle stays on the centre line.
+                float ox = n > 1 ? spacing * (2f * i - (n - 1)) : 0f;
                 go.transform.localPosition = new Vector3(ox, engY, engZ);
                 go.transform.localRotation = Quaternion.identity;
-                // x and y set the nozzle width. Step rewrites z, and z is shared by the flame and
-                // haze children of this transform.
+                // x and y set the nozzle width. Step sets the length (z) of the flame and haze
+                // children separately.
                 go.transform.localScale = new Vector3(size, size, 1f);
                 _noz[i] = new Plume
                 {
@@ -291,8 +291,8 @@ namespace AirFight
                     pl.flame.enabled = vis;
                     if (vis)
                     {
-                        Vector3 ls = pl.tf.localScale;
-                        pl.tf.localScale = new Vector3(ls.x, ls.y, FlameLength);
+                        Vector3 ls = pl.flame.transform.localScale;
+                        pl.flame.transform.localScale = new Vector3(ls.x, ls.y, FlameLength);
                         flameCol.a = FlameIntensity;
                         _mpb.SetColor("_Color", flameCol);
                         _mpb.SetFloat("_Scroll", ab ? 3.6f : 1.2f); // slow idle churn → fast afterburner roar
@@ -313,8 +313,8 @@ namespace AirFight
                         // No per-nozzle grab: request the shared scene grab for this frame,
                         // so all haze consumers share one blit via the _HazeGrab texture.
                         HeatHazeGrab.Request();
-                        Vector3 ls = pl.tf.localScale;
-                        pl.tf.localScale = new Vector3(ls.x, ls.y, 2.2f + 4.2f * thr); // broad, streaked haze
+                        Vector3 ls = pl.haze.transform.localScale;
+                        pl.haze.transform.localScale = new Vector3(ls.x, ls.y, 2.2f + 4.2f * thr); // broad, streaked haze
                         _mpb.SetFloat("_Strength", HazeStrength);
                         _mpb.SetFloat("_Scroll", 1.3f + 2.2f * thr);
                         pl.haze.SetPropertyBlock(_mpb);

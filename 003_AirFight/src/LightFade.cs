@@ -90,5 +90,8 @@ namespace AirFight
             c.a = _c.a * (1f - a) * (1f - a);
             _mat.color = c;
         }
+
+        // The material copy is this shockwave's own: it goes with it.
+        private void OnDestroy() { if (_mat != null) Destroy(_mat); }
     }
 }

@@ -599,7 +599,8 @@ namespace AirFight
             // Centre of the fan that closes the aft end at motorEnd, where Missile mounts the
             // plume.
             int nz = v.Count; v.Add(new Vector3(0, 0, motorEnd));
-            for (int i = 0; i < Seg; i++) { skinTris.Add(nz); skinTris.Add(nz + 1 + i); skinTris.Add(nz + 1 + (i + 1) % Seg); }
+            // The fan runs over the barrel's aft ring, the first Seg vertices of its Lathe.
+            for (int i = 0; i < Seg; i++) { skinTris.Add(nz); skinTris.Add(nz - 2 * Seg + i); skinTris.Add(nz - 2 * Seg + (i + 1) % Seg); }
             Lathe(v, seekerTris, 0.92f, nose, 0.068f, 0.022f);   // seeker ogive — submesh 1
 
             // Four flat X tails, 45 deg off the vertical and horizontal axes.

@@ -18,7 +18,7 @@ namespace AirFight
         public int Remaining => rack == null ? 0 : rack.Count - Mathf.Clamp(current, 0, rack.Count);
         public void Configure(Aircraft ac, IEnumerable<MissileSpec> missiles) { owner = ac; rack = new List<MissileSpec>(missiles); current = 0; }
         void Update() { if (_cooldown > 0) _cooldown -= Time.deltaTime; }
-        public void Cycle() { if (rack != null && rack.Count > 0) current = (current + 1) % rack.Count; }
+        public void Cycle() { if (Remaining > 0) current = (current + 1) % rack.Count; }
         public Aircraft FindLockCandidate()
         {
             if (owner == null || GameManager.I == null) return null;

@@ -270,7 +270,7 @@ namespace AirFight
             // zero.
             _text = $"FPS {_fps}  min {_minFps}   {(_fps > 0 ? 1000f / _fps : 0f):0.0} ms\n" +
                     $"script {M(_scriptMs)}  render {M(_renderMs)}  present {M(_presentMs)}  hud {M(_hudMs)} ms\n" +
-                    $"lights {_lights}  tris {(_tris >= 1000000 ? (_tris/1e6f).ToString("0.00")+"M" : (_tris/1000)+"k")}{_renderers}  b{_bullets}\n" +
+                    $"lights {_lights}  tris {(_tris >= 1000000 ? (_tris/1e6f).ToString("0.00")+"M" : (_tris/1000)+"k")}  r{_renderers}  b{_bullets}\n" +
                     $"obj {_transforms}  ps {_particles}  live {_particleLive}  debris {_debris}  aam {_missiles}\n" +
                     $"post {(_post == null || !_post.enabled ? "off" : "on")}  haze {hazeState}  " +
                     $"msaa {QualitySettings.antiAliasing}x  sh {(QualitySettings.shadows == ShadowQuality.Disable ? "off" : "on")}\n" +
@@ -324,8 +324,9 @@ namespace AirFight
             Debug.Log($"[Bisect] pixel lights 0  present={_presentMs:0.0}");
 
             int ps = 0;
+            var smoke = new System.Collections.Generic.List<GameObject>();
             foreach (var s in Object.FindObjectsOfType<ParticleSystem>())
-                if (s != null && s.gameObject.activeSelf) { s.gameObject.SetActive(false); ps++; }
+                if (s != null && s.gameObject.activeSelf) { s.gameObject.SetActive(false); smoke.Add(s.gameObject); ps++; }
             yield return Settle(3);
             Debug.Log($"[Bisect] smoke off ({ps})  present={_presentMs:0.0}");
 
@@ -334,12 +335,13 @@ namespace AirFight
             Debug.Log($"[Bisect] msaa off        present={_presentMs:0.0}");
 
             int hidden = 0;
+            var hiddenRenderers = new System.Collections.Generic.List<MeshRenderer>();
             foreach (var a in Object.FindObjectsOfType<Aircraft>())
             {
                 // The player's aircraft stays visible, and only other aircraft are hidden.
                 if (a == null || a == GameManager.I?.player) continue;
                 foreach (var mr in a.GetComponentsInChildren<MeshRenderer>())
-                    if (mr.enabled) { mr.enabled = false; hidden++; }
+                    if (mr.enabled) { mr.enabled = false; hiddenRenderers.Add(mr); hidden++; }
             }
             yield return Settle(3);
             Debug.Log($"[Bisect] other aircraft off ({hidden})  present={_presentMs:0.0}");
@@ -349,11 +351,9 @@ namespace AirFight
             QualitySettings.shadows = shadows;
             QualitySettings.pixelLightCount = pl;
             QualitySettings.antiAliasing = aa;
-            foreach (var a in Object.FindObjectsOfType<Aircraft>())
-            {
-                if (a == null) continue;
-                foreach (var mr in a.GetComponentsInChildren<MeshRenderer>(true)) mr.enabled = true;
-            }
+            // Only what this run switched off comes back on.
+            foreach (var go in smoke) if (go != null) go.SetActive(true);
+            foreach (var mr in hiddenRenderers) if (mr != null) mr.enabled = true;
             Debug.Log("[Bisect] restored");
         }
 

@@ -146,10 +146,10 @@ namespace AirFight
         Vector3 CursorToDir(Vector2 c)
         {
             var nose = Nose;
-            // Rotates about world up and world right, not the aircraft's axes. Example: c = (1, 0)
+            // Yaws about world up and pitches about the aircraft's right axis. Example: c = (1, 0)
             // with maxAimAngle 25 gives the nose turned 25° about world up.
             return (Quaternion.AngleAxis(c.x * maxAimAngle, Vector3.up)
-                  * Quaternion.AngleAxis(-c.y * maxAimAngle, Vector3.right) * nose).normalized;
+                  * Quaternion.AngleAxis(-c.y * maxAimAngle, _ac != null ? _ac.core.Right : transform.right) * nose).normalized;
         }
 
         /// <summary>Clear the held manual inputs and the stall timer.</summary>
@@ -341,8 +341,7 @@ namespace AirFight
         {
             var gm = GameManager.I;
             // When locked, the returned input carries only the throttle already set by Poll.
-            if (gm != null && (gm.state != MatchState.Playing || !gm.cursorCaptured || gm.InputLocked
-                || gm.FireLocked)) return input;
+            if (gm != null && (gm.state != MatchState.Playing || !gm.cursorCaptured || gm.InputLocked)) return input;
 
             // Held keys set the stick position directly, and relax rather than snap back on
             // release -- the stick spring.

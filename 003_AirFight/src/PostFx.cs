@@ -48,6 +48,9 @@ namespace AirFight
             RenderTexture.ReleaseTemporary(tmp);
         }
 
+        // HideAndDontSave keeps the material alive past the camera: it goes with this component.
+        void OnDestroy() { if (_mat != null) Destroy(_mat); }
+
         void OnRenderImage(RenderTexture src, RenderTexture dst)
         {
             if (_mat == null) { Graphics.Blit(src, dst); return; }

@@ -42,6 +42,7 @@ namespace AirFight
 
         Vector2 _stickOrigin, _stickPos;
         int _stickId = -1, _fireId = -1, _thrId = -1;
+        const int MouseId = int.MaxValue;
         float _throttle;
 
         Texture2D _disc, _discSoft, _ring;
@@ -177,10 +178,10 @@ namespace AirFight
                 bool pressed = Input.GetMouseButtonDown(0);
                 Vector2 mp = Input.mousePosition;
                 Vector2 gpm = new Vector2(mp.x, Screen.height - mp.y);
-                // The mouse uses id -1. Releasing the button produces exactly one up step on the
-                // frame after the hold ends.
-                if (pressed || held) Step(-1, gpm, pressed, false);
-                else if (_mouseHeld) Step(-1, gpm, false, true);
+                // The mouse uses its own id, never a finger's nor the -1 of a free control.
+                // Releasing the button produces exactly one up step on the frame after the hold ends.
+                if (pressed || held) Step(MouseId, gpm, pressed, false);
+                else if (_mouseHeld) Step(MouseId, gpm, false, true);
                 _mouseHeld = held;
             }
 

@@ -139,9 +139,8 @@ namespace AirFight
                 Islands.Add(m);
                 var go = MakeIsland(m.radius, m.height, m.seed);
                 go.transform.SetParent(root, false);
-                // The whole mesh is sunk by 22% of the island's height, e.g. 44 m for a 200 m
-                // island.
-                go.transform.position = m.pos + Vector3.down * (m.height * 0.22f);
+                // The mesh itself is already sunk by 22% of the island's height (MakeIsland).
+                go.transform.position = m.pos;
                 // Yaw comes from the seed, so each island faces a different way and the same way
                 // on every run.
                 go.transform.rotation = Quaternion.Euler(0f, m.seed * 20.7f, 0f);

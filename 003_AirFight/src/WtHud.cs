@@ -230,7 +230,7 @@ namespace AirFight
             Rect(new Rect(cx - gap - barW, y, barW, barH), new Color(0f, 0f, 0f, 0.55f));
             Rect(new Rect(cx + gap, y, barW, barH), new Color(0f, 0f, 0f, 0.55f));
             Rect(new Rect(cx - gap - barW * ourFill, y, barW * ourFill, barH), Blue);
-            Rect(new Rect(cx + gap + barW * (1f - theirFill), y, barW * theirFill, barH), Red);
+            Rect(new Rect(cx + gap, y, barW * theirFill, barH), Red);
 
             // Minutes do not wrap: 3700 s shows as 61:40, and 125.7 s shows as 02:05.
             int secs = Mathf.FloorToInt(gm.matchTime);
