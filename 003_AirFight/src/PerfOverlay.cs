@@ -323,28 +323,26 @@ namespace AirFight
             yield return Settle(3);
             Debug.Log($"[Bisect] pixel lights 0  present={_presentMs:0.0}");
 
-            int ps = 0;
             var smoke = new System.Collections.Generic.List<GameObject>();
             foreach (var s in Object.FindObjectsOfType<ParticleSystem>())
-                if (s != null && s.gameObject.activeSelf) { s.gameObject.SetActive(false); smoke.Add(s.gameObject); ps++; }
+                if (s != null && s.gameObject.activeSelf) { s.gameObject.SetActive(false); smoke.Add(s.gameObject); }
             yield return Settle(3);
-            Debug.Log($"[Bisect] smoke off ({ps})  present={_presentMs:0.0}");
+            Debug.Log($"[Bisect] smoke off ({smoke.Count})  present={_presentMs:0.0}");
 
             QualitySettings.antiAliasing = 0;
             yield return Settle(3);
             Debug.Log($"[Bisect] msaa off        present={_presentMs:0.0}");
 
-            int hidden = 0;
             var hiddenRenderers = new System.Collections.Generic.List<MeshRenderer>();
             foreach (var a in Object.FindObjectsOfType<Aircraft>())
             {
                 // The player's aircraft stays visible, and only other aircraft are hidden.
                 if (a == null || a == GameManager.I?.player) continue;
                 foreach (var mr in a.GetComponentsInChildren<MeshRenderer>())
-                    if (mr.enabled) { mr.enabled = false; hiddenRenderers.Add(mr); hidden++; }
+                    if (mr.enabled) { mr.enabled = false; hiddenRenderers.Add(mr); }
             }
             yield return Settle(3);
-            Debug.Log($"[Bisect] other aircraft off ({hidden})  present={_presentMs:0.0}");
+            Debug.Log($"[Bisect] other aircraft off ({hiddenRenderers.Count})  present={_presentMs:0.0}");
 
             HeatHazeGrab.Enabled = haze;
             if (_post != null) _post.enabled = post;
