@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using UnityEngine.Bindings;
-using Unity.Jobs.LowLevel.Unsafe;
 using UnityEngine.Scripting;
 
 namespace UnityEngine

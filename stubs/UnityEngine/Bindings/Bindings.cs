@@ -50,10 +50,3 @@ namespace UnityEngine.Internal
     {
     }
 }
-
-namespace Unity.Jobs.LowLevel.Unsafe
-{
-    public static class JobsUtility
-    {
-    }
-}
