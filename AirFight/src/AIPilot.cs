@@ -406,7 +406,7 @@ namespace AirFight
             // beyond. At 3200 m the wanted height is about 94.5 + 2000 x 0.158 = 411 m.
             float want = dh <= knee ? dh * glide : gs + (dh - knee) * ils;
             // Used below as the glide angle in degrees of nose-down pitch.
-            float wantVy = dh <= knee ? 4.5f : 9f;
+            float glideDeg = dh <= knee ? 4.5f : 9f;
             float deltaH = height - want;
 
             // Ground-relative goal: a point on the runway axis ahead of us, never past the touchdown point.
@@ -458,7 +458,7 @@ namespace AirFight
             }
             // Off the extension: pitch for the glide, corrected by the height error.
             if (!_extend)
-                desPitch = -wantVy - Mathf.Clamp(deltaH * 0.04f, -6f, 10f);
+                desPitch = -glideDeg - Mathf.Clamp(deltaH * 0.04f, -6f, 10f);
             desPitch = Mathf.Clamp(desPitch, -14f, 4f);
             // Not yet lined up within 3 km: hold a shallow descent so height isn't spent before
             // the turn-in.
@@ -469,10 +469,10 @@ namespace AirFight
             input.pitch = Mathf.Clamp((want2 - curPitch) * 0.09f, -1f, 1f);
 
             // Airspeed operating point: a little faster on the extension, slowest close in.
-            float spdKT = _extend ? 112f : (dh > 800f ? 105f : 100f);
+            float wantSpd = _extend ? 112f : (dh > 800f ? 105f : 100f);
             // 0.32 at the target speed, plus 0.06 per unit too slow, so 11 slow asks for full
             // power.
-            float thrWant = Mathf.Clamp01(0.32f + (spdKT - spd) * 0.06f);
+            float thrWant = Mathf.Clamp01(0.32f + (wantSpd - spd) * 0.06f);
             _throttle = Mathf.MoveTowards(_throttle, thrWant, dt * 0.8f);
             input.throttle = _throttle;
             input.boost = false;
@@ -682,7 +682,7 @@ namespace AirFight
 
             // Turn grows from 14 degrees with 4 s to go to 44 degrees at contact; 2 s out gives 29
             // degrees.
-            float urgency = Mathf.Clamp01(1f - _avoidTime / 4f);
+            float urgency = Mathf.Clamp01(1f - _avoidTime / AvoidReactionSeconds);
             float turn = 14f + 30f * urgency;
             Vector3 axis = Vector3.Cross(pathDir, miss);
             if (axis.sqrMagnitude < 1e-6f) return pathDir;

@@ -508,14 +508,14 @@ namespace AirFight
             int slot = Mathf.Clamp(selectedSpawn, 0, SpawnPoints.Length - 1);
 
             Airfield field = Airfield.ForTeam(0);
-            Aircraft ally;
+            Aircraft ac;
             if (BattleRules.EffectiveSpawnMode(damageMode) == SpawnMode.Air)
             {
                 // The slot point plus the same shift the bots of this field get, so the player
                 // stays in formation with them.
                 Vector3 airPos = GameManager.AirSpawnPoint(slot, field)
                     + AirFormationShift(field, 0);
-                ally = SpawnAircraft(PrefabFor(0), airPos,
+                ac = SpawnAircraft(PrefabFor(0), airPos,
                     HeadingToCentre(airPos), 0,
                     DeploySpeedMs, isPlayer: true);
             }
@@ -524,17 +524,17 @@ namespace AirFight
                 // A rolling launch faces down the runway axis at zero speed.
                 Quaternion pRot = Quaternion.LookRotation(field.Axis, Vector3.up);
                 float slotZ = field.SlotZ(slot, SpawnPoints.Length);
-                ally = SpawnAircraft(PrefabFor(0), SpawnPoints[slot].pos, pRot, 0,
+                ac = SpawnAircraft(PrefabFor(0), SpawnPoints[slot].pos, pRot, 0,
                     speed: 0f, isPlayer: true, runway: field, slotZ: slotZ);
             }
-            player = ally;
+            player = ac;
             if (chaseCam != null)
             {
-                chaseCam.target = ally;
+                chaseCam.target = ac;
                 chaseCam.ApplyBattleMode();
                 chaseCam.Snap();
             }
-            return ally;
+            return ac;
         }
 
         /// <summary>Player aircraft lost: open the respawn screen.</summary>
@@ -641,13 +641,13 @@ namespace AirFight
                 return;
             }
 
-            Vector3 dragPoint = field.FromLocal(0f, 2f, slotZ);
+            Vector3 runwayPoint = field.FromLocal(0f, 2f, slotZ);
             Quaternion runwayRot = Quaternion.LookRotation(field.Axis, Vector3.up);
             if (blindOnly && player != null)
                 Debug.Log("[AirFight] reinforcement " + (team == 0 ? "ally" : "enemy") + " "
                     + string.Format("rolling on {0} slot {1}, {2:0} m from the player",
-                        field.name, slot + 1, (dragPoint - player.transform.position).magnitude));
-            SpawnAircraft(PrefabFor(team), dragPoint, runwayRot, team,
+                        field.name, slot + 1, (runwayPoint - player.transform.position).magnitude));
+            SpawnAircraft(PrefabFor(team), runwayPoint, runwayRot, team,
                 speed: 0f, isPlayer: false, runway: field, slotZ: slotZ);
         }
 
@@ -886,8 +886,7 @@ namespace AirFight
             if (killerTeam == playerTeam)
             {
                 // Only aircraft struck recently by the player count as their kill.
-                bool fresh = victim.FreshAttacker;
-                if (fresh && victim.lastAttacker == player) { playerKills++; playerScore += 100; }
+                if (victim.FreshAttacker && victim.lastAttacker == player) { playerKills++; playerScore += 100; }
             }
         }
 

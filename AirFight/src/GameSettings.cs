@@ -345,18 +345,18 @@ namespace AirFight
             // behind it.
             float mainInboardZ = noseZ + noseSign * fuseLen * 0.1f;
             float tailInboardZ = noseZ - noseSign * fuseLen * 0.4f;
-            // tailInboard is also the wheel radius for both main legs. A span of 10 gives 0.26
+            // mainWheelR is also the wheel radius for both main legs. A span of 10 gives 0.26
             // here and a tail wheel radius of about 0.146.
-            float tailInboard = Mathf.Clamp(span * 0.026f, 0.16f, 0.34f);
-            float tailWheelR = tailInboard * 0.56f;
+            float mainWheelR = Mathf.Clamp(span * 0.026f, 0.16f, 0.34f);
+            float tailWheelR = mainWheelR * 0.56f;
 
             rig.legs[0] = Leg(root, airframe, "Gear_MainL",
-                new Vector3(centreLateral - halfTrack, bellyY + HingeAboveBelly, mainInboardZ), bellyY, tailInboard, 0.16f, 88f * noseSign);
+                new Vector3(centreLateral - halfTrack, bellyY + HingeAboveBelly, mainInboardZ), bellyY, mainWheelR, 0.16f, 88f * noseSign);
             // The fold angle flips with noseSign so the legs swing the same way relative to the
             // nose. The tail leg swings the opposite way.
             rig.folds[0] = 88f * noseSign;
             rig.legs[1] = Leg(root, airframe, "Gear_MainR",
-                new Vector3(centreLateral + halfTrack, bellyY + HingeAboveBelly, mainInboardZ), bellyY, tailInboard, 0.16f, 88f * noseSign);
+                new Vector3(centreLateral + halfTrack, bellyY + HingeAboveBelly, mainInboardZ), bellyY, mainWheelR, 0.16f, 88f * noseSign);
             rig.folds[1] = 88f * noseSign;
             rig.legs[2] = Leg(root, airframe, "Gear_Tail",
                 new Vector3(centreLateral, bellyY + TailHingeAboveBelly, tailInboardZ), bellyY, tailWheelR, 0.10f, -84f * noseSign);

@@ -283,11 +283,11 @@ namespace AirFight
                 // about the camera's own rotation.
                 float yawDeg = dx * mouseSensitivity * degPerPixelH;
                 float pitchDeg = dy * mouseSensitivity * degPerPixelV;
-                var cb0 = cam.GetComponent<ChaseCamera>();
-                Quaternion camRot = cb0 != null ? cb0.StableRotation : cam.transform.rotation;
-                Vector3 worldUp = camRot * Vector3.up;
+                var chaseCam = cam.GetComponent<ChaseCamera>();
+                Quaternion camRot = chaseCam != null ? chaseCam.StableRotation : cam.transform.rotation;
+                Vector3 camUp = camRot * Vector3.up;
                 Vector3 camRight = camRot * Vector3.right;
-                _aimDir = (Quaternion.AngleAxis(yawDeg, worldUp)
+                _aimDir = (Quaternion.AngleAxis(yawDeg, camUp)
                         * Quaternion.AngleAxis(-pitchDeg, camRight)
                         * _aimDir).normalized;
             }
@@ -327,7 +327,7 @@ namespace AirFight
             if (gm == null || gm.state != MatchState.Playing || !gm.cursorCaptured || gm.InputLocked)
                 return Vector2.zero;
             bool cockpitEarned = BattleRules.CockpitRequired(CurrentMode())
-                || (ChaseCamera.I != null && ChaseCamera.I.mode == 3);
+                || (ChaseCamera.I != null && ChaseCamera.I.mode == ChaseCamera.CockpitMode);
             // During free look the keys are read as zero unless the rules require a cockpit or the
             // camera is in mode 3.
             if (ChaseCamera.I != null && ChaseCamera.I.freeLook && !cockpitEarned) return Vector2.zero;
@@ -360,7 +360,7 @@ namespace AirFight
             // LEFT mouse button is the trigger; Space and touch FIRE join it.
             bool captured = gm == null || (gm.cursorCaptured && !gm.FireLocked && !gm.InputLocked);
             bool cockpitFire = BattleRules.CockpitRequired(CurrentMode())
-                || (ChaseCamera.I != null && ChaseCamera.I.mode == 3);
+                || (ChaseCamera.I != null && ChaseCamera.I.mode == ChaseCamera.CockpitMode);
             bool cockpitReticle = ChaseCamera.I != null && ChaseCamera.I.freeLook && !cockpitFire;
             bool mouseFire = !TouchDevice.IsTouch && Input.GetMouseButton(0);
             input.fire = captured && !cockpitReticle && (mouseFire || Input.GetKey(KeyCode.Space) || TouchPilot.Fire);
@@ -368,8 +368,7 @@ namespace AirFight
             if (Input.mouseScrollDelta.y > 0.05f) _wheelBoostTimer = 0.45f;  // seconds the wheel's boost window stays open
             _wheelBoostTimer = Mathf.Max(0f, _wheelBoostTimer - dt);
             bool throttleFull = _throttle >= 0.995f;
-            bool wKey = Input.GetKey(KeyCode.W);
-            input.boost = throttleFull && (wKey || _wheelBoostTimer > 0f || TouchPilot.Wep);
+            input.boost = throttleFull && (Input.GetKey(KeyCode.W) || _wheelBoostTimer > 0f || TouchPilot.Wep);
             input.flaps = _flapsDown;
             if (debugGear != 0 && self != null) self.gearDown = debugGear > 0;
             input.brake = self != null && self.grounded && (Input.GetKey(KeyCode.S) || debugBrake);
@@ -518,17 +517,17 @@ namespace AirFight
 
             // Fire: same rules in every mode -- left mouse button, Space, or TouchPilot.
             var gm = GameManager.I;
-            bool biCaptured = gm == null || (gm.cursorCaptured && !gm.FireLocked && !gm.InputLocked);
+            bool captured = gm == null || (gm.cursorCaptured && !gm.FireLocked && !gm.InputLocked);
             // Here any free look blocks firing; ManualStick allows it when a cockpit is required
             // or the camera is in mode 3.
-            bool biCockpitFire = ChaseCamera.I != null && ChaseCamera.I.freeLook;
-            bool biMouseFire = !TouchDevice.IsTouch && Input.GetMouseButton(0);
-            input.fire = biCaptured && !biCockpitFire
-                && (biMouseFire || Input.GetKey(KeyCode.Space) || TouchPilot.Fire);
+            bool freeLook = ChaseCamera.I != null && ChaseCamera.I.freeLook;
+            bool mouseFire = !TouchDevice.IsTouch && Input.GetMouseButton(0);
+            input.fire = captured && !freeLook
+                && (mouseFire || Input.GetKey(KeyCode.Space) || TouchPilot.Fire);
             if (Input.mouseScrollDelta.y > 0.05f) _wheelBoostTimer = 0.45f;
             _wheelBoostTimer = Mathf.Max(0f, _wheelBoostTimer - dt);
-            bool biFull = _throttle >= 0.995f;  // full throttle + W = afterburner, in every mode
-            input.boost = biFull && (Input.GetKey(KeyCode.W) || _wheelBoostTimer > 0f || TouchPilot.Wep);
+            bool throttleFull = _throttle >= 0.995f;  // full throttle + W = afterburner, in every mode
+            input.boost = throttleFull && (Input.GetKey(KeyCode.W) || _wheelBoostTimer > 0f || TouchPilot.Wep);
             input.flaps = _flapsDown;
             if (debugGear != 0 && self != null) self.gearDown = debugGear > 0;
             input.brake = self != null && self.grounded && (Input.GetKey(KeyCode.S) || debugBrake);

@@ -311,7 +311,7 @@ namespace AirFight
                 _label = new GUIStyle(GUI.skin.label)
                 {
                     alignment = TextAnchor.MiddleCenter,
-                    fontSize = Mathf.RoundToInt(u * BtnX),
+                    fontSize = Mathf.RoundToInt(u * 0.045f),
                     fontStyle = FontStyle.Bold
                 };
                 _label.normal.textColor = new Color(1f, 1f, 1f, 0.92f);
@@ -326,7 +326,7 @@ namespace AirFight
             float bx = StickCx * Screen.width, by = StickCy * H;
             GUI.color = new Color(1, 1, 1, 0.30f);
             GUI.DrawTexture(Centre(bx, by, Rp * 2.1f), _ring);
-            GUI.color = new Color(1, 1, 1, FireR);
+            GUI.color = new Color(1, 1, 1, 0.1f);
             GUI.DrawTexture(Centre(bx, by, Rp * 2.1f), _discSoft);
             // The pad is drawn at the origin plus the deflection, with y flipped back into GUI
             // space. Released, it rests at the ghost base.
@@ -355,7 +355,7 @@ namespace AirFight
             // Gun.
             float rf = FireR * u;
             float fx = FireCx * Screen.width, fy = FireCy * H;
-            GUI.color = Fire ? new Color(1f, 0.55f, 0.40f, 0.45f) : new Color(1f, 1f, 1f, FireR);
+            GUI.color = Fire ? new Color(1f, 0.55f, 0.40f, 0.45f) : new Color(1f, 1f, 1f, 0.1f);
             GUI.DrawTexture(Centre(fx, fy, rf * 2f), _disc);
             GUI.color = Fire ? new Color(1f, 0.75f, 0.60f, 0.95f) : white;
             GUI.DrawTexture(Centre(fx, fy, rf * 2f), _ring);
