@@ -522,7 +522,7 @@ namespace AirFight
                     float zc = (dims.engineZ0 + dims.engineZ1) * 0.5f;
                     return new Vector3(0f, mid, zc);
                 }
-                return new Vector3(0f, BellyDrag, 3.4f);
+                return new Vector3(0f, 0.1f, 3.4f);
             }
         }
 
@@ -706,33 +706,32 @@ namespace AirFight
             core.throttle = throttle;
 
             // Belly slides on friction, brakes bite hard, otherwise the engine pulls up to its roll speed.
-            float thrust = throttle * RollSpeed;
+            float rollTarget = throttle * RollSpeed;
             // Worked numbers: sliding on the belly at 40 m/s gives -(5.5 + 0.1 × 40) = -9.5 m/s².
             // Gear down at full throttle accelerates at 4.2 m/s² up to 95 m/s, then coasts down at
             // 2.5 m/s².
             float accel = !gearDown ? -(BellyFriction + BellyDrag * groundSpeed)
                         : input.brake ? -BrakeDecel
-                        : groundSpeed < thrust ? 4.2f * throttle : -RollDrag;
+                        : groundSpeed < rollTarget ? 4.2f * throttle : -RollDrag;
             groundSpeed = Mathf.Max(0f, groundSpeed + accel * dt);
             // Below 0.2 m/s a slowing aircraft snaps to a full stop.
             if (accel <= 0f && groundSpeed < 0.2f) groundSpeed = 0f;
 
-            float rotate = core.RotateSpeed(RotatePitchRate);
+            float rotate = core.RotateSpeed(RotatePitchDeg);
             // The nose comes up only with the throttle open and past rotate speed.
-            bool rollingFast = throttle > 0.55f;
+            bool throttleOpen = throttle > 0.55f;
             float longAuth = !float.IsNaN(debugGroundPitch) ? debugGroundPitch : input.pitch;
             // Stick demand is scaled by 1.8, so about 0.56 of back stick already asks for the full
             // 9°.
-            float wantedPitch = rollingFast ? Mathf.Clamp01(longAuth * 1.8f) : 0f;
-            if (!rollingFast || groundSpeed < rotate) wantedPitch = 0f;
+            float wantedPitch = throttleOpen ? Mathf.Clamp01(longAuth * 1.8f) : 0f;
+            if (!throttleOpen || groundSpeed < rotate) wantedPitch = 0f;
             // Once the nose is up it stays up while the speed holds near rotate speed.
-            const float RotateMaxDeg = 9f;
-            float climbTarget = RotateMaxDeg * wantedPitch;
+            float climbTarget = RotatePitchDeg * wantedPitch;
             if (_rotateLatched)
             {
                 // The latch drops when the throttle closes or speed falls below 92% of rotate
                 // speed; until then the current pitch is kept as a floor.
-                if (!rollingFast || groundSpeed < rotate * 0.92f) _rotateLatched = false;
+                if (!throttleOpen || groundSpeed < rotate * 0.92f) _rotateLatched = false;
                 else climbTarget = Mathf.Max(climbTarget, _groundPitch);
             }
             // The pitch moves at 9°/s, so a full rotation takes one second.
@@ -747,10 +746,10 @@ namespace AirFight
             _groundYaw = Mathf.Repeat(_groundYaw + rud * GroundSteerRate * steerGain * dt + 180f, 360f) - 180f;
 
             var axis = field.Axis * groundDir;
-            var aboveRunway = Quaternion.AngleAxis(_groundYaw, Vector3.up) * axis;
+            var heading = Quaternion.AngleAxis(_groundYaw, Vector3.up) * axis;
 
             // Advance in the field's local frame.
-            var lDir = field.InverseRotation * aboveRunway;
+            var lDir = field.InverseRotation * heading;
             var l = field.ToLocal(transform.position);
             l.x += lDir.x * groundSpeed * dt;
             l.z += lDir.z * groundSpeed * dt;
@@ -769,7 +768,7 @@ namespace AirFight
 
             _deckLeft = DeckRunOut(l, new Vector2(lDir.x, lDir.z));
 
-            var rot = Quaternion.LookRotation(aboveRunway, Vector3.up) * Quaternion.Euler(-_groundPitch, 0f, 0f);
+            var rot = Quaternion.LookRotation(heading, Vector3.up) * Quaternion.Euler(-_groundPitch, 0f, 0f);
 
             var pos = field.FromLocal(l.x, 0f, l.z);
             // Stand the lowest body point on the deck in the current attitude.
@@ -779,7 +778,7 @@ namespace AirFight
             rb.position = pos;
             core.rotation = rot;
             transform.rotation = rot;
-            core.velocity = aboveRunway * groundSpeed;
+            core.velocity = heading * groundSpeed;
 
             // The body is normally kinematic on the ground; its velocity is written only when it
             // is not.
@@ -789,12 +788,12 @@ namespace AirFight
             if (gearDown && _groundPitch > 1f
                 && core.LiftAt(groundSpeed, _groundPitch) >= core.mass * 9.81f)
             {
-                LiftOff(rot, pos, aboveRunway);
+                LiftOff(rot, pos, heading);
                 return;
             }
 
             // Rolled past the shore: leave the ground without lift.
-            if (offDeck) RunOffIsland(rot, pos, aboveRunway);
+            if (offDeck) RunOffIsland(rot, pos, heading);
         }
 
         /// <summary>How far the rollout can run from a local point along a direction before it
@@ -833,7 +832,7 @@ namespace AirFight
             this.field = null;
             repairTimeLeft = -1f;
             // Five seconds in which TryLand can catch only a real descending contact.
-            _takeoffLock = 5f;
+            _takeoffLock = TakeoffLockSeconds;
             // Running off the deck never gets the climb assist.
             _climbOut = 0f;
             _groundPitch = 0f; _groundYaw = 0f; _deckLeft = -1f; _rotateLatched = false;
@@ -868,7 +867,7 @@ namespace AirFight
             grounded = false;
             this.field = null;
             repairTimeLeft = -1f;
-            _takeoffLock = 5f;
+            _takeoffLock = TakeoffLockSeconds;
             _groundPitch = 0f; _groundYaw = 0f; _deckLeft = -1f; _rotateLatched = false;
 
             core.rotation = rot;
@@ -1045,8 +1044,8 @@ namespace AirFight
         /// lag: quicker up than down, quickest when the engines die.</summary>
         void UpdateEngine(float dt)
         {
-            float engineHp = damageSystem != null ? damageSystem.EngineDamage01 : 0f;
-            bool out0 = damageSystem != null && damageSystem.EnginesOut;
+            float engineDamage = damageSystem != null ? damageSystem.EngineDamage01 : 0f;
+            bool enginesOut = damageSystem != null && damageSystem.EnginesOut;
             // Worked numbers: full throttle at 180 m/s gives 0.30 + 0.62 + 0.16 = 1.08, plus 0.08
             // with boost fuel; altitude and damage then scale it and the result is clamped to 1.
             // Engine damage of 0.5 halves it.
@@ -1054,15 +1053,15 @@ namespace AirFight
                                + 0.16f * Mathf.Clamp01(core.Speed / 180f);
             if (core.boostFuel > 0.05f && core.throttle > 0.9f) drive += 0.08f;
             drive *= 0.30f + 0.70f * core.ThrustAltitudeMul;
-            drive *= 1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(engineHp));
-            drive = out0 ? 0f : Mathf.Clamp01(drive);
+            drive *= 1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(engineDamage));
+            drive = enginesOut ? 0f : Mathf.Clamp01(drive);
 
             // Spool time constants: 0.45 s up, 1.1 s down, 0.3 s when the engines are out. The
             // exponential blend keeps the rate independent of frame time.
-            float lag = out0 ? 0.3f : drive > _engineRpm ? 0.45f : 1.1f;
+            float lag = enginesOut ? 0.3f : drive > _engineRpm ? 0.45f : 1.1f;
             _engineRpm = Mathf.Lerp(_engineRpm, drive, 1f - Mathf.Exp(-dt / lag));
             // Snapped to zero once dead engines have spun down.
-            if (out0 && _engineRpm < 0.004f) _engineRpm = 0f;
+            if (enginesOut && _engineRpm < 0.004f) _engineRpm = 0f;
 
             propRpm = _engineRpm;
             if (prop == null) return;

@@ -273,9 +273,9 @@ namespace AirFight
             {
                 // Damage grows with penetration up to 30 mm. For example, tntEquivalent 0.5 with
                 // pen 15 gives (2.5 + 6) × 0.5 = 4.25.
-                float fireDamage = (DiveExtinguishSeconds + ammo.tntEquivalent * 12f)
-                                   * Mathf.Clamp01(pen / 30f);
-                part.ApplyDamage(fireDamage);
+                float penDamage = (2.5f + ammo.tntEquivalent * 12f)
+                                  * Mathf.Clamp01(pen / 30f);
+                part.ApplyDamage(penDamage);
                 part.RegisterHit();
                 Fx.Impact(worldPoint, worldNormal, 1f, ammo);
 
@@ -628,7 +628,7 @@ namespace AirFight
             {
                 var p = parts[i];
                 // Each burning wing section removes 9% of the integrity of every other attached
-                // section on its side per second. That is the same value as WingFireCharRate.
+                // section on its side per second (WingFireCharRate).
                 if (p.onFire && !p.separated) CharWing(p, dt);
             }
 
@@ -655,10 +655,9 @@ namespace AirFight
                 }
             }
 
-            // The 0.9 here is the same value as AirframeDeadRatio. A dead pilot takes priority as
-            // the kill cause.
+            // A dead pilot takes priority as the kill cause.
             if (!pilotAlive) _ac.KillStructural("Pilot");
-            else if (TotalDamage01 > 0.9f) _ac.KillStructural("Airframe destroyed");
+            else if (TotalDamage01 > AirframeDeadRatio) _ac.KillStructural("Airframe destroyed");
             else
             {
                 bool bothWingRootsLost = true;
@@ -701,7 +700,7 @@ namespace AirFight
             {
                 var p = wing[i];
                 if (p == src || p.separated || p.state == PartState.Destroyed) continue;
-                p.ApplyDamage(dt * p.def.integrity * 0.09f);
+                p.ApplyDamage(dt * p.def.integrity * WingFireCharRate);
             }
         }
 

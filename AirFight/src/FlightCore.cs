@@ -205,10 +205,10 @@ namespace AirFight
             alphaFilt = Mathf.Lerp(alphaFilt, aoaRaw, Mathf.Clamp01(dt * 25f));
             float absAlpha = Mathf.Abs(alphaFilt);
 
-            bool belowVne = SpeedKmh <= stallKmh;
+            bool belowStall = SpeedKmh <= stallKmh;
             // Hysteresis: the stall sets at stallKmh and clears only above 1.35x that. With 80
             // km/h, it stalls at 80 and recovers above 108 km/h.
-            stalled = belowVne || (stalled && SpeedKmh <= stallKmh * 1.35f);
+            stalled = belowStall || (stalled && SpeedKmh <= stallKmh * 1.35f);
             _stallDepth = Mathf.Lerp(_stallDepth, stalled ? 1f : 0f, Mathf.Clamp01(dt * 3f));
 
             float cl;
@@ -286,14 +286,14 @@ namespace AirFight
             cd *= machK;
 
             float drag = q * wingArea * cd;
-            float sideCoeff = input.yaw * q * wingArea * 0.10f * Mathf.Clamp01(speedRatio);
+            float sideForce = input.yaw * q * wingArea * 0.10f * Mathf.Clamp01(speedRatio);
 
             // These terms are forces in newtons; the sum is divided by mass below.
             Vector3 acc =
                 fwd * thrust +
                 upComponent * lift -
                 velDir * drag +
-                right * sideCoeff +
+                right * sideForce +
                 Vector3.down * (mass * G);
 
             lastThrust = thrust;
