@@ -216,7 +216,7 @@ namespace AirFight
                 var src = m.triangles;
                 if (src == null || src.Length < 3) continue;
                 Matrix4x4 toAircraft = ac.transform.worldToLocalMatrix * r.transform.localToWorldMatrix;
-                var kept = new List<int>(); var shed = new List<int>();
+                var shed = new List<int>(); var kept = new List<int>();
                 // Trailing indices that do not make a full triangle are ignored.
                 for (int t = 0; t + 2 < src.Length; t += 3)
                 {
@@ -225,22 +225,22 @@ namespace AirFight
                     // also disappear from the part that stays.
                     if (a >= sv.Length || b >= sv.Length || c >= sv.Length) continue;
                     Vector3 p0 = toAircraft.MultiplyPoint3x4(sv[a]), p1 = toAircraft.MultiplyPoint3x4(sv[b]), p2 = toAircraft.MultiplyPoint3x4(sv[c]);
-                    // kept collects the triangles that pass the test and fall; shed collects the
+                    // shed collects the triangles that pass the test and fall; kept collects the
                     // triangles that stay on the aircraft.
-                    var target = insideTest((p0 + p1 + p2) / 3f) ? kept : shed;
+                    var target = insideTest((p0 + p1 + p2) / 3f) ? shed : kept;
                     target.Add(a); target.Add(b); target.Add(c);
                 }
                 // A part with nothing inside is neither changed nor remembered.
-                if (kept.Count == 0) continue;
+                if (shed.Count == 0) continue;
                 if (Capture.ZoneDump)
-                    Debug.Log($"[Cut] {r.name,-24} cut {kept.Count/3,6}/{src.Length/3,6} tris  " +
-                              $"outside {shed.Count/3,6}");
+                    Debug.Log($"[Cut] {r.name,-24} cut {shed.Count/3,6}/{src.Length/3,6} tris  " +
+                              $"outside {kept.Count/3,6}");
 
                 // The original mesh is remembered before it is replaced. If fewer than three
                 // indices stay, the renderer is hidden instead.
-                if (shed.Count >= 3)
+                if (kept.Count >= 3)
                 {
-                    Remember(mf, m); mf.sharedMesh = Subset(m, sv, sn, su, shed, m.name + "_cut");
+                    Remember(mf, m); mf.sharedMesh = Subset(m, sv, sn, su, kept, m.name + "_cut");
                     // An earlier cut of this part is replaced: it goes, the remembered original stays.
                     if (m != mf.sharedMesh && m != _originalMesh[mf.GetInstanceID()]) Object.Destroy(m);
                 }
@@ -249,7 +249,7 @@ namespace AirFight
                 // Each part has its own index space, so the map is per part. Vertices become
                 // aircraft-space so parts under different transforms join in one mesh.
                 var map = new Dictionary<int, int>();
-                foreach (int o in kept)
+                foreach (int o in shed)
                 {
                     if (!map.TryGetValue(o, out int ni))
                     {
@@ -260,7 +260,7 @@ namespace AirFight
                     }
                     idx.Add(ni);
                 }
-                int count = kept.Count / 3;
+                int count = shed.Count / 3;
                 // The material comes from the part that lost the most triangles. On a tie the
                 // earlier part is kept.
                 if (count > best) { best = count; mat = MaterialOf(r); }
@@ -268,7 +268,7 @@ namespace AirFight
 
             if (idx.Count < 3) return 0;   // nothing was actually inside the test region
 
-            int pieces = idx.Count / 3;
+            int shedTris = idx.Count / 3;
 
             Vector3 centroid = Vector3.zero;
             for (int i = 0; i < verts.Count; i++) centroid += verts[i];
@@ -307,7 +307,7 @@ namespace AirFight
             // The spin is 45 to 130 around an axis near the outward direction.
             go.AddComponent<Debris>().Init(fling, (outward + Random.insideUnitSphere * 0.45f).normalized * Random.Range(45f, 130f), 24f, false);
             Fx.Impact(contactWorld, outward, Mathf.Clamp01(severity) * 0.9f);
-            return pieces;
+            return shedTris;
         }
 
         /// <summary>Copy chosen triangles into a new mesh, remapping the vertices so it holds only the ones

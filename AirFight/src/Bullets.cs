@@ -344,11 +344,11 @@ public class Bullets : MonoBehaviour {
             float vis = Mathf.Clamp(b.vel.magnitude * dt * 2.2f, 9f, 46f);
             Vector3 head = b.pos;
             Vector3 tail = b.pos - heading * vis;
-            Vector3 viewFallback = head - camP;
+            Vector3 view = head - camP;
             // With the camera exactly at the head there is no view direction. -heading then makes
             // the cross product zero, and the check below replaces it with up.
-            if (viewFallback.sqrMagnitude < 1e-6f) viewFallback = -heading;
-            Vector3 side = Vector3.Cross(heading, viewFallback.normalized);
+            if (view.sqrMagnitude < 1e-6f) view = -heading;
+            Vector3 side = Vector3.Cross(heading, view.normalized);
             if (side.sqrMagnitude < 1e-6f) side = Vector3.up;
             side.Normalize();
             Color core = new Color(1f, Mathf.Clamp01(b.color.g * 0.95f + 0.03f),
@@ -363,7 +363,7 @@ public class Bullets : MonoBehaviour {
                    new Color(b.color.r * 0.8f, b.color.g * 0.4f, b.color.b * 0.35f, 0f));
             Ribbon(tail, head, side, 0.1f, 0.02f, core, coreTail);
             // Bright head glow, within 3 km of the camera.
-            if (camT != null && viewFallback.sqrMagnitude < 9e6f) {
+            if (camT != null && view.sqrMagnitude < 9e6f) {
                 float g = 0.52f;
                 Color glow = new Color(1f, Mathf.Clamp01(b.color.g * 1.2f + 0.1f),
                                        Mathf.Clamp01(b.color.b * 1.2f + 0.1f), 0.9f);
@@ -437,15 +437,15 @@ public class Bullets : MonoBehaviour {
 
             // Soft additive haze billboard around the muzzle.
             if (camT != null) {
-                Vector3 fwd = camT.right;
+                Vector3 camRight = camT.right;
                 Vector3 upv = camT.up;
                 // The haze shrinks from 2.7 × size at full life to 55% of that as t nears 0.
                 float glow = f.size * 2.7f * (0.55f + 0.45f * t);
                 Vector3 c = f.pos + dir * f.size * 0.6f;
                 Color halo = new Color(1f, 0.7f, 0.34f, 0.40f * t);
                 int h = _verts.Count;
-                _verts.Add(c - fwd * glow - upv * glow); _verts.Add(c + fwd * glow - upv * glow);
-                _verts.Add(c + fwd * glow + upv * glow); _verts.Add(c - fwd * glow + upv * glow);
+                _verts.Add(c - camRight * glow - upv * glow); _verts.Add(c + camRight * glow - upv * glow);
+                _verts.Add(c + camRight * glow + upv * glow); _verts.Add(c - camRight * glow + upv * glow);
                 _cols.Add(halo); _cols.Add(halo); _cols.Add(halo); _cols.Add(halo);
                 _uvs.Add(new Vector2(0f, 0f)); _uvs.Add(new Vector2(1f, 0f));
                 _uvs.Add(new Vector2(1f, 1f)); _uvs.Add(new Vector2(0f, 1f));
@@ -470,7 +470,7 @@ public class Bullets : MonoBehaviour {
 
         // Separate spark mesh; skipped when there is no camera.
         if (camT != null) {
-            Vector3 fwd = camT.right;
+            Vector3 camRight = camT.right;
             Vector3 upv = camT.up;
             for (int i = 0; i < MAX_SPARKS; i++) {
                 if (!_sparks[i].active) continue;
@@ -482,8 +482,8 @@ public class Bullets : MonoBehaviour {
                 Color c = s.color;
                 c.a = t * t;
                 int q = _sv.Count;
-                _sv.Add(s.pos - fwd * half - upv * half); _sv.Add(s.pos + fwd * half - upv * half);
-                _sv.Add(s.pos + fwd * half + upv * half); _sv.Add(s.pos - fwd * half + upv * half);
+                _sv.Add(s.pos - camRight * half - upv * half); _sv.Add(s.pos + camRight * half - upv * half);
+                _sv.Add(s.pos + camRight * half + upv * half); _sv.Add(s.pos - camRight * half + upv * half);
                 _sc.Add(c); _sc.Add(c); _sc.Add(c); _sc.Add(c);
                 _su.Add(new Vector2(0f, 0f)); _su.Add(new Vector2(1f, 0f));
                 _su.Add(new Vector2(1f, 1f)); _su.Add(new Vector2(0f, 1f));

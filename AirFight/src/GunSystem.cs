@@ -124,9 +124,9 @@ namespace AirFight
 
         void FireOne()
         {
-            int kind = _gunIndex % muzzles.Length;
+            int muzzleIndex = _gunIndex % muzzles.Length;
             _gunIndex++;
-            var muzzle = muzzles[kind];
+            var muzzle = muzzles[muzzleIndex];
             // A null muzzle fires nothing and spends no ammo, but it still uses its turn and the
             // interval.
             if (muzzle == null) return;
@@ -151,7 +151,7 @@ namespace AirFight
                 var cfg = ammo != null ? ammo : AmmoConfig.Load(AmmoType.AP);
                 bool tracer = GameSettings.BeltTracer(belt); // read per round: a belt swap lands at once
                 Color col = tracer ? GameSettings.BeltTracerColor(belt) : tracerColor;
-                Bullets.I.Spawn(muzzle.position, velocity, EffectiveDamage(kind), _ac.team,
+                Bullets.I.Spawn(muzzle.position, velocity, EffectiveDamage(muzzleIndex), _ac.team,
                                 col, cfg, _ac, tracer);
                 Bullets.I.SpawnFlash(muzzle.position + dir * 0.45f, dir,
                     flashSize * Random.Range(0.85f, 1.15f), new Color(1f, 0.93f, 0.74f, 1f), 0.062f);
@@ -170,10 +170,10 @@ namespace AirFight
         {
             // without a game manager the arcade damage mode applies
             var gm = GameManager.I;
-            int damageMode = gm != null ? (int)gm.damageMode : (int)DamageMode.Arcade;
+            DamageMode damageMode = gm != null ? gm.damageMode : DamageMode.Arcade;
             bool landed = _ac != null && _ac.grounded;
             bool friendly = _ac != null && _ac.field != null && _ac.field.team == _ac.team;
-            if (CanAutoReload((DamageMode)damageMode, landed, friendly)) StartReload();
+            if (CanAutoReload(damageMode, landed, friendly)) StartReload();
         }
 
         void StartReload()

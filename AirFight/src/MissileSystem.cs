@@ -54,17 +54,17 @@ namespace AirFight
             // Calculate spawn position (sides of aircraft or wing pylons)
             Vector3 spawnPos = owner.transform.position + owner.transform.forward * 2.5f + owner.transform.right * (current % 2 == 0 ? 1.2f : -1.2f);
             Quaternion spawnRot = owner.transform.rotation;
-            Vector3 ownerVel = Vector3.zero;
+            Vector3 railDrop = Vector3.zero;
 
             MissileRack mr = owner.GetComponent<MissileRack>();
-            if (mr != null && mr.TryRail(current, out Vector3 railPos, out Quaternion railRot, out Vector3 railVel))
+            if (mr != null && mr.TryRail(current, out Vector3 railPos, out Quaternion railRot, out Vector3 railSide))
             {
                 spawnPos = railPos;
                 spawnRot = railRot;
-                ownerVel = railVel * 3.2f;
+                railDrop = railSide * 3.2f;
             }
 
-            mis.Launch(cur, owner, lockedTarget, spawnPos, spawnRot, ownerVel);
+            mis.Launch(cur, owner, lockedTarget, spawnPos, spawnRot, railDrop);
             // The slot advances only after a launch succeeds, and the reload timer restarts.
             current++; _cooldown = launchCooldown;
             if (AudioFx.I != null) AudioFx.I.PlayGun(owner.transform.position, owner.isPlayer);
@@ -123,10 +123,10 @@ namespace AirFight
             Vector3 body = Quaternion.Inverse(core.rotation) * cmd;
             // Each axis is normalised against its own rate scaled by the
             // current authority, then clamped to stick range.
-            float floor = Authority(core);
+            float authority = Authority(core);
             // The floor of 1 keeps a zero rate or authority from dividing by zero.
-            s.pitch = Mathf.Clamp(-body.x / Mathf.Max(core.pitchRateDeg * floor, 1f), -1f, 1f);
-            s.yaw   = Mathf.Clamp( body.y / Mathf.Max(core.yawRateDeg   * floor, 1f), -1f, 1f);
+            s.pitch = Mathf.Clamp(-body.x / Mathf.Max(core.pitchRateDeg * authority, 1f), -1f, 1f);
+            s.yaw   = Mathf.Clamp( body.y / Mathf.Max(core.yawRateDeg   * authority, 1f), -1f, 1f);
             return s;
         }
 

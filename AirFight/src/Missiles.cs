@@ -272,10 +272,10 @@ namespace AirFight
             if (roll >= spec.flareSusceptibility) return false;
             Vector3 toTarget = targetPos - missilePos, toFlare = flarePos - missilePos;
             if (toTarget.sqrMagnitude < 1f || toFlare.sqrMagnitude < 1f) return false;
-            float camTarget = Vector3.Angle(missileFwd, toTarget.normalized);
+            float targetOffAxis = Vector3.Angle(missileFwd, toTarget.normalized);
             // Example: an AIM-9B (20 deg boresight) with the target near its nose is decoyed by
             // any flare within 25 deg of the nose. A wider target offset widens the gate.
-            return Vector3.Angle(missileFwd, toFlare.normalized) <= Mathf.Max(camTarget, spec.offBoresightDeg) * 1.25f;
+            return Vector3.Angle(missileFwd, toFlare.normalized) <= Mathf.Max(targetOffAxis, spec.offBoresightDeg) * 1.25f;
         }
 
         /// <summary>
@@ -297,10 +297,10 @@ namespace AirFight
             Vector3 shooterDir = (shooterPos - targetPos).normalized;
             // Positive when the target is flying toward the launcher. Above 0.5 means within 60
             // deg of head-on. A zero velocity normalizes to zero and yields 0, which passes.
-            float abeam = Vector3.Dot(targetVel.normalized, shooterDir);
+            float toward = Vector3.Dot(targetVel.normalized, shooterDir);
             // For the AIM-7E this drops a closing target beyond 4400 m; the outer limit above is
             // 8400 m.
-            if (abeam > 0.5f && d > spec.maxRangeM * 0.55f) return false;
+            if (toward > 0.5f && d > spec.maxRangeM * 0.55f) return false;
             return true;
         }
 
@@ -321,8 +321,7 @@ namespace AirFight
             Vector3 aim = (targetPos + targetVel * leadT - pos).normalized;
             // At 24 deg/s and a 0.02 s step the nose turns at most 0.48 deg.
             float maxStep = turnRateDeg * Mathf.Deg2Rad * dt;
-            Vector3 next = Vector3.RotateTowards(dir.normalized, aim, maxStep, 0f);
-            return next.normalized;
+            return Vector3.RotateTowards(dir.normalized, aim, maxStep, 0f).normalized;
         }
 
         /// <summary>Fuse: arms past armTime, fires within fuseRadius.</summary>

@@ -241,11 +241,11 @@ namespace AirFight
             // 1) Flat ground out to the shoreline, coloured by how far in from the shore it lies.
             // No collider is added to the field meshes.
             var mb = new MeshBuilder();
-            int rings = 200, steps = 34;
-            for (int i = 0; i < rings; i++)
+            int segs = 200, steps = 34;
+            for (int i = 0; i < segs; i++)
             {
-                float th0 = i / (float)rings * Mathf.PI * 2f;
-                float th1 = (i + 1) / (float)rings * Mathf.PI * 2f;
+                float th0 = i / (float)segs * Mathf.PI * 2f;
+                float th1 = (i + 1) / (float)segs * Mathf.PI * 2f;
                 float s0 = f.ShoreRadius(th0), s1 = f.ShoreRadius(th1);
                 // The shore distance for the whole ring segment uses the mean of its two edge
                 // radii.
@@ -266,10 +266,10 @@ namespace AirFight
             }
             // Cliff face below the shoreline, stepping down in two darker bands.
             Vector3 lift = Vector3.down * 4f, drop = Vector3.down * 24f;
-            for (int i = 0; i < rings; i++)
+            for (int i = 0; i < segs; i++)
             {
-                float th0 = i / (float)rings * Mathf.PI * 2f;
-                float th1 = (i + 1) / (float)rings * Mathf.PI * 2f;
+                float th0 = i / (float)segs * Mathf.PI * 2f;
+                float th1 = (i + 1) / (float)segs * Mathf.PI * 2f;
                 float s0 = f.ShoreRadius(th0), s1 = f.ShoreRadius(th1);
                 Vector3 in0 = Polar(f, th0, s0), in1 = Polar(f, th1, s1);
                 // For a 1000 m shore, the lip sits at 1022 m and 4 m down, and the cliff base at
@@ -286,11 +286,11 @@ namespace AirFight
                 mb.Quad(in0, in1, out1 + lift, out0 + lift, side * 0.78f, outward);
                 mb.Quad(out0 + lift, out1 + lift, base1 + drop, base0 + drop, side * 0.55f, outward);
             }
-            float den = f.width * 0.5f;
+            float rwHalfW = f.width * 0.5f;
 
             // Apron beside the runway.
-            mb.Quad(f.FromLocal(den + 4f, 0.03f, -360f), f.FromLocal(den + 4f, 0.03f, 360f),
-                    f.FromLocal(den + 240f, 0.03f, 360f), f.FromLocal(den + 240f, 0.03f, -360f),
+            mb.Quad(f.FromLocal(rwHalfW + 4f, 0.03f, -360f), f.FromLocal(rwHalfW + 4f, 0.03f, 360f),
+                    f.FromLocal(rwHalfW + 240f, 0.03f, 360f), f.FromLocal(rwHalfW + 240f, 0.03f, -360f),
                     new Color(0.40f, 0.40f, 0.42f), Vector3.up);
             var tint = TeamTint(f.team);
             // Two team-tinted pads on the other side, one near each end.
@@ -299,13 +299,13 @@ namespace AirFight
                 // Pad centres sit 150 m in from each plateau end. For a 3000 m plateau that puts
                 // them at ±1350, each 110 m long and 40–150 m out from the far runway edge.
                 float py = i * (halfL - 150f);
-                mb.Quad(f.FromLocal(-den - 150f, 0.05f, py - 55f), f.FromLocal(-den - 150f, 0.05f, py + 55f),
-                        f.FromLocal(-den - 40f, 0.05f, py + 55f), f.FromLocal(-den - 40f, 0.05f, py - 55f),
+                mb.Quad(f.FromLocal(-rwHalfW - 150f, 0.05f, py - 55f), f.FromLocal(-rwHalfW - 150f, 0.05f, py + 55f),
+                        f.FromLocal(-rwHalfW - 40f, 0.05f, py + 55f), f.FromLocal(-rwHalfW - 40f, 0.05f, py - 55f),
                         tint, Vector3.up);
             }
             // Three hangars on the apron, roofs in the team tint.
             for (int i = -1; i <= 1; i++)
-                BoxOnField(mb, f, den + 150f, i * 250f, 110f, 30f, 80f, new Color(0.34f, 0.34f, 0.36f), tint * 0.75f);
+                BoxOnField(mb, f, rwHalfW + 150f, i * 250f, 110f, 30f, 80f, new Color(0.34f, 0.34f, 0.36f), tint * 0.75f);
 
             // The vertices are already world positions from FromLocal, so Emit pins the object at
             // the origin with no rotation.
@@ -313,11 +313,11 @@ namespace AirFight
 
             // Runway as its own mesh, its UVs spanning the runway texture once.
             var rw = new MeshBuilder();
-            float rhw = f.length * 0.5f;
+            float rwHalfL = f.length * 0.5f;
             // U runs across the width and V along the length, matching the runway texture's
             // layout. Clamp wrapping makes it span exactly once.
-            rw.Quad(f.FromLocal(-den, 0.08f, -rhw), f.FromLocal(-den, 0.08f, rhw), f.FromLocal(den, 0.08f, rhw),
-                    f.FromLocal(den, 0.08f, -rhw), Color.white, Vector3.up,
+            rw.Quad(f.FromLocal(-rwHalfW, 0.08f, -rwHalfL), f.FromLocal(-rwHalfW, 0.08f, rwHalfL), f.FromLocal(rwHalfW, 0.08f, rwHalfL),
+                    f.FromLocal(rwHalfW, 0.08f, -rwHalfL), Color.white, Vector3.up,
                     new Vector2(0f, 0f), new Vector2(0f, 1f), new Vector2(1f, 1f), new Vector2(1f, 0f));
             rw.Emit("Runway_" + f.name, parent, rwMat);
         }
