@@ -419,11 +419,11 @@ namespace AirFight
                 Check(fuselage.hits == 1 && fuselage.state == PartState.LightDamage,
                     "ricochet: the skin goes yellow, not through (" + fuselage.state + ")");
 
-                bool viaGlass = false;
+                bool internalsHit = false;
                 foreach (AircraftPart p in ds.parts)
                     if (!p.def.isExternal && p.damage > 0f)
-                        viaGlass = true;
-                Check(!viaGlass, "ricochet: no fragment pierces the hidden internals");
+                        internalsHit = true;
+                Check(!internalsHit, "ricochet: no fragment pierces the hidden internals");
             }
 
             // ---------------------------------------------- 2. penetration.
@@ -670,7 +670,7 @@ namespace AirFight
                     p.ApplyDamage(p.def.integrity * 0.95f);
                 ds.Tick(0.05f);
 
-                Check(!ac.alive && ds.TotalDamage01 > 0.9f, "airframe: 95% destroyed is a write-off (" + (ds.TotalDamage01 * 100f).ToString("0") + "%)");
+                Check(!ac.alive && ds.TotalDamage01 > DamageSystem.AirframeDeadRatio, "airframe: 95% destroyed is a write-off (" + (ds.TotalDamage01 * 100f).ToString("0") + "%)");
             }
 
             // ------------------------------------ 14. 50% damaged still flies.

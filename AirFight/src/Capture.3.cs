@@ -93,12 +93,12 @@ namespace AirFight
                         int skinAfter = OuterShells(_bpA);
                         // A graze may cost at most one skin panel and must keep 60% of the skin
                         // triangles. For example, 1000 triangles before means at least 600 after.
-                        bool p1cOk = skinAfter >= _bpSkin0 - 1 && outerAfter >= _bpOuter0 * 0.6f;
+                        bool step1bOk = skinAfter >= _bpSkin0 - 1 && outerAfter >= _bpOuter0 * 0.6f;
                         Debug.Log($"[BreakupProbe] STEP 1b: airframe still drawn after the hit " +
                                   $"{skinAfter}/{_bpSkin0} skin panels, {outerAfter}/{_bpOuter0} skin triangles");
-                        Debug.Log($"[BreakupProbe] STEP 1b " + (p1cOk ? "PASS" : "FAIL") +
+                        Debug.Log($"[BreakupProbe] STEP 1b " + (step1bOk ? "PASS" : "FAIL") +
                                   " (a collision takes a bite, not the airframe)");
-                        if (!p1cOk) _bpFails++;
+                        if (!step1bOk) _bpFails++;
 
                         ClearProbeAircraft();
                         // Steps run in the order 0, 1, 12, 13, 2, 3. Step 13 reuses the aircraft
@@ -138,14 +138,14 @@ namespace AirFight
                         int outerAfter = OuterTriangles(_bpA);
                         // A single severe hit must keep at least 90% of the skin triangles (1000
                         // before means 900 or more after) and every skin panel.
-                        bool p1b = outerAfter >= outerBefore * 0.9f && OuterShells(_bpA) == _bpSkin0;
+                        bool step1cOk = outerAfter >= outerBefore * 0.9f && OuterShells(_bpA) == _bpSkin0;
                         Debug.Log($"[BreakupProbe] STEP 1c: one severe hit cut {outerBefore - outerAfter} of " +
                                   $"{outerBefore} skin triangles ({100f * (outerBefore - outerAfter) / Mathf.Max(1, outerBefore):0.0}%), " +
                                   $"{OuterShells(_bpA)}/{_bpSkin0} skin panels, " +
                                   $"{ShellsUnder(_bpA)}/{_bpShells0} shells left");
-                        Debug.Log($"[BreakupProbe] STEP 1c " + (p1b ? "PASS" : "FAIL") +
+                        Debug.Log($"[BreakupProbe] STEP 1c " + (step1cOk ? "PASS" : "FAIL") +
                                   " (a hit punches a hole, it does not strip the skin)");
-                        if (!p1b) _bpFails++;
+                        if (!step1cOk) _bpFails++;
                         // Rebase to the post-hit counts so step 1d judges only the eight further
                         // hits.
                         _bpOuter0 = outerAfter;
@@ -170,13 +170,13 @@ namespace AirFight
                     // After eight more hits, at least 30% of the post-first-hit triangles must
                     // remain (600 means 180 or more). At most one panel may be lost, and the
                     // aircraft must still be alive.
-                    bool p1c = _bpA.alive && skinAfter >= _bpSkin0 - 1 && outerAfter >= _bpOuter0 * 0.3f;
+                    bool step1dOk = _bpA.alive && skinAfter >= _bpSkin0 - 1 && outerAfter >= _bpOuter0 * 0.3f;
                     Debug.Log($"[BreakupProbe] STEP 1d: after {hits.Length} severe hits {outerAfter}/{_bpOuter0} " +
                               $"skin triangles ({100f * outerAfter / Mathf.Max(1, _bpOuter0):0}%), " +
                               $"{skinAfter}/{_bpSkin0} skin panels, alive {_bpA.alive}");
-                    Debug.Log($"[BreakupProbe] STEP 1d " + (p1c ? "PASS" : "FAIL") +
+                    Debug.Log($"[BreakupProbe] STEP 1d " + (step1dOk ? "PASS" : "FAIL") +
                               " (an airframe that is still flying still has an airframe)");
-                    if (!p1c) _bpFails++;
+                    if (!step1dOk) _bpFails++;
                     ClearProbeAircraft();
                     _bpStep = 2; _bpT = 0f;
                     break;
@@ -219,25 +219,25 @@ namespace AirFight
                         }
                         // The limit is the diagonal of each fragment's world-space renderer
                         // bounds, so a fragment passes only if that diagonal is under 25 m.
-                        bool stepOk2 = maxExtent < 25f;
+                        bool step2bOk = maxExtent < 25f;
                         Debug.Log($"[BreakupProbe] STEP 2b: largest fragment {maxExtent:0.0} m across");
-                        Debug.Log($"[BreakupProbe] STEP 2b {(stepOk2 ? "PASS" : "FAIL")} (fragments are the size of aircraft parts)");
-                        if (!stepOk2) _bpFails++;
+                        Debug.Log($"[BreakupProbe] STEP 2b {(step2bOk ? "PASS" : "FAIL")} (fragments are the size of aircraft parts)");
+                        if (!step2bOk) _bpFails++;
 
                         // the landing gear is not part of anything: it hides with the wreck
                         Transform g = _bpA.transform.Find("Gear");
                         // Count the gear meshes before RestoreVisual runs, so the count after the
                         // repair can be compared with what was there while the wreck was hidden.
                         int gMeshes = g != null ? g.GetComponentsInChildren<MeshRenderer>(true).Length : 0;
-                        bool p1d = g != null && !g.gameObject.activeSelf;
+                        bool gearHidden = g != null && !g.gameObject.activeSelf;
                         Breakup.RestoreVisual(_bpA);
-                        bool p1e = g != null && g.gameObject.activeSelf;
-                        int gAfter = p1e ? g.GetComponentsInChildren<MeshRenderer>(true).Length : 0;
-                        bool stepOk4 = gMeshes > 0 && p1d && p1e && gAfter == gMeshes;
+                        bool gearBack = g != null && g.gameObject.activeSelf;
+                        int gAfter = gearBack ? g.GetComponentsInChildren<MeshRenderer>(true).Length : 0;
+                        bool step2cOk = gMeshes > 0 && gearHidden && gearBack && gAfter == gMeshes;
                         Debug.Log($"[BreakupProbe] STEP 2c: gear legs {gMeshes}, hidden with the " +
-                                  $"wreck {p1d}, back after a repair {p1e}, legs now {gAfter}");
-                        Debug.Log($"[BreakupProbe] STEP 2c {(stepOk4 ? "PASS" : "FAIL")} (the gear is not debris, and a repair brings it back)");
-                        if (!stepOk4) _bpFails++;
+                                  $"wreck {gearHidden}, back after a repair {gearBack}, legs now {gAfter}");
+                        Debug.Log($"[BreakupProbe] STEP 2c {(step2cOk ? "PASS" : "FAIL")} (the gear is not debris, and a repair brings it back)");
+                        if (!step2cOk) _bpFails++;
                         ClearProbeAircraft();
                         _bpStep = 3; _bpT = 0f;
                         // These step 3 sentinels are set here, before step 3 spawns. A negative
@@ -434,9 +434,9 @@ namespace AirFight
             {
                 if (_spT > 1f)
                 {
-                    float g = _spAc.core.BankAngle;
-                    SpAssert("D = roll right", g > 12f,
-                        $"bank {g:0.0} deg (+ = right wing down)");
+                    float bank = _spAc.core.BankAngle;
+                    SpAssert("D = roll right", bank > 12f,
+                        $"bank {bank:0.0} deg (+ = right wing down)");
                     SpReset(168f);
                     _spPp.debugManualKeys = new Vector2(0f, -1f);
                     _spStep = 5;
@@ -446,8 +446,8 @@ namespace AirFight
             {
                 if (_spT > 1f)
                 {
-                    float g = _spAc.core.BankAngle;
-                    SpAssert("A = roll left", g < -12f, $"bank {g:0.0} deg");
+                    float bank = _spAc.core.BankAngle;
+                    SpAssert("A = roll left", bank < -12f, $"bank {bank:0.0} deg");
                     SpReset(168f);
                     _spCruiseStall = false;
                     _spStep = 6;

@@ -166,7 +166,7 @@ namespace AirFight
                             }
                         }
                         float insideSum = 0f;
-                        float insideMin = float.MaxValue;
+                        float closestShore = float.MaxValue;
                         int countedBins = 0;
                         bool overTarmac = false;
                         for (int b = 0; b < bins; b++)
@@ -182,7 +182,7 @@ namespace AirFight
                             // This takes the minimum of the per-bearing radii, not of the inside
                             // margins, so it holds the closest the shoreline comes to the field
                             // centre.
-                            insideMin = Mathf.Min(insideMin, best[b]);
+                            closestShore = Mathf.Min(closestShore, best[b]);
                             // The farthest shore vertex on a bearing must not be over the runway,
                             // even with a 40 m margin.
                             if (home0.OverRunway(ver[vertexAt[b]], 40f))
@@ -223,8 +223,8 @@ namespace AirFight
                         // vertex. A mean of more than 12 m inside the plateau rectangle means the
                         // outline is rounded rather than square.
                         AfAssert("the shoreline is a curve, not a rectangle", countedBins >= 64 && meanInside > 12f,
-                                 string.Format("{0}/{1} bearings, {2:0.0} m inside the old rectangle, closest shore {3:0} m", countedBins, bins, meanInside, insideMin));
-                        AfAssert("the shore never reaches the runway", !overTarmac, overTarmac ? "a shore vertex is on the tarmac" : string.Format("clear by {0:0} m at the closest bearing", insideMin));
+                                 string.Format("{0}/{1} bearings, {2:0.0} m inside the old rectangle, closest shore {3:0} m", countedBins, bins, meanInside, closestShore));
+                        AfAssert("the shore never reaches the runway", !overTarmac, overTarmac ? "a shore vertex is on the tarmac" : string.Format("clear by {0:0} m at the closest bearing", closestShore));
                     }
 
                     Mesh mesh = tarmac != null ? tarmac.GetComponent<MeshFilter>().sharedMesh : null;
@@ -347,7 +347,7 @@ namespace AirFight
                         if (!_afCrewSeen)
                         {
                             _afCrewSeen = true;
-                            AfAssert("the repair crew is dispatched", p.repairTimeLeft > 0f, string.Format("{0:0.0} s left of {1:0}", p.repairTimeLeft, 30f));
+                            AfAssert("the repair crew is dispatched", p.repairTimeLeft > 0f, string.Format("{0:0.0} s left of {1:0}", p.repairTimeLeft, Aircraft.RepairSeconds));
                         }
                         // 30 − 22 = 8 s of work done. The later check accepts anything under 24 s
                         // left, which means at least 6 s done.
@@ -367,7 +367,7 @@ namespace AirFight
                         {
                             return;
                         }
-                        AfAssert("ten seconds of work is on the clock", _afRepairMark < 24f, string.Format("{0:0.0} s left of {1:0}", _afRepairMark, 30f));
+                        AfAssert("ten seconds of work is on the clock", _afRepairMark < 24f, string.Format("{0:0.0} s left of {1:0}", _afRepairMark, Aircraft.RepairSeconds));
                         AfAssert("opening the throttle aborts the repair", p.repairTimeLeft <= 0f && p.repairCancelFlash > 0f, string.Format("timer {0:0.0} s, flash {1:0.0}", p.repairTimeLeft, p.repairCancelFlash));
                         AfAssert("the aircraft is free to move again", p.groundSpeed > 1f, string.Format("{0:0} km/h", p.groundSpeed * 3.6f));
                         pilot.debugThrottle = 0f;
@@ -390,7 +390,7 @@ namespace AirFight
                         // Above 28 s of 30 means the timer restarted rather than resuming from the
                         // roughly 22 s left when it was aborted.
                         AfAssert("a fresh stop restarts the crew from zero", p.repairTimeLeft > 28f,
-                                 string.Format("{0:0.0} s of {1:0} (aborted with {2:0.0} s left, nothing kept)", p.repairTimeLeft, 30f, _afRepairMark));
+                                 string.Format("{0:0.0} s of {1:0} (aborted with {2:0.0} s left, nothing kept)", p.repairTimeLeft, Aircraft.RepairSeconds, _afRepairMark));
                         pilot.debugBrake = false;
                         _afRepairMark = p.repairTimeLeft;
                         _afT = 0f;
@@ -650,7 +650,7 @@ namespace AirFight
                     gm.TickAbandon(true, 1.2f);
                     gm.TickAbandon(true, 2f);
                     AfAssert("three seconds of J is a bail-out", !fresh.alive, "player out");
-                    AfAssert("the bail-out costs 50 score", gm.playerScore == _afScore0 - 50, string.Format("{0} -> {1} (penalty {2})", _afScore0, gm.playerScore, gm.lastAbandonPenalty));
+                    AfAssert("the bail-out costs 50 score", gm.playerScore == _afScore0 - GameManager.AbandonScorePenalty, string.Format("{0} -> {1} (penalty {2})", _afScore0, gm.playerScore, gm.lastAbandonPenalty));
                     AfAssert("it is recorded as a loss", gm.playerDeaths == _afDeaths0 + 1 && gm.abandonCount == 1, string.Format("deaths {0}, bail-outs {1}", gm.playerDeaths, gm.abandonCount));
                     string enemyName = _afEnemy != null ? _afEnemy.callsign : null;
                     AfAssert("the kill is credited to the nearest enemy", enemyName != null && fresh.killCause != null && fresh.killCause.Contains(enemyName), string.Concat(fresh.killCause, " / nearest ", enemyName));
@@ -751,8 +751,8 @@ namespace AirFight
                     AfAssert("the nose wheel loses authority as the wing takes over", Mathf.Abs(p.GroundYawDeg) < 70f,
                              string.Format("{0:0.0} deg of turn in {1:0.0} s at {2:0} km/h (40 deg/s only at taxi speed)", p.GroundYawDeg, _afT, p.groundSpeed * 3.6f));
                     // At least 380 m of deck must remain ahead from this slot.
-                    AfAssert("a runway start reports a full take-off run", p.DeckLeftAhead > 380f,
-                             string.Format("{0:0} m of deck ahead (a take-off needs {1:0})", p.DeckLeftAhead, 380f));
+                    AfAssert("a runway start reports a full take-off run", p.DeckLeftAhead > Aircraft.TakeoffRunMetres,
+                             string.Format("{0:0} m of deck ahead (a take-off needs {1:0})", p.DeckLeftAhead, Aircraft.TakeoffRunMetres));
                     p.debugGroundSteer = float.NaN;
                     _afStep = 100;
                     return;
@@ -887,7 +887,7 @@ namespace AirFight
                                 _afDeckChecked = true;
                                 // A roll started 40 m short of the shore must report under 380 m
                                 // ahead.
-                                AfAssert("the HUD is told how much runway is left", p.DeckLeftAhead >= 0f && p.DeckLeftAhead < 380f,
+                                AfAssert("the HUD is told how much runway is left", p.DeckLeftAhead >= 0f && p.DeckLeftAhead < Aircraft.TakeoffRunMetres,
                                          string.Format("{0:0} m of deck ahead of a roll started 40 m short of the shore", p.DeckLeftAhead));
                             }
                             const float rollLimit = 20f;
@@ -903,9 +903,8 @@ namespace AirFight
                         // frame.
                         _afRunOutKmh = _afRunOutKmh > 0f ? _afRunOutKmh : p.core.SpeedKmh;
                         _afRunOutPos = p.transform.position;
-                        Vector3 loose = field.ToLocal(_afRunOutPos);
                         Debug.Log(string.Format("[AirfieldProbe] low-speed run-off at {0:0} km/h, z {1:0} m of a {2:0} m shore",
-                                                p.core.SpeedKmh, Mathf.Abs(loose.z), field.ShoreZ(1f)));
+                                                p.core.SpeedKmh, Mathf.Abs(field.ToLocal(_afRunOutPos).z), field.ShoreZ(1f)));
                         // The clock restarts, so the 15 s over-water check counts from the edge.
                         _afT = 0f;
                         return;
@@ -913,7 +912,7 @@ namespace AirFight
 
                     // --- leg 2: past the edge it is over the sea and MUST stay off ---
                     Vector3 off = field.ToLocal(p.transform.position);
-                    Vector2 lateral = new Vector2(off.x, off.z); float distance = lateral.magnitude;
+                    float distance = new Vector2(off.x, off.z).magnitude;
                     // The bearing uses the same Atan2(z, x) convention as the shoreline bins.
                     float shoreHere = field.ShoreRadius(Mathf.Atan2(off.z, off.x));
                     // Either grounded or one more counted touch-down means it was put back on the

@@ -22,11 +22,11 @@ namespace AirFight
             foreach (var p in ac.damageSystem.parts)
             {
                 bool soft = p.type == PartType.Engine || p.type == PartType.TailH || p.type == PartType.TailV;
-                float integrity = (soft ? softShare : share) * p.def.integrity;
+                float targetDamage = (soft ? softShare : share) * p.def.integrity;
                 // Only ever raises the damage; a part already past its share is left alone. For
                 // example, a part of integrity 200 is brought to 144 at a 0.72 share, or to 30 as
                 // an engine at 0.15.
-                if (p.damage < integrity) p.ApplyDamage(integrity - p.damage);
+                if (p.damage < targetDamage) p.ApplyDamage(targetDamage - p.damage);
             }
         }
 
@@ -54,10 +54,10 @@ namespace AirFight
                     if (gm.state != MatchState.Playing) { gm.StartMatch(); return; }
                     // Enormous tickets so the match never ends for either side.
                     gm.tickets[0] = gm.tickets[1] = 999999;
-                    var keep = new List<Aircraft>(gm.All);
+                    var existing = new List<Aircraft>(gm.All);
                     // Destroy takes effect at the end of the frame, so these aircraft are gone by
                     // the next call.
-                    foreach (var k in keep) if (k != null) Destroy(k.gameObject);
+                    foreach (var k in existing) if (k != null) Destroy(k.gameObject);
                     gm.player = null;
                     // A disabled GameManager gets no Update calls, so from here the probe drives
                     // the run.
@@ -148,8 +148,7 @@ namespace AirFight
                     if (_rbTraceT < 0f || _rbT - _rbTraceT > 1.5f)
                     {
                         _rbTraceT = _rbT;
-                        var pos2 = _rbBot.transform.position;
-                        Debug.Log($"[RtbProbe] {_rbT:0.0} s: {pos2.y - _rbHome.deckY:0} m over the deck, "
+                        Debug.Log($"[RtbProbe] {_rbT:0.0} s: {_rbBot.transform.position.y - _rbHome.deckY:0} m over the deck, "
                             + $"{_rbBot.core.SpeedKmh:0} km/h, vy {_rbBot.core.velocity.y:0.0}, "
                             + $"d {_rbAi.TraceDist:0} m, want {_rbAi.TraceWantY:0} m, "
                             + $"cmd vy {_rbAi.TraceVy:0.0}, align {_rbAi.TraceAlign:0.00}, "
@@ -505,8 +504,8 @@ namespace AirFight
                 "IRON CAPE",
                 "REPAIRING",
                 "AIRFRAME REPAIRED",
-                "THROTTLE UP  -  PULL UP AT " + 165f.ToString("0") + " KM/H",
-                "THROTTLE UP TO ROLL   -   PULL UP AT " + 165f.ToString("0") + " KM/H",
+                "THROTTLE UP  -  PULL UP AT " + Aircraft.RotateKmh.ToString("0") + " KM/H",
+                "THROTTLE UP TO ROLL   -   PULL UP AT " + Aircraft.RotateKmh.ToString("0") + " KM/H",
                 "RELEASE TO CANCEL",
                 "SHOT DOWN",
                 "AIRFRAME LOST",

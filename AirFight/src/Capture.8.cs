@@ -34,17 +34,17 @@ namespace AirFight
                         gm.player.grounded && gm.player.field == home && home.OverRunway(gm.player.transform.position, 2f) && gm.player.core.SpeedKmh < 1f,
                         $"{gm.player.core.SpeedKmh:0.0} km/h, grounded {gm.player.grounded}, " + (gm.player.field != null ? gm.player.field.name : "no field"));
 
-                    int bots = 0, onLoc = 0, rolling = 0;
+                    int bots = 0, offField = 0, rolling = 0;
                     foreach (var a in gm.All)
                     {
                         if (a == null || a == gm.player || !a.alive) continue;
                         bots++;
                         // Anything airborne, fieldless, or parked on the other side's field counts
                         // here. Rolling bots are only reported, never failed.
-                        if (!a.grounded || a.field == null || a.field.team != a.team) onLoc++;
+                        if (!a.grounded || a.field == null || a.field.team != a.team) offField++;
                         else if (a.core.SpeedKmh > 5f) rolling++;
                     }
-                    AaAssert("every bot starts on its own runway too", bots > 0 && onLoc == 0, $"{bots} bot(s), {onLoc} off their own field, {rolling} already rolling");
+                    AaAssert("every bot starts on its own runway too", bots > 0 && offField == 0, $"{bots} bot(s), {offField} off their own field, {rolling} already rolling");
 
                     AaAssert("both airfields are defended", AntiAir.All.Count == 8, $"{AntiAir.All.Count} mounts");
                     bool onPlateau = true;
@@ -146,8 +146,8 @@ namespace AirFight
                     foreach (var m in AntiAir.All) if (m != null && m.team != gm.playerTeam) { _aaVictim = m; break; }
                     if (_aaVictim != null)
                     {
-                        var before = _aaVictim.transform.position + Vector3.up * 2f;
-                        _aaVictim.OnBulletHit(before, Vector3.forward, Vector3.forward * 900f, null, 10000f, gm.playerTeam);
+                        var hitPoint = _aaVictim.transform.position + Vector3.up * 2f;
+                        _aaVictim.OnBulletHit(hitPoint, Vector3.forward, Vector3.forward * 900f, null, 10000f, gm.playerTeam);
                     }
                     AaAssert("an enemy mount can be destroyed", _aaVictim != null && _aaVictim.Destroyed, _aaVictim != null ? _aaVictim.name + ", stays down" : "no enemy mount found");
                     // Step 5 waits 5 unscaled seconds, which at 20x is 100 game seconds for any
@@ -231,8 +231,8 @@ namespace AirFight
                         Vector3.Dot(gm.player.transform.forward, home.Axis) > 0.99f,
                         $"dot {Vector3.Dot(gm.player.transform.forward, home.Axis):0.000}");
                     // Both gauges must start within 1.5 C of the 18 C ambient.
-                    InstAssert("the airframe starts cold", Mathf.Abs(gm.player.OilTempC - 18f) < 1.5f && Mathf.Abs(gm.player.EngineTempC - 18f) < 1.5f,
-                        $"oil {gm.player.OilTempC:0.0} / wtr {gm.player.EngineTempC:0.0} " + $"vs ambient {18f:0}");
+                    InstAssert("the airframe starts cold", Mathf.Abs(gm.player.OilTempC - EngineHeat.AmbientC) < 1.5f && Mathf.Abs(gm.player.EngineTempC - EngineHeat.AmbientC) < 1.5f,
+                        $"oil {gm.player.OilTempC:0.0} / wtr {gm.player.EngineTempC:0.0} " + $"vs ambient {EngineHeat.AmbientC:0}");
                     InstAssert("a fresh airframe has nothing to leak", !gm.player.LeakAlarm, "no punctured tank");
 
                     // ====== Off-map contacts are pinned to the frame edge ======
@@ -327,8 +327,8 @@ namespace AirFight
                         int flapsOnly = ds.BrokenCoreCount();
                         foreach (var p in ds.parts) if (p.def.isFlap) p.state = PartState.Intact;
                         foreach (var p in ds.parts) if (p.def.type == PartType.WingRootL || p.def.type == PartType.WingRootR) p.state = PartState.HeavyDamage;
-                        int outerPanel = ds.BrokenCoreCount();
-                        InstAssert("two wrecked flaps are not severe, two wing roots are", flapsOnly == 0 && outerPanel == 2, $"flaps {flapsOnly} core(s), wing roots {outerPanel}");
+                        int wingRoots = ds.BrokenCoreCount();
+                        InstAssert("two wrecked flaps are not severe, two wing roots are", flapsOnly == 0 && wingRoots == 2, $"flaps {flapsOnly} core(s), wing roots {wingRoots}");
                     }
 
                     // ====== HitText: never downgrades ======
@@ -374,7 +374,7 @@ namespace AirFight
         /// <summary>Runs the model deterministically from a cold start and checks where it settles.</summary>
         //：直接在代码里把温度模型从冷机跑到稳定并检查落点，不依赖真机帧时间
         static EngineHeat RunHeat(float load, float flow, bool boost, bool leak, float engDmg, float seconds,
-                                   float oil0 = 18f, float eng0 = 18f)
+                                   float oil0 = EngineHeat.AmbientC, float eng0 = EngineHeat.AmbientC)
         {
             var h = new EngineHeat { oilC = oil0, engC = eng0 };
             // Fixed 0.05 s steps make the result independent of frame rate. 180 s is about 3600
@@ -461,9 +461,9 @@ namespace AirFight
             Vector2 pt = Hud.ToSchemaPx(mx, mz);
             // The schematic is 384x300 px stored row by row, so px must hold 115200 entries.
             // Clamping makes positions off the sheet read the nearest border pixel.
-            int x = Mathf.Clamp(Mathf.RoundToInt(pt.x), 0, 383);
-            int y = Mathf.Clamp(Mathf.RoundToInt(pt.y), 0, 299);
-            return px[y * 384 + x].a;
+            int x = Mathf.Clamp(Mathf.RoundToInt(pt.x), 0, Hud.SchemaW - 1);
+            int y = Mathf.Clamp(Mathf.RoundToInt(pt.y), 0, Hud.SchemaH - 1);
+            return px[y * Hud.SchemaW + x].a;
         }
 
         /// <summary>Dev aid: enumerates the shell meshes and their extents in model-root space.</summary>

@@ -4,10 +4,6 @@ namespace AirFight
 {
     public partial class Capture : MonoBehaviour
     {
-        /// <summary>
-        /// OuterShells counts enabled meshes whose box, measured in the aircraft's own frame, has a
-        /// diagonal of at least 3 units.
-        /// </summary>
         private float _probeConvT = -1f;
         private float _probeLockT = -1f;
         private float _probeRecentreT = -1f;
@@ -16,6 +12,10 @@ namespace AirFight
         private readonly System.Collections.Generic.HashSet<Aircraft> _aiSeen
             = new System.Collections.Generic.HashSet<Aircraft>();
 
+        /// <summary>
+        /// OuterShells counts enabled meshes whose box, measured in the aircraft's own frame, has a
+        /// diagonal of at least 3 units.
+        /// </summary>
         private static int OuterShells(Aircraft ac)
         {
             var visual = ac.transform.Find("Visual");
@@ -153,7 +153,7 @@ namespace AirFight
                     AircraftPart.StepChance = 1f;
                     var ds = _ptA.damageSystem;
                     var tail = ds.GetPart(PartType.TailV);
-                    _ptShellsBefore = TrianglesUnder(_ptA);
+                    _ptTriA0 = TrianglesUnder(_ptA);
                     var ap = AmmoConfig.Load(AmmoType.AP);
                     // The hit point is in the aircraft's local frame. It is fired from above, with
                     // the normal up and the direction down.
@@ -169,10 +169,10 @@ namespace AirFight
                             tail.state == expect[i],
                             $"state {tail.state} (ratio {tail.Ratio:0.00}, hits {tail.hits})");
                     }
-                    _ptShellsAfter = TrianglesUnder(_ptA);
+                    _ptTriA1 = TrianglesUnder(_ptA);
                     PtAssert("destroyed module's skin leaves the airframe",
-                        _ptShellsAfter < _ptShellsBefore && tail.visualGone,
-                        $"{_ptShellsBefore} -> {_ptShellsAfter} triangles, " +
+                        _ptTriA1 < _ptTriA0 && tail.visualGone,
+                        $"{_ptTriA0} -> {_ptTriA1} triangles, " +
                         $"visualGone {tail.visualGone}, shells {ShellsUnder(_ptA)}");
                     // This counts every Debris in the scene, not only pieces from this aircraft.
                     PtAssert("the torn-off piece becomes debris",
@@ -238,15 +238,15 @@ namespace AirFight
                     Object.Destroy(pr.gameObject);
 
                     // The HUD schematic has to paint the airframe.
-                    var shots = Hud.Rasterise(ds);
-                    int schemaBefore = 0;
+                    var intact = Hud.Rasterise(ds);
+                    int painted = 0;
                     // A pixel counts as painted at alpha above 40. Of the 384 x 300 = 115200
                     // pixels, between 16% and 60% must be painted.
-                    foreach (var c in shots) if (c.a > 40) schemaBefore++;
-                    float schemaFrac = (float)schemaBefore / shots.Length;
-                    float nose = AlphaAt(shots, 0f, 4.4f);
-                    float wingR = AlphaAt(shots, 5.1f, 1.62f), wingL = AlphaAt(shots, -5.1f, 1.62f);
-                    float corner = AlphaAt(shots, -5.4f, -4.2f);
+                    foreach (var c in intact) if (c.a > 40) painted++;
+                    float schemaFrac = (float)painted / intact.Length;
+                    float nose = AlphaAt(intact, 0f, 4.4f);
+                    float wingR = AlphaAt(intact, 5.1f, 1.62f), wingL = AlphaAt(intact, -5.1f, 1.62f);
+                    float corner = AlphaAt(intact, -5.4f, -4.2f);
                     PtAssert("schematic paints an airframe over the frame",
                         schemaFrac > 0.16f && schemaFrac < 0.60f, $"{schemaFrac * 100f:0.0}% of 384x300 painted");
                     PtAssert("schematic: nose and both wingtips are there, corners are not",
@@ -255,7 +255,7 @@ namespace AirFight
                     // The two wingtip samples may differ by fewer than 6 alpha levels.
                     PtAssert("schematic: the two wings match",
                         Mathf.Abs(wingR - wingL) < 6, $"R {wingR:0} L {wingL:0}");
-                    if (SchemaDump) DumpSchema(shots, "Logs/schema_intact.png");
+                    if (SchemaDump) DumpSchema(intact, "Logs/schema_intact.png");
 
                     // And a piece the player can no longer see has to leave the drawing too,
                     // or a lost wing still reads as a wing.
@@ -318,7 +318,7 @@ namespace AirFight
 
         private float _bpWaterSpeed = -1f, _bpMinAlt = 99999f;
 
-        private int _gpLogStep = -1, _afDbg = -1;
+        private int _gpLogStep = -1;
         private float _rbMinAgl = 9999f, _rbTraceT = -1f, _rbLiftT = -1f;
 
         public static readonly int[] MissBins = new int[6];

@@ -186,7 +186,7 @@ namespace AirFight
         float _ptT;
         int _ptFails;
         Aircraft _ptA, _ptB, _ptC;
-        int _ptShellsBefore, _ptShellsAfter;
+        int _ptTriA0, _ptTriA1;
         int _ptTriC0, _ptTriC1;
         float _ptPropA0, _ptPropA1;
 
@@ -483,7 +483,7 @@ namespace AirFight
             }
             // SetPixels32 needs exactly width * height pixels, so buf must hold 384 * 300 = 115200
             // entries, in row order starting at the bottom row.
-            Texture2D tex = new Texture2D(384, 300, TextureFormat.RGBA32, false);
+            Texture2D tex = new Texture2D(Hud.SchemaW, Hud.SchemaH, TextureFormat.RGBA32, false);
             tex.SetPixels32(outp);
             tex.Apply(false);
             File.WriteAllBytes(path, tex.EncodeToPNG());
@@ -836,7 +836,7 @@ namespace AirFight
                 {
                     // Percent of all trigger evaluations: 30 misses in a bin out of 200 gives
                     // 15.0%.
-                    System.Func<int, float> pct = ac => 100f * MissBins[ac] / MissCount;
+                    System.Func<int, float> pct = bin => 100f * MissBins[bin] / MissCount;
                     Debug.Log(string.Format("[AiProbe]   miss distance over {0} trigger evaluations ", MissCount) +
                         string.Format("(min {0:0.0} m):", MissMin));
                     Debug.Log(string.Format("[AiProbe]     <5m {0:0.0}%  <10m {1:0.0}%  <20m {2:0.0}%  ",

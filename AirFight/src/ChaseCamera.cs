@@ -139,14 +139,14 @@ namespace AirFight
             ReadZoomToggle();
 
             if (target == null) return;
-            var battleCam = GameManager.I;
+            var gm = GameManager.I;
             bool cockpit = WantsCockpit();
-            if (!cockpit && freeLook != (Input.GetKey(KeyCode.C) && battleCam != null && battleCam.state == MatchState.Playing && battleCam.cursorCaptured)) ToggleFreeLook();
+            if (!cockpit && freeLook != (Input.GetKey(KeyCode.C) && gm != null && gm.state == MatchState.Playing && gm.cursorCaptured)) ToggleFreeLook();
             if (!freeLook && !cockpit) return;
             // Mouse look is read only while focused, playing, with the cursor captured and input
             // not locked.
-            if (!Application.isFocused || battleCam == null || !battleCam.cursorCaptured
-                || battleCam.state != MatchState.Playing || battleCam.InputLocked) return;
+            if (!Application.isFocused || gm == null || !gm.cursorCaptured
+                || gm.state != MatchState.Playing || gm.InputLocked) return;
             if (cockpit && Input.GetKeyDown(KeyCode.C)) RecenterHead();
             float mx = UnityEngine.Input.GetAxisRaw("Mouse X") * 10f;
             float my = UnityEngine.Input.GetAxisRaw("Mouse Y") * 10f;
@@ -225,8 +225,8 @@ namespace AirFight
             float speed01 = Mathf.Clamp01(target.SpeedKmh / 700f);
             // With the defaults, far chase is 50.4 back and 6.08 up, and close chase is 10.08 back
             // and 1.76 up.
-            float d = mode == 1 ? distance * 2.1f : mode == 2 ? distance * 0.42f : distance;
-            float hgt = mode == 1 ? height * 1.9f : mode == 2 ? height * 0.55f : height;
+            float d = mode == Mode.Wide ? distance * 2.1f : mode == Mode.Closeup ? distance * 0.42f : distance;
+            float hgt = mode == Mode.Wide ? height * 1.9f : mode == Mode.Closeup ? height * 0.55f : height;
             Vector3 origin = target.transform.position;
 
             if (WantsCockpit())
@@ -239,11 +239,9 @@ namespace AirFight
                 var rig = target.GetComponent<CockpitRig>();
                 if (rig != null) eye = rig.EyeLocal;
                 pos = target.transform.TransformPoint(eye);
-                float y = _freeYaw;
-                float p = _freePitch;
                 // Head angles are applied on top of the aircraft's rotation, so the view rolls
                 // with the airframe.
-                rot = target.transform.rotation * Quaternion.Euler(p, y, 0f);
+                rot = target.transform.rotation * Quaternion.Euler(_freePitch, _freeYaw, 0f);
                 fov = cockpitFov;
                 _modeFov = fov;
                 return true;

@@ -33,7 +33,7 @@ namespace AirFight
         /// Holds the reference pose until Build overwrites it with the measured eye in host space.
         /// The rig sits at its parent's origin, so that is also rig-local.
         /// </summary>
-        public Vector3 EyeLocal { get; private set; } = new Vector3(0f, 0.68f, 0.3f);
+        public Vector3 EyeLocal { get; private set; } = RigEyeRef;
         /// <summary>
         /// This is in interior (_root) space, not rig space. The glass mesh is authored around
         /// RigEyeRef and the measured offset is applied to _root, so rays cast against GlassMesh
@@ -160,12 +160,12 @@ namespace AirFight
                 if (m == null) continue;
                 var verts = m.vertices;
                 if (verts == null || verts.Length == 0) continue;
-                var local2Parent = mf.transform.localToWorldMatrix;
+                var local2World = mf.transform.localToWorldMatrix;
                 foreach (var v in verts)
                 {
                     // Mesh-local to world, then world to host. The host's own world pose cancels
                     // out, so the result is independent of where the aircraft is flying.
-                    var p = parentW2L.MultiplyPoint3x4(local2Parent.MultiplyPoint3x4(v));
+                    var p = parentW2L.MultiplyPoint3x4(local2World.MultiplyPoint3x4(v));
                     mn = Vector3.Min(mn, p);
                     mx = Vector3.Max(mx, p);
                     // Vertices farther than 0.9 m from the centreline still widen the AABB but
@@ -201,7 +201,7 @@ namespace AirFight
         {
             if (profile == null || profile.Length == 0 || mn.z > mx.z)
             {
-                eye = new Vector3(0f, 0.68f, 0.30f);
+                eye = RigEyeRef;
                 noseReach = 1.65f;
                 crownAboveEye = 0.52f;
                 return;
@@ -218,7 +218,7 @@ namespace AirFight
             // is a float.MinValue gap.
             if (peakBin < 0)
             {
-                eye = new Vector3(0f, 0.68f, 0.30f);
+                eye = RigEyeRef;
                 noseReach = 1.65f;
                 crownAboveEye = 0.52f;
                 return;
@@ -413,11 +413,11 @@ namespace AirFight
             BuildGauge(root, "Coolant", new Vector3(0.19f, -0.10f, fz), 0.068f, face, trim, tick, needle);
 
             // warning lamps, alternating red and amber
-            var reds = new Color[] { new Color(1f, 0.18f, 0.14f), new Color(1f, 0.62f, 0.12f), new Color(1f, 0.18f, 0.14f), new Color(1f, 0.62f, 0.12f), new Color(1f, 0.18f, 0.14f) };
-            _lamps = new Material[reds.Length];
+            var lampColours = new Color[] { new Color(1f, 0.18f, 0.14f), new Color(1f, 0.62f, 0.12f), new Color(1f, 0.18f, 0.14f), new Color(1f, 0.62f, 0.12f), new Color(1f, 0.18f, 0.14f) };
+            _lamps = new Material[lampColours.Length];
             // _lampBase must be assigned before the SetLamp loop below, because SetLamp reads it.
-            _lampBase = reds;
-            for (int i = 0; i < reds.Length; i++)
+            _lampBase = lampColours;
+            for (int i = 0; i < lampColours.Length; i++)
             {
                 var m = Mat(new Color(0.08f, 0.09f, 0.10f, 1f), true);   // lamp dark
                 _lamps[i] = m;

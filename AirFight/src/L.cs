@@ -410,10 +410,10 @@ namespace AirFight
             // ---- runway & bail ----
             Add("REPAIRING", "维修中");
             Add("AIRFRAME REPAIRED", "机体修复完毕");
-            // 165f.ToString("0") gives "165", so the key reads "...PULL UP AT 165 KM/H". The
+            // Aircraft.RotateKmh.ToString("0") gives "165", so the key reads "...PULL UP AT 165 KM/H". The
             // caller's text must match it exactly to be translated.
-            Add("THROTTLE UP  -  PULL UP AT " + 165f.ToString("0") + " KM/H", "推油门  -  " + 165f.ToString("0") + " km/h 时轻拉杆");
-            Add("THROTTLE UP TO ROLL   -   PULL UP AT " + 165f.ToString("0") + " KM/H", "推油门滑跑   -   " + 165f.ToString("0") + " km/h 时轻拉杆");
+            Add("THROTTLE UP  -  PULL UP AT " + Aircraft.RotateKmh.ToString("0") + " KM/H", "推油门  -  " + Aircraft.RotateKmh.ToString("0") + " km/h 时轻拉杆");
+            Add("THROTTLE UP TO ROLL   -   PULL UP AT " + Aircraft.RotateKmh.ToString("0") + " KM/H", "推油门滑跑   -   " + Aircraft.RotateKmh.ToString("0") + " km/h 时轻拉杆");
             Add("RELEASE TO CANCEL", "松开取消");
 
             // ---- end of life ----

@@ -471,9 +471,9 @@ namespace AirFight
                 {
                     // Flares and chaff are shown as one number. 24 fills the bar, and below 6 the
                     // row turns amber.
-                    int flares = cm.FlaresLeft + cm.ChaffLeft;
-                    rows.Add(new Row { k = "CNT", v = flares.ToString(), fill = flares / 24f,
-                                       c = flares < 6 ? Amber : White });
+                    int decoys = cm.FlaresLeft + cm.ChaffLeft;
+                    rows.Add(new Row { k = "CNT", v = decoys.ToString(), fill = decoys / 24f,
+                                       c = decoys < 6 ? Amber : White });
                 }
             }
             else
