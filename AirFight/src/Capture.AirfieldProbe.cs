@@ -1130,7 +1130,7 @@ namespace AirFight
                     AfAssert("holding S brakes far harder than coasting", decel >= 11f, string.Format("{0:0} -> {1:0} m/s, {2:0} m/s² (lever-closed drag is 2.5)", _afBrake0, p.groundSpeed, decel));
                     AfAssert("the brakes stop the airframe", p.groundSpeed <= 0.5f, string.Format("{0:0} km/h after {1:0.0} s", p.groundSpeed * 3.6f, _afT));
 
-                    // --- flaps: F is a toggle now, and a second press takes them up ---
+                    // --- flaps: F is a toggle, and a second press takes them up ---
                     bool flapsBefore = pilot.FlapsDown;
                     pilot.ToggleFlaps();
                     AfAssert("F toggles the flaps down", !flapsBefore && pilot.FlapsDown, string.Format("{0} -> {1}", flapsBefore, pilot.FlapsDown));
@@ -1308,7 +1308,7 @@ namespace AirFight
                     PlayerPilot pilot = p.GetComponent<PlayerPilot>();
                     p.LaunchFromRunway(field, -field.length * 0.4f);
                     pilot.debugThrottle = 1f;
-                    pilot.debugPitch = 1f;    // full back stick: no rotation speed gate any more
+                    pilot.debugPitch = 1f;    // full back stick
                     p.debugGroundPitch = float.NaN;
                     _afAir = false;
                     _afT = 0f;
