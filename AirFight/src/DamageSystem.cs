@@ -253,11 +253,11 @@ namespace AirFight
                 return;
             }
 
-            float angle = Mathf.Clamp01(Mathf.Abs(Vector3.Dot(bulletDir.normalized, worldNormal.normalized)));
-            // angle is |cos| between the round and the surface normal. A head-on hit gives 1, and
+            float cosAngle = Mathf.Clamp01(Mathf.Abs(Vector3.Dot(bulletDir.normalized, worldNormal.normalized)));
+            // cosAngle is |cos| between the round and the surface normal. A head-on hit gives 1, and
             // grazing hits are capped at 5× the armour: 10 mm at cos 0.5 reads as 20 mm, and at
             // cos 0.1 it reads as 50 mm.
-            float effArmor = part.def.armorMm / Mathf.Max(angle, 0.2f);
+            float effArmor = part.def.armorMm / Mathf.Max(cosAngle, 0.2f);
             // penetration of this round
             float pen = ammo.penetrationMm;
             bool penetrated = pen >= effArmor;
